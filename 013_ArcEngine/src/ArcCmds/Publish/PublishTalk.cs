@@ -1,0 +1,6 @@
+namespace ArcEngine.ArcCmds.Publish {
+  /// <summary>
+  /// Holds no members.
+  /// </summary>
+  sealed class PublishTalk {}
+}

@@ -1,0 +1,23 @@
+using ArcShared.ArcCfg;
+using ArcEngine.ArcCmds.Publish;
+
+namespace ArcEngine.ArcCmds.User.Talk;
+
+#region SET TALK DEFAULT
+public sealed class SetTalkDefault:IArcCmd
+{
+  public void Exec(NodeUserCmd cmd)
+  {
+    cmd.Tx.DistroType = DistroType.ToRequester;
+    cmd.Requester.Cfg.Talk.Output = OutputType.User;
+    cmd.Requester.Cfg.Talk.NmbrSpots = 10;
+    cmd.Tx.Msg.Add("Talk configuration set to factory default settings.");
+
+    ShowTalkOptions cmdShow = new ();
+    cmdShow.Exec(cmd);
+
+    Publisher publisher = new ();
+    publisher.Process(cmd);
+  }
+}
+#endregion

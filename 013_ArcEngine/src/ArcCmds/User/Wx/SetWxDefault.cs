@@ -1,0 +1,25 @@
+using ArcShared.ArcCfg;
+using ArcEngine.ArcCmds.Publish;
+
+namespace ArcEngine.ArcCmds.User.Wx;
+
+#region SET WX DEFAULT
+public sealed class SetWxDefault:IArcCmd
+{
+  public void Exec(NodeUserCmd cmd)
+  {
+    cmd.Tx.DistroType = DistroType.ToRequester;
+    cmd.Requester.Cfg.Wx.Filter = string.Empty;
+    cmd.Requester.Cfg.Wx.Mode = ModeType.Off;
+    cmd.Requester.Cfg.Wx.Output = OutputType.User;
+    cmd.Requester.Cfg.Wx.NmbrSpots = 10;
+    cmd.Tx.Msg.Add("WX configuration set to factory default settings.");
+
+    ShowWxOptions cmdShow = new ();
+    cmdShow.Exec(cmd);
+
+    Publisher publisher = new ();
+    publisher.Process(cmd);
+  }
+}
+#endregion

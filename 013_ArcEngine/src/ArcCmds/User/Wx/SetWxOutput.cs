@@ -1,0 +1,67 @@
+using System;
+using ArcEngine.ArcCmds.Publish;
+using ArcShared.ArcCfg;
+
+namespace ArcEngine.ArcCmds.User.Wx;
+
+/// <summary>
+///     Provider for the set output WX reply command.
+/// </summary>
+public sealed class SetWxOutput : IArcCmd
+{
+    /// <summary>
+    ///     Reports a command error and shows the help text.
+    /// </summary>
+    /// <param name="cmd">Command and user object.</param>
+    private static void OnError(NodeUserCmd cmd)
+    {
+        cmd.Tx.Msg.Add("Error processing Set WX Count command: " + cmd.Rx.Msg);
+        var replyObj = new SetWxOutputHelp();
+        replyObj.Exec(cmd);
+
+        var publisher = new Publisher();
+        publisher.Process(cmd);
+    }
+
+    /// <summary>
+    ///     This is the interface method for all commands.
+    /// </summary>
+    /// <param name="cmd">Command and user object.</param>
+    public void Exec(NodeUserCmd cmd)
+    {
+        try
+        {
+            if (cmd.Rx.Split.Length == 4)
+            {
+                cmd.Tx.DistroType = DistroType.ToRequester;
+                var publisher = new Publisher();
+                switch (cmd.Rx.Split[3].ToUpper())
+                {
+                    case "OFF":
+                        cmd.Requester.Cfg.Wx.Output = OutputType.Off;
+                        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
+                        cmd.Tx.Msg.Add("WX output set to: OFF");
+                        publisher.Process(cmd);
+                        break;
+                    case "ON":
+                        cmd.Requester.Cfg.Wx.Output = OutputType.On;
+                        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
+                        cmd.Tx.Msg.Add("WX output set to: ON");
+                        publisher.Process(cmd);
+                        break;
+                    default:
+                        OnError(cmd);
+                        break;
+                }
+            }
+            else
+            {
+                OnError(cmd);
+            }
+        }
+        catch (Exception)
+        {
+            OnError(cmd);
+        }
+    }
+}
