@@ -25,6 +25,7 @@ namespace ArcShared.ArcUtils
         public const string LayoutVersion = "ARC6-COOPERATING-ACTIVATION-1";
 
         private Mutex mutex;
+        private FileStream lockFile;
 
         /// <summary>
         /// Raw CreateFileW is used because opening a directory handle needs backup semantics, which
@@ -53,6 +54,14 @@ namespace ArcShared.ArcUtils
         /// </summary>
         private static string FinalDirectory(string directory, uint flags)
         {
+            // Off Windows (Mono) there is no kernel32; the full path stands for the final path.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                var full = System.IO.Path.GetFullPath(directory);
+                if (!Directory.Exists(full))
+                    throw new DirectoryNotFoundException("Cannot identify the installation directory.");
+                return full.Length > 1 ? full.TrimEnd('/') : full;
+            }
             // Share R/W/D so this query cannot steal the ownership of the lease,
             // marker or upgrade operation being guarded.
             using (SafeFileHandle handle = CreateFileW(
@@ -200,6 +209,11 @@ namespace ArcShared.ArcUtils
         /// </summary>
         private InstallationLease(string directory)
         {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                AcquireOffWindows(directory);
+                return;
+            }
             var owner = WindowsIdentity.GetCurrent().User;
             var security = new MutexSecurity();
             foreach (var identity in new[] { "S-1-5-18", "S-1-5-32-544", owner.Value })
@@ -239,6 +253,38 @@ namespace ArcShared.ArcUtils
                 if (!acquired)
                     candidate.Dispose();
             }
+        }
+
+        /// <summary>
+        /// Off Windows (Mono) there are no Windows accounts or mutex ACLs, and a named mutex is
+        /// private to its process. The lease is then an fcntl lock on a file in the temp folder,
+        /// named like the mutex, which other processes see; the mutex keeps the thread-affine
+        /// release.
+        /// </summary>
+        private void AcquireOffWindows(string directory)
+        {
+            var name = MutexName(directory);
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), name.Replace("Global\\", string.Empty) + ".lock");
+            var file = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+            try
+            {
+                file.Lock(0, 1);
+            }
+            catch (IOException)
+            {
+                file.Dispose();
+                throw new InvalidOperationException("This ARC6 installation is already running or under maintenance.");
+            }
+            bool created;
+            var candidate = new Mutex(false, name, out created);
+            if (!candidate.WaitOne(0))
+            {
+                candidate.Dispose();
+                file.Dispose();
+                throw new InvalidOperationException("This ARC6 installation is already running or under maintenance.");
+            }
+            mutex = candidate;
+            lockFile = file;
         }
 
         /// <summary>
@@ -283,6 +329,11 @@ namespace ArcShared.ArcUtils
             mutex.ReleaseMutex();
             mutex.Dispose();
             mutex = null;
+            if (lockFile != null)
+            {
+                lockFile.Dispose();
+                lockFile = null;
+            }
         }
     }
 }

@@ -120,7 +120,9 @@ namespace ArcShared.ArcUtils
                 throw new ArgumentException("Directory is required.", parameter);
             // Reject root-relative/current-drive syntax and Win32 device-prefixed
             // forms before GetFullPath can normalise them into another location.
-            if (Path.GetPathRoot(value) == "\\" || Path.GetPathRoot(value) == "/" ||
+            // Off Windows (Mono) a path rooted at "/" is absolute, so only there it passes this test.
+            var unixAbsolute = Environment.OSVersion.Platform != PlatformID.Win32NT && value.StartsWith("/", StringComparison.Ordinal);
+            if ((!unixAbsolute && (Path.GetPathRoot(value) == "\\" || Path.GetPathRoot(value) == "/")) ||
                 !Path.IsPathRooted(value) ||
                 value.StartsWith(@"\\?\", StringComparison.Ordinal) ||
                 value.StartsWith(@"\\.\", StringComparison.Ordinal) ||
