@@ -106,6 +106,28 @@ namespace ArcShared.ArcUtils
         }
 
         /// <summary>
+        /// The part of a callsign that decides its country: upper case, without SSID, and of a
+        /// call with '/' the prefix part, so "DL/W1AW", "W1AW/DL" and "DL/W1AW/P" give "DL". Operating
+        /// suffixes (P, M, MM, AM, QRP, A, B, BCN) and single call-area digits are dropped; of the
+        /// parts left the shortest wins, the first on a tie.
+        /// </summary>
+        public static string CallsignNormalization(this string call)
+        {
+            var noSsid = GetNoSsidCall((call ?? string.Empty).Trim().ToUpperInvariant());
+            string best = null;
+            foreach (var part in noSsid.Split('/'))
+            {
+                if (part.Length == 0 || System.Array.IndexOf(OperatingSuffixes, part) >= 0 || (part.Length == 1 && char.IsDigit(part[0])))
+                    continue;
+                if (best == null || part.Length < best.Length)
+                    best = part;
+            }
+            return best ?? noSsid;
+        }
+
+        private static readonly string[] OperatingSuffixes = { "P", "M", "MM", "AM", "QRP", "A", "B", "BCN" };
+
+        /// <summary>
         /// The callbook call of a spotter; the same reduction as for a telnet user.
         /// </summary>
         public static string GetCallbookSpotterCall(string spotter)

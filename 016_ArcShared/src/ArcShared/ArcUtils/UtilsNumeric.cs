@@ -34,7 +34,7 @@ namespace ArcShared.ArcUtils
                 && double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out result);
         }
 
-        public static bool IsFloat(string value)
+        public static bool IsFloat(this string value)
         {
             float result;
             return !string.IsNullOrWhiteSpace(value)

@@ -13,7 +13,7 @@ namespace ArcShared.ArcUtils
     {
         private static readonly Regex Spaces = new Regex(@"[ \t]+", RegexOptions.CultureInvariant);
         private static readonly Regex SpacedComma = new Regex(@" ?, ?", RegexOptions.CultureInvariant);
-        private static readonly Regex HopField = new Regex(@"\^H\d+\^?\s*$", RegexOptions.CultureInvariant);
+        private static readonly Regex HopField = new Regex(@"\^H\d+\^?~?\s*$", RegexOptions.CultureInvariant);
         private static readonly Regex Email = new Regex(
             @"^[A-Za-z0-9.!#$%&'*+/=?^_`{|}~-]+@[A-Za-z0-9](?:[A-Za-z0-9-]{0,61}[A-Za-z0-9])?(?:\.[A-Za-z0-9](?:[A-Za-z0-9-]{0,61}[A-Za-z0-9])?)+$",
             RegexOptions.CultureInvariant);
