@@ -19,7 +19,6 @@ using ArcEngine.ArcIo.Arc4;
 using ArcEngine.ArcObjs;
 using ArcEngine.ArcObjs.ArcUtils;
 using ArcEngine.ArcObjs.Log;
-using ArcEngine.ArcObjs.Spots;
 using ArcEngine.ArcObjs.Ui;
 using ArcEngine.ArcServerConfig;
 using ArcEngine.ArcServerConfig.Caches;
@@ -30,7 +29,6 @@ using ArcInterfaces.Spots;
 using ArcInterfaces.Ui;
 using ArcShared;
 using ArcShared.ArcUtils;
-using ArcShared.Telnet;
 using Cfg = ArcEngine.ArcServerConfig.Configuration;
 using Timer = System.Threading.Timer;
 
@@ -134,7 +132,7 @@ namespace ArcEngine
                 // This can save the configuration when the derived continent, country or state
                 // differs from the stored values.
                 RefreshNodeGeography();
-                ThisNode.ConnectState = ConnectStateType.LoggedIn;
+                ThisNode.ConnectState = ConnectStateType.ArxNode;
                 ThisNode.IsVisible = true;
                 ThisNode.Id = identity.Id;
                 Pc9x = new Pc9xService(this);
@@ -151,7 +149,7 @@ namespace ArcEngine
                 if (!RecoveryRuntime.IsOffline)
                 {
                     FileWatchers = new FileWatchers(this);
-                    ArxWebService.WsArxNode.BackgroundLogIn();
+                    new ArcWebService(this).Process();
                 }
                 SetupAlias();
                 Health = new HealthMonitor(this);
@@ -599,12 +597,12 @@ namespace ArcEngine
                 Conference = "0",
                 SwVersion = "5000",
                 Parent = ThisNode,
-                ConnectState = ConnectStateType.Incoming,
+                ConnectState = ConnectStateType.PcxxNode,
                 IsVisible = true,
                 SignedIn = true
             };
 
-            IIoDeviceCfg icfg = new ClientIoCfg(ClientIoType.TcpOut, "Arc4 Passive to WELVONEX Cluster", false, "welvonex.example", 3606, "WELVONEX", nodeCall, String.Empty);
+            IIoDeviceCfg icfg = new ClientIoCfg(ClientIoType.Arc4Passive, "Arc4 Passive to WELVONEX Cluster", false, "welvonex.example", 3606, "WELVONEX", nodeCall, String.Empty);
             node.Io = new Arc4Client(icfg);
             ThisNode.AddConnect(node);
         }

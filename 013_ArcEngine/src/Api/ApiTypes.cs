@@ -9,7 +9,6 @@ using System.Diagnostics;
 using System.Threading;
 using ArcEngine;
 using ArcEngine.ArcServerConfig;
-using ArcShared.SpotSource;
 
 namespace ArcEngine.Api;
 

@@ -313,7 +313,7 @@ namespace ArcEngine.ArcCaches
 
             try
             {
-                newSql = sql.FormatSqlFilter(SqlFilterType.Ann);
+                newSql = sql.FormatSqlFilter(SqlFilterType.Announce);
             }
             catch (Exception error)
             {

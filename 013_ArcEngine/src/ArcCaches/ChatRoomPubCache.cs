@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Collections.Generic;
 using System.IO;
-using ArcEngine.Protocol;
 using ArcShared;
 using ArcShared.ArcUtils;
 using log4net;

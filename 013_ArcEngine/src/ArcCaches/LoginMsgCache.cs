@@ -52,7 +52,7 @@ namespace ArcEngine.ArcCaches
             var val = string.Empty;
             try
             {
-                using (var stream = new FileStream(Path.Combine(ArcUtils.ServerDataRuntime.LoginDataRoot, file), FileMode.Open, FileAccess.Read))
+                using (var stream = new FileStream(Path.Combine(ArcShared.ArcUtils.ServerDataRuntime.LoginDataRoot, file), FileMode.Open, FileAccess.Read))
                 {
                     var sr = new StreamReader(stream);
                     var line = sr.ReadLine();

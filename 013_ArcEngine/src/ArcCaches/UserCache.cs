@@ -1,13 +1,8 @@
 using ArcEngine.ArcObjs;
-using ArcEngine.Attributes;
-using ArcEngine.Config;
 using ArcEngine.ArcDatabase.Sqlite;
 using ArcShared.ArcCfg;
-using ArcShared.ArcDatabase;
 using ArcShared.ArcUtils;
 using log4net;
-using Spring.Transaction;
-using Spring.Transaction.Interceptor;
 using System;
 using System.Collections.Generic;
 using System.Data;

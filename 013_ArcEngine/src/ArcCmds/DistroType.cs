@@ -15,5 +15,11 @@ public enum DistroType
     ToNode,
     ToNodes,
     ToPcxxNodes,
-    ToUsers
+    ToUsers,
+    /// <summary>Accepted spot: relayed to the connected nodes and shown to the connected users whose settings pass it.</summary>
+    ToConnectedClientsOnly,
+    /// <summary>Echo only to the requester: a DXTEST spot, or the notice for a refused local spot.</summary>
+    ToMatchingEchoReqt,
+    /// <summary>Refused relayed spot: nothing is sent on; the notice stays with the source.</summary>
+    ToSourceOnly
 }

@@ -408,7 +408,7 @@ namespace ArcEngine.ArcDatabase {
                 // than skipped, so an unchecked port cannot slip past the port validator.
                 if(device["Enabled"]==null||device["Port"]==null||!bool.TryParse(device["Enabled"].InnerText,out enabled)||!int.TryParse(device["Port"].InnerText,out port))throw new InvalidDataException("Imported listener configuration is incomplete.");
                 var address=device["IpAddress"]==null?null:device["IpAddress"].InnerText;
-                if(enabled && RbnFeedEndpoint.Kind(address,port)==RbnFeedEndpointKind.Listener)yield return port;
+                if(enabled && RbnFeedEndpoint.Kind(address,port)==RbnFeedKind.None)yield return port;
             }
         }
         /// <summary>

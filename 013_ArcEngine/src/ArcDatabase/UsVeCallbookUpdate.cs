@@ -57,7 +57,7 @@ namespace ArcEngine.ArcDatabase
                 _log.Info("Processing FCC files to callbook database ");
                 // This stage returns false before the VE stage starts, so nothing gets published
                 // unless the FCC indexes were built.
-                var usCallbook = new UsCallbook(bkCache, @"\Cfg\Downloads\UsVeCallbook\");
+                var usCallbook = new UsCallbook(bkCache, downloadPath);
                 usCallbook.BuildIndexes();
                 usCallbook.WriteIndexFiles();
                 // Only the Minutes part is logged, so a run of 1 hour 5 minutes shows as 5.
@@ -81,7 +81,7 @@ namespace ArcEngine.ArcDatabase
                 UnZipFiles.UnZip(downloadPath + "amateur.zip", downloadPath);
 
                 _log.Info("Processing VE files to callbook database");
-                var veCallbook = new VeCallbook(@"\Cfg\Downloads\UsVeCallbook\");
+                var veCallbook = new VeCallbook(downloadPath);
                 veCallbook.BuildIndex();
                 veCallbook.WriteIndexFile();
                 // The format marker is written before cleanup and publish, so the published folder

@@ -11,7 +11,6 @@ using ArcEngine.ArcIo.Telnet;
 using ArcEngine.ArcIo.Rf;
 using ArcInterfaces.Io;
 using ArcShared.ArcIo.Arx;
-using ArcShared.ArcIo.Pcxx;
 using ArcShared.ArcIo.Telnet;
 
 // ReSharper disable once CheckNamespace
@@ -140,16 +139,16 @@ namespace ArcEngine.ArcIo {
         }
 
         /// <summary>
-        /// A feed always runs as RbnClient, and ARC and ARX peer links always run as this node's
+        /// A feed always runs as TelnetExtComment, and ARC and ARX peer links always run as this node's
         /// call. Saved values are mapped the same way before comparing, so those rewrites alone
         /// never count as a change.
         /// </summary>
         private bool ClientConfigurationChanged(ClientIoCfg saved, ClientIoCfg running) {
             var runningType = ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.IsFeed(saved)
-                ? ArcInterfaces.Io.ClientIoType.RbnClient : saved.Type;
-            var effectiveCallsign = (runningType == ArcInterfaces.Io.ClientIoType.ArcClient ||
-                                     runningType == ArcInterfaces.Io.ClientIoType.ArxClient ||
-                                     runningType == ArcInterfaces.Io.ClientIoType.ArxClientLogin)
+                ? ArcInterfaces.Io.ClientIoType.TelnetExtComment : saved.Type;
+            var effectiveCallsign = (runningType == ArcInterfaces.Io.ClientIoType.Arc4Active ||
+                                     runningType == ArcInterfaces.Io.ClientIoType.Arc4Passive ||
+                                     runningType == ArcInterfaces.Io.ClientIoType.Ar6Node)
                 ? _om.ThisNode.Call : saved.ConnectAs;
             var same = runningType == running.Type && saved.Port == running.Port &&
                 ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.Kind(saved) == ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.Kind(running) &&
@@ -230,7 +229,7 @@ namespace ArcEngine.ArcIo {
                     // AGW entries are exempt from both port checks, so several AGW servers may
                     // share a port number. The count includes cfg itself, so more than one means a
                     // second enabled server claims the port.
-                    if (cfg.Type != ArcInterfaces.Io.ServerIoType.Agw && (servers.Count(x => x.Type != ArcInterfaces.Io.ServerIoType.Agw && x.Port == cfg.Port) > 1 ||
+                    if (cfg.Type != ArcInterfaces.Io.ServerIoType.AgwBpqTcp && (servers.Count(x => x.Type != ArcInterfaces.Io.ServerIoType.AgwBpqTcp && x.Port == cfg.Port) > 1 ||
                         System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(x => x.Port == cfg.Port)))
                         throw new InvalidOperationException("Port " + cfg.Port + " is in use or assigned to another enabled server. The device was not started.");
                     AddServerIo(cfg, _om);
@@ -299,14 +298,14 @@ namespace ArcEngine.ArcIo {
                 case ArcInterfaces.Io.ServerIoType.Telnet:
                     TelnetServers.Add(createTelnetServer(om, device));
                     break;
-                case ArcInterfaces.Io.ServerIoType.Pcxx:
+                case ArcInterfaces.Io.ServerIoType.PCxx:
                     PcxxServers.Add(new PcxxServerIo(om, device));
                     break;
-                case ArcInterfaces.Io.ServerIoType.Arx:
-                case ArcInterfaces.Io.ServerIoType.ArxLogin:
+                case ArcInterfaces.Io.ServerIoType.ArxNode:
+                case ArcInterfaces.Io.ServerIoType.ArxClient:
                     ArxServers.Add(new ArxServerIo(om, device));
                     break;
-                case ArcInterfaces.Io.ServerIoType.Agw:
+                case ArcInterfaces.Io.ServerIoType.AgwBpqTcp:
                     AgwBpqServer.Add(new AgwBpqServerIo(om, device));
                     break;
                 case ArcInterfaces.Io.ServerIoType.Arc4Active:
@@ -347,21 +346,21 @@ namespace ArcEngine.ArcIo {
         private void AddClientIoCore(ClientIoCfg device, ObjectManager om) {
             if (ArcShared.ArcUtils.RecoveryRuntime.IsOffline) return;
 
-            // Any feed runs as RbnClient whatever type was saved, matching how
+            // Any feed runs as TelnetExtComment whatever type was saved, matching how
             // ClientConfigurationChanged maps the saved type.
             if (ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.IsFeed(device))
-                device.Type = ArcInterfaces.Io.ClientIoType.RbnClient;
+                device.Type = ArcInterfaces.Io.ClientIoType.TelnetExtComment;
 
             switch (device.Type) {
-                case ArcInterfaces.Io.ClientIoType.ArcClient:
-                case ArcInterfaces.Io.ClientIoType.ArxClient:
+                case ArcInterfaces.Io.ClientIoType.Arc4Active:
+                case ArcInterfaces.Io.ClientIoType.Arc4Passive:
                     // Peer links always log in as this node's call, overriding the saved
                     // ConnectAs.
                     device.ConnectAs = om.ThisNode.Call;
                     var arcConnect = new ArcEngine.ArcObjs.ArcConnect(om, device.ConnectTo) {
                         Io = new Arc4.Arc4Client(device),
                         Parent = om.ThisNode,
-                        ConnectState = ArcInterfaces.ConnectStateType.New
+                        ConnectState = ArcInterfaces.ConnectStateType.PcxxNode
                     };
                     arcConnect.CrLf = "\n";
                     arcConnect.Io.OnConnectEvent += arcConnect.OnConnect;
@@ -370,11 +369,11 @@ namespace ArcEngine.ArcIo {
                     om.ThisNode.AddConnect(arcConnect);
                     if (device.Enabled) arcConnect.Io.Connect();
                     break;
-                case ArcInterfaces.Io.ClientIoType.ArxClientLogin:
+                case ArcInterfaces.Io.ClientIoType.Ar6Node:
                     device.ConnectAs = om.ThisNode.Call;
                     var arxConnect = new ArcEngine.ArcObjs.ArcConnect(om, device.ConnectTo) {
                         Io = new ArxClient(device), Parent = om.ThisNode,
-                        ConnectState = ArcInterfaces.ConnectStateType.Disconnected
+                        ConnectState = ArcInterfaces.ConnectStateType.ArxNode
                     };
                     arxConnect.CrLf = string.Empty;
                     arxConnect.Io.OnConnectEvent += arxConnect.OnConnect;
@@ -383,10 +382,10 @@ namespace ArcEngine.ArcIo {
                     om.ThisNode.AddConnect(arxConnect);
                     if (device.Enabled) arxConnect.Io.Connect();
                     break;
-                case ArcInterfaces.Io.ClientIoType.RbnClient:
+                case ArcInterfaces.Io.ClientIoType.TelnetExtComment:
                     var revBeaconConnect = new ArcEngine.ArcObjs.ArcConnect(om, device.ConnectTo) {
                         Io = new ArcShared.ArcIo.Telnet.ReverseBeaconClient(device), Parent = om.ThisNode,
-                        ConnectState = ArcInterfaces.ConnectStateType.Connected
+                        ConnectState = ArcInterfaces.ConnectStateType.RcvOnly
                     };
                     revBeaconConnect.Io.OnConnectEvent += revBeaconConnect.OnConnect;
                     revBeaconConnect.Io.OnDisconnectEvent += revBeaconConnect.OnDisconnect;
@@ -400,7 +399,7 @@ namespace ArcEngine.ArcIo {
                             (ArcInterfaces.Io.IIoClient)new ArcShared.ArcIo.Telnet.ReverseBeaconClient(device) :
                             new TelnetClient(device),
                         Parent = om.ThisNode,
-                        ConnectState = ArcInterfaces.ConnectStateType.Connected
+                        ConnectState = ArcInterfaces.ConnectStateType.RcvOnly
                     };
                     telnetConnect.Io.OnConnectEvent += telnetConnect.OnConnect;
                     telnetConnect.Io.OnDisconnectEvent += telnetConnect.OnDisconnect;
@@ -408,12 +407,13 @@ namespace ArcEngine.ArcIo {
                     om.ThisNode.AddConnect(telnetConnect);
                     if (device.Enabled) telnetConnect.Io.Connect();
                     break;
-                case ArcInterfaces.Io.ClientIoType.ReverseBeacon:
+                case ArcInterfaces.Io.ClientIoType.ReverseBeaconWeb:
                     // Starts only when the node call contains that text; for any other call this
                     // type is skipped silently.
                     if (!om.ThisNode.Call.Contains("N0CALL")) break;
                     var remoteRev = new ArcEngine.ArcObjs.ArcConnect(om, "REVBCN") {
-                        Io = new ReverseBeaconIo(), Parent = om.ThisNode
+                        Io = new ReverseBeaconIo(), Parent = om.ThisNode,
+                        ConnectState = ArcInterfaces.ConnectStateType.RcvOnly
                     };
                     remoteRev.Io.IoCfg = device;
                     remoteRev.CrLf = string.Empty;
@@ -421,10 +421,10 @@ namespace ArcEngine.ArcIo {
                     om.ThisNode.AddConnect(remoteRev);
                     if (device.Enabled) remoteRev.Io.Connect();
                     break;
-                case ArcInterfaces.Io.ClientIoType.MircClient:
+                case ArcInterfaces.Io.ClientIoType.Mirc:
                     var mircConnect = new ArcEngine.ArcObjs.ArcConnect(om, device.ConnectTo) {
                         Io = new MircIo(device), Parent = om.ThisNode,
-                        ConnectState = ArcInterfaces.ConnectStateType.Connected
+                        ConnectState = ArcInterfaces.ConnectStateType.RcvOnly
                     };
                     mircConnect.Io.OnConnectEvent += mircConnect.OnConnect;
                     mircConnect.Io.OnDisconnectEvent += mircConnect.OnDisconnect;
@@ -433,10 +433,10 @@ namespace ArcEngine.ArcIo {
                     om.ThisNode.AddConnect(mircConnect);
                     if (device.Enabled) mircConnect.Io.Connect();
                     break;
-                case ArcInterfaces.Io.ClientIoType.ArcClientPcxxLogin:
+                case ArcInterfaces.Io.ClientIoType.PCxx:
                     var pcxxConnect = new ArcEngine.ArcObjs.ArcConnect(om, device.ConnectTo) {
                         Io = new PcxxClient(device), Parent = om.ThisNode,
-                        ConnectState = ArcInterfaces.ConnectStateType.New
+                        ConnectState = ArcInterfaces.ConnectStateType.PcxxNode
                     };
                     pcxxConnect.Io.OnConnectEvent += pcxxConnect.OnConnect;
                     pcxxConnect.Io.OnDisconnectEvent += pcxxConnect.OnDisconnect;

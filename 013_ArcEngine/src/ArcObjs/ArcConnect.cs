@@ -19,7 +19,7 @@ using ArcInterfaces.Arcx;
 using ArcInterfaces.Io;
 using ArcInterfaces.Ui;
 using ArcShared;
-using ArcShared.ArcAsWrapper;
+using ArcEngine.ArcObjs.Log;
 using ArcShared.ArcCfg;
 using ArcShared.ArcIo.Tcp;
 using ArcShared.ArcUtils;
@@ -110,7 +110,7 @@ namespace ArcEngine.ArcObjs {
         /// </summary>
         internal bool TryExpireTelnetLogin(DateTime now) {
             lock (_connectionLifecycleGate) {
-                if (ConnectState != ConnectStateType.Telnet_User || SignedIn
+                if (ConnectState != ConnectStateType.TelnetUser || SignedIn
                     || now - Io.ConnectDts < TimeSpan.FromMinutes(1)) {
                     return false;
                 }
@@ -153,7 +153,7 @@ namespace ArcEngine.ArcObjs {
                 RejectUserWithNotice("Login refused.");
                 return false;
             }
-            if (listenerCfg == null || listenerCfg.Type != ServerIoType.Telnet_RfUser
+            if (listenerCfg == null || listenerCfg.Type != ServerIoType.Telnet
                 || !listenerCfg.HasTelnetLoginPassword) {
                 return true;
             }
@@ -196,7 +196,7 @@ namespace ArcEngine.ArcObjs {
                 pendingCall = _pendingTelnetListenerCall;
             }
             var listenerCfg = Io?.IoCfg as ServerIoCfg;
-            var success = listenerCfg != null && listenerCfg.Type == ServerIoType.Telnet_RfUser
+            var success = listenerCfg != null && listenerCfg.Type == ServerIoType.Telnet
                 && listenerCfg.VerifyTelnetLoginPassword(password ?? string.Empty);
             var now = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
             if (success) {
@@ -331,7 +331,7 @@ namespace ArcEngine.ArcObjs {
             if (_arxPc9xSelected || !nodeLogin || !ArxProtocol.CanPreferPc9x(this)
                 || !ArxProtocol.SupportsPc9x(capabilities)) return;
             _arxPc9xSelected = true; _useArcTags = false; _supportsArxWcy = false;
-            ConnectState = ConnectStateType.PcxxServer;
+            ConnectState = ConnectStateType.PcxxNode;
             _log.Info($"ARC6 peer {Call} selected PC9X using mutual ARC_PC9X_1 capability; existing framed transport retained.");
             if (SignedIn) RecordNodeReady();
         }
@@ -361,11 +361,11 @@ namespace ArcEngine.ArcObjs {
                 if (sanitized.Length <= 32 && sanitized.All(c => char.IsDigit(c) || c == '.'))
                     _peerArcVersion = sanitized;
             }
-            _useArcTags = nodeLogin && ConnectState == ConnectStateType.ArcNode
+            _useArcTags = nodeLogin && ConnectState == ConnectStateType.ArxNode
                 && ArxProtocol.SupportsArcTags(capabilities);
-            _supportsArxWcy = nodeLogin && ConnectState == ConnectStateType.ArcNode
+            _supportsArxWcy = nodeLogin && ConnectState == ConnectStateType.ArxNode
                 && ArxProtocol.SupportsWcy(capabilities);
-            if (nodeLogin && ConnectState == ConnectStateType.ArcNode)
+            if (nodeLogin && ConnectState == ConnectStateType.ArxNode)
                 _log.Info($"ARX peer {Call} version={_peerArcVersion ?? "unknown"} tags={(_useArcTags ? "ARC" : "WELVONEX")} wcy={(_supportsArxWcy ? "enabled" : "disabled")}");
         }
         internal double LocalLoginTime { get; private set; }
@@ -412,7 +412,7 @@ namespace ArcEngine.ArcObjs {
                 _pcxxSessionClosed = closed;
                 _pcxxAnnouncements.Clear();
                 _pcxxIdentity.Reset();
-                if (ConnectState == ConnectStateType.PcxxServer)
+                if (ConnectState == ConnectStateType.PcxxNode)
                     ArcConnects.Clear();
             }
         }
@@ -525,9 +525,9 @@ namespace ArcEngine.ArcObjs {
 
                 if (Here == "1") { bitField |= 0x0001; }
 
-                if (ConnectState == ConnectStateType.SkimSrv) { bitField |= 0x0002; }
+                if (ConnectState == ConnectStateType.RcvOnly) { bitField |= 0x0002; }
 
-                if (ConnectState == ConnectStateType.ArcNode || ConnectState == ConnectStateType.PcxxServer) { bitField |= 0x0004; }
+                if (ConnectState == ConnectStateType.ArxNode || ConnectState == ConnectStateType.PcxxNode) { bitField |= 0x0004; }
 
                 return bitField.ToString();
             }
@@ -582,7 +582,7 @@ namespace ArcEngine.ArcObjs {
 
         internal void RemoveAgwBpqConnect(string call) {
             foreach (var item in ArcConnects) {
-                if (item.Value.ConnectState == ConnectStateType.BpqAgw && item.Value.Call == call) {
+                if (item.Value.ConnectState == ConnectStateType.AgwBpqUser && item.Value.Call == call) {
                     ArcConnect tmp;
                     ArcConnects.TryRemove(item.Key, out tmp);
                     break;
@@ -621,7 +621,7 @@ namespace ArcEngine.ArcObjs {
         internal ArcConnect GetPcxxNodeByCall(string pcxxNodeCall) {
             if (pcxxNodeCall == Call) { return this; }
             foreach (var item in ArcConnects) {
-                if (item.Value.ConnectState == ConnectStateType.PcxxServer && item.Value.Call == pcxxNodeCall) {
+                if (item.Value.ConnectState == ConnectStateType.PcxxNode && item.Value.Call == pcxxNodeCall) {
                     return item.Value;
                 }
             }
@@ -630,7 +630,7 @@ namespace ArcEngine.ArcObjs {
 
         internal ArcConnect GetAgwBpqConnect(string call) {
             foreach (var item in ArcConnects) {
-                if (item.Value.ConnectState == ConnectStateType.BpqAgw && item.Value.Call == call) {
+                if (item.Value.ConnectState == ConnectStateType.AgwBpqUser && item.Value.Call == call) {
                     return item.Value;
                 }
             }
@@ -670,11 +670,11 @@ namespace ArcEngine.ArcObjs {
                 case "PCXX": return logCfg.LogPcxxTraffic;
             }
             switch (ConnectState) {
-                case ConnectStateType.Telnet_User: return inbound ? logCfg.LogTelnetInboundTraffic : logCfg.LogTelnetOutboundTraffic;
-                case ConnectStateType.ArcNode: return logCfg.LogArc6NodeTraffic;
-                case ConnectStateType.ArcUser: return logCfg.LogArc6ClientTraffic;
-                case ConnectStateType.PcxxServer: return logCfg.LogPcxxTraffic;
-                case ConnectStateType.BpqAgw: return logCfg.LogAgwBpqTraffic;
+                case ConnectStateType.TelnetUser: return inbound ? logCfg.LogTelnetInboundTraffic : logCfg.LogTelnetOutboundTraffic;
+                case ConnectStateType.ArxNode: return logCfg.LogArc6NodeTraffic;
+                case ConnectStateType.ArxClient: return logCfg.LogArc6ClientTraffic;
+                case ConnectStateType.PcxxNode: return logCfg.LogPcxxTraffic;
+                case ConnectStateType.AgwBpqUser: return logCfg.LogAgwBpqTraffic;
                 default:
                     return false;
             }
@@ -689,18 +689,18 @@ namespace ArcEngine.ArcObjs {
             var listenerCfg = Io == null ? null : Io.IoCfg as ServerIoCfg;
             if (listenerCfg != null) {
                 switch (listenerCfg.Type) {
-                    case ServerIoType.Pcxx_Server:
-                    case ServerIoType.Pcxx_Client:
-                    case ServerIoType.Pcxx_Node: return "PCXX";
-                    case ServerIoType.Arc5_Client:
-                    case ServerIoType.Arc5_Server: return "ARX";
-                    case ServerIoType.Telnet_RfUser:
-                    case ServerIoType.Telnet_Node: return null;
+                    case ServerIoType.Arc4Active:
+                    case ServerIoType.Arc4Passive:
+                    case ServerIoType.PCxx: return "PCXX";
+                    case ServerIoType.ArxNode:
+                    case ServerIoType.ArxClient: return "ARX";
+                    case ServerIoType.Telnet:
+                    case ServerIoType.AgwBpqTcp: return null;
                 }
             }
-            if (ConnectState == ConnectStateType.ArcNode || ConnectState == ConnectStateType.ArcUser)
+            if (ConnectState == ConnectStateType.ArxNode || ConnectState == ConnectStateType.ArxClient)
                 return "ARX";
-            if (ConnectState == ConnectStateType.PcxxServer) return "PCXX";
+            if (ConnectState == ConnectStateType.PcxxNode) return "PCXX";
             return null;
         }
 
@@ -709,7 +709,7 @@ namespace ArcEngine.ArcObjs {
         /// </summary>
         internal void Send(string msg) {
             msg = ArxProtocol.OutboundNodeTag(msg, ConnectState
-                    == ConnectStateType.ArcNode && _useArcTags);
+                    == ConnectStateType.ArxNode && _useArcTags);
             var sent = Io.Send(msg + CrLf);
             LogTraffic(msg, false, sent);
             if (!sent) {
@@ -730,7 +730,7 @@ namespace ArcEngine.ArcObjs {
                 ? ProtocolTrafficLog.SanitizeArx(message)
                 : ProtocolTrafficLog.SanitizeText(message, Io == null || Io.IoCfg == null
                     ? null : Io.IoCfg.Password);
-            if (protocol == null) protocol = ConnectState == ConnectStateType.BpqAgw ? "AGW" : "TELNET";
+            if (protocol == null) protocol = ConnectState == ConnectStateType.AgwBpqUser ? "AGW" : "TELNET";
             ProtocolTrafficLog.Write(protocol, Call, Id, inbound, sanitized, sent,
                 Om == null || Om.ArcServerCfg == null ? null : Om.ArcServerCfg.LogFile);
         }
@@ -741,7 +741,7 @@ namespace ArcEngine.ArcObjs {
         /// </summary>
         private bool ShouldCaptureMessage(string message, bool inbound) {
             if (!ShouldCaptureTraffic(inbound)) return false;
-            if (!inbound && ConnectState == ConnectStateType.Telnet_User && !LogIoTraffic && message != null) {
+            if (!inbound && ConnectState == ConnectStateType.TelnetUser && !LogIoTraffic && message != null) {
                 var value = message.TrimStart('\a', '\r', '\n');
                 if (value.StartsWith("DX de ", StringComparison.Ordinal)) {
                     var colon = value.IndexOf(
@@ -788,9 +788,9 @@ namespace ArcEngine.ArcObjs {
         /// </summary>
         public void OnRx(string msg) {
             if (string.IsNullOrWhiteSpace(msg)) {
-                if (!(ConnectState == ConnectStateType.Telnet_User && SignedIn) && !IsAwaitingTelnetListenerPassword()) return;
+                if (!(ConnectState == ConnectStateType.TelnetUser && SignedIn) && !IsAwaitingTelnetListenerPassword()) return;
             }
-            if (ConnectState == ConnectStateType.Telnet_User && msg != null
+            if (ConnectState == ConnectStateType.TelnetUser && msg != null
                 && msg.Length > (SignedIn ? 32768 : 2048)) {
                 Io.Disconnect(); return;
             }
@@ -798,55 +798,55 @@ namespace ArcEngine.ArcObjs {
             if (!IsAwaitingTelnetListenerPassword()) LogTraffic(msg, true, true);
 
             switch (Io.IoCfg.Category) {
-                case IoCategoryType.ServerIo: {
+                case IoCategoryType.Server: {
                         if (Io.IoCfg.GetType() != typeof(ServerIoCfg)) break;
                         switch (((ServerIoCfg)Io.IoCfg).Type) {
-                            case ServerIoType.Telnet_RfUser:
-                            case ServerIoType.Telnet_Node:
+                            case ServerIoType.Telnet:
+                            case ServerIoType.AgwBpqTcp:
                                 OnRxTelnetRfUser(msg);
                                 break;
-                            case ServerIoType.Pcxx_Server:
-                            case ServerIoType.Pcxx_Client:
-                            case ServerIoType.Pcxx_Node:
+                            case ServerIoType.Arc4Active:
+                            case ServerIoType.Arc4Passive:
+                            case ServerIoType.PCxx:
                                 OnRxPcxxServer(msg);
                                 break;
-                            case ServerIoType.Arc5_Client:
-                            case ServerIoType.Arc5_Server:
+                            case ServerIoType.ArxNode:
+                            case ServerIoType.ArxClient:
                                 ArxProtocol.OnRx(this, msg);
                                 break;
                             default: break;
                         }
                         break;
                     }
-                case IoCategoryType.ClientIo: {
+                case IoCategoryType.Client: {
                         if (Io.IoCfg.GetType() != typeof(ClientIoCfg)) break;
                         switch (((ClientIoCfg)Io.IoCfg).Type) {
-                            case ClientIoType.ArcCmd:
-                            case ClientIoType.Arc5_Server: {
+                            case ClientIoType.Arc4Active:
+                            case ClientIoType.Arc4Passive: {
                                     var processor = new NodeCmdProcessor(Om);
                                     processor.Execute(msg, this);
                                     break;
                                 }
-                            case ClientIoType.Arc5_Client:
+                            case ClientIoType.Ar6Node:
                                 ArxProtocol.OnRx(this, msg);
                                 break;
-                            case ClientIoType.Pcxx_Client: {
+                            case ClientIoType.PCxx: {
                                     PcxxClientOnRx(msg);
                                     break;
                                 }
-                            case ClientIoType.Telnet_Ak1a:
-                            case ClientIoType.RBN_CwRtty: {
+                            case ClientIoType.Telnet:
+                            case ClientIoType.TelnetExtComment: {
                                     TelnetUserClientOnRx(msg);
                                     break;
                                 }
-                            case ClientIoType.Telnet_ReverseBeacon: {
+                            case ClientIoType.ReverseBeaconWeb: {
                                     //RBN doesn't do special commands...  Just send spots one at a time.
                                     var proc = new ArcEngine.ArcIo.ReverseBeacon.RevBcnSpotProcessor();
                                     proc.ProcessSpots(this, msg);
                                     Send(proc.LastSpotId);
                                     break;
                                 }
-                            case ClientIoType.ArcNode: {
+                            case ClientIoType.Mirc: {
                                     string newMsg = "AR98 " + msg;
                                     var processor = new NodeCmdProcessor(Om);
                                     processor.Execute(newMsg, this);
@@ -883,7 +883,7 @@ namespace ArcEngine.ArcObjs {
                     LegacyArc4Protocol = legacy4;
                     Call = tmpCall;
                     IsVisible = true;
-                    ConnectState = ConnectStateType.PcxxServer;
+                    ConnectState = ConnectStateType.PcxxNode;
                     if (legacy4) {
                         Send("AR18^1^1^1^0^^~");
                         Send("AR18^1^1^2^0^^~");
@@ -904,9 +904,9 @@ namespace ArcEngine.ArcObjs {
                     _log.Info("[0.00000] " + Call + "<-" + pc18Cmd);
                     Om.Caches.Log.Add(logEntry);
                     if (legacy4) {
-                        if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.LocalNode));
+                        if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.Arc4NodeIn));
                     } else {
-                        if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.PcxxClient));
+                        if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.PcxxNodeIn));
                     }
                     TryCompleteIdentityLogin();
                 }
@@ -926,7 +926,7 @@ namespace ArcEngine.ArcObjs {
                 if (UtilsString.IsMsgRequestingLogin(msg)) {
                     Io.Send(Io.IoCfg.ConnectAs + "\r\n");
                     if (!TryCompleteIdentityLogin()) return;
-                    if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.Pcxx_ClientClient));
+                    if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.PcxxNodeOut));
                 }
             }
             else if (msg.StartsWith("PC") || (Om.Pc9x != null
@@ -978,8 +978,8 @@ namespace ArcEngine.ArcObjs {
             if (Volatile.Read(ref _commandFloodClosed) != 0) return;
             msg = UtilsString.AdjustForBackspace(msg);
             if (!SignedIn) {
-                if (ConnectState == ConnectStateType.Telnet_User && !AdmitUserSocketIp()) return;
-                if (ConnectState == ConnectStateType.Telnet_User && TryProcessTelnetListenerPassword(msg)) return;
+                if (ConnectState == ConnectStateType.TelnetUser && !AdmitUserSocketIp()) return;
+                if (ConnectState == ConnectStateType.TelnetUser && TryProcessTelnetListenerPassword(msg)) return;
                 var tmpCall2 = msg.ToUpperInvariant().Trim();
                 if (UtilsCallsign.IsWebBrowserOrJunk(tmpCall2)) {
                     _log.Warn($"UNKNOWN [remote-ip={Io.EndPoint}] - Dropping web browser or unwanted connect: {tmpCall2}");
@@ -987,7 +987,7 @@ namespace ArcEngine.ArcObjs {
                     return;
                 }
                 bool validCall;
-                if (ConnectState == ConnectStateType.Telnet_User) {
+                if (ConnectState == ConnectStateType.TelnetUser) {
                     string displayCall;
                     validCall = UtilsCallsign.TryNormalizeTelnetUserCall(tmpCall2, out displayCall);
                     if (validCall)
@@ -1000,7 +1000,7 @@ namespace ArcEngine.ArcObjs {
                 if (validCall) {
                     string callbookCall = UtilsCallsign.GetTelnetUserCallbookCall(tmpCall2);
                     if (Om.Caches.ConnectBlock.IsBlocked(callbookCall)) {
-                        var blockKind = ConnectState == ConnectStateType.Telnet_User ? "local socket" : "RF user";
+                        var blockKind = ConnectState == ConnectStateType.TelnetUser ? "local socket" : "RF user";
                         var blockResult = Om.SecurityAdmission.PersistentConnectionBlock(
                             callbookCall, tmpCall2, Io.EndPoint, blockKind,
                             Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
@@ -1010,7 +1010,7 @@ namespace ArcEngine.ArcObjs {
                         Io.Disconnect();
                     }
                     else {
-                        if (ConnectState == ConnectStateType.Telnet_User) {
+                        if (ConnectState == ConnectStateType.TelnetUser) {
                             if (!TryAdmitTelnetLoginAndBeginPassword(tmpCall2)) return;
                             var loginDecision = Om.SecurityAdmission.Login(Om.ArcServerCfg.Security, tmpCall2, Io.EndPoint, Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
                             Om.SecurityAdmission.Record("Login rate", Om.ArcServerCfg.Security.LoginMode, loginDecision, tmpCall2, "", "", Io.EndPoint, "local socket");
@@ -1031,17 +1031,17 @@ namespace ArcEngine.ArcObjs {
                         Call = tmpCall2;
                         var loginClock = Stopwatch.GetTimestamp();
                         try {
-                            if (ConnectState != ConnectStateType.Telnet_User) IsVisible = true;
+                            if (ConnectState != ConnectStateType.TelnetUser) IsVisible = true;
                             if (!TryAdmitUserIdentity(tmpCall2)) return;
 
                             Cfg = Om.Caches.User.GetUserCfg(this);
                             ValidateSavedDxFilter();
                             CheckCt1bohFilter();
-                            if (ConnectState == ConnectStateType.Telnet_User && !TryCompleteTelnetLogin())
+                            if (ConnectState == ConnectStateType.TelnetUser && !TryCompleteTelnetLogin())
                                 return;
                             WriteLoginWarnings(_loginWarnings.Flush("login completed"));
                             Login.PostLoginMessages(this, Io.IoCfg);
-                            if (ConnectState == ConnectStateType.Telnet_User) {
+                            if (ConnectState == ConnectStateType.TelnetUser) {
                                 if (!TryBeginTelnetLoginEffects()) return;
                                 try { CompleteUserLogin(); }
                                 finally { EndTelnetLoginEffects(); }
@@ -1055,7 +1055,7 @@ namespace ArcEngine.ArcObjs {
                             lock (_connectionLifecycleGate) {
                                 _telnetLoginAttemptActive = false;
                                 if (!SignedIn) {
-                                    if (ConnectState == ConnectStateType.Telnet_User)
+                                    if (ConnectState == ConnectStateType.TelnetUser)
                                         Om.SecurityAdmission.ReleaseSession(Id);
                                     Om.LoginIdentities.Release(Id);
                                 }
@@ -1076,7 +1076,7 @@ namespace ArcEngine.ArcObjs {
                 else {
                     if (Io.IsConnected)
                     {
-                        if (ConnectState == ConnectStateType.Telnet_User)
+                        if (ConnectState == ConnectStateType.TelnetUser)
                         {
                             WriteLoginWarnings(_loginWarnings.Record(
                                 tmpCall2, Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency));
@@ -1092,7 +1092,7 @@ namespace ArcEngine.ArcObjs {
             else {
                 // The burst guard disconnects only once. The interlocked flag stops later lines
                 // from logging and disconnecting again.
-                if (ConnectState == ConnectStateType.Telnet_User && _commandBurstGuard.ShouldDisconnect(msg, Stopwatch.GetTimestamp()))
+                if (ConnectState == ConnectStateType.TelnetUser && _commandBurstGuard.ShouldDisconnect(msg, Stopwatch.GetTimestamp()))
                 {
                     if (Interlocked.Exchange(ref _commandFloodClosed, 1) == 0)
                     {
@@ -1107,7 +1107,7 @@ namespace ArcEngine.ArcObjs {
                     }
                     return;
                 }
-                if (ConnectState == ConnectStateType.Telnet_User) {
+                if (ConnectState == ConnectStateType.TelnetUser) {
                     if (!string.IsNullOrWhiteSpace(msg) && !_hardCommandRate.TryConsume(1, Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency)) {
                         Io.Disconnect(); return;
                     }
@@ -1154,8 +1154,8 @@ namespace ArcEngine.ArcObjs {
         {
             if (IdentityMatches(Om.ThisNode.Call, call)) return true;
             foreach (var client in Om.ArcServerCfg.IoDevices.Client.List) {
-                if (client.Type == ClientIoType.Arc5_Client || client.Type == ClientIoType.Pcxx_Client
-                        || client.Type == ClientIoType.ArcCmd || client.Type == ClientIoType.Arc5_Server) {
+                if (client.Type == ClientIoType.Ar6Node || client.Type == ClientIoType.PCxx
+                        || client.Type == ClientIoType.Arc4Active || client.Type == ClientIoType.Arc4Passive) {
                     if (IdentityMatches(client.ConnectTo, call)) return true;
                 }
             }
@@ -1237,7 +1237,7 @@ namespace ArcEngine.ArcObjs {
                 return false;
             }
             if (Om.ThisNode.ArcConnects.Values.Any(c => c.Id != Id && c.SignedIn && c.IsVisible
-                && c.Io != null && c.Io.IsConnected && c.ConnectState != ConnectStateType.Telnet_User
+                && c.Io != null && c.Io.IsConnected && c.ConnectState != ConnectStateType.TelnetUser
                     && IdentityMatches(c.Call, canonical)))
             {
                 RejectUserWithNotice($"Login refused: {canonical} already has a local connection. Use a different callsign/SSID."); return false;
@@ -1246,7 +1246,7 @@ namespace ArcEngine.ArcObjs {
             lock (_connectionLifecycleGate) {
                 reserved = !_incomingConnectionClosed && !_telnetLoginExpired && Io.IsConnected
                     && Om.LoginIdentities.Reserve(canonical, Id, requireNode: false,
-                        replaceDuplicate: ConnectState == ConnectStateType.Telnet_User
+                        replaceDuplicate: ConnectState == ConnectStateType.TelnetUser
                             && limits.DuplicateLogin == ArcEngine.ArcServerConfig.DuplicateUserLogin.ReplaceExisting,
                         out previousOwner);
             }
@@ -1257,7 +1257,7 @@ namespace ArcEngine.ArcObjs {
             }
             // If the session limit refuses the login, the identity is handed back to the previous
             // owner.
-            if (ConnectState == ConnectStateType.Telnet_User && !ReserveUserSession(
+            if (ConnectState == ConnectStateType.TelnetUser && !ReserveUserSession(
                 canonical, previousOwner == null ? (Guid?)null : previousOwner.Id))
             {
                 Om.LoginIdentities.Restore(canonical, Id, previousOwner);
@@ -1300,7 +1300,7 @@ namespace ArcEngine.ArcObjs {
         private bool TryRetireForReplacement(string call, Guid replacement)
         {
             lock (_connectionLifecycleGate) {
-                if (ConnectState != ConnectStateType.Telnet_User || !SignedIn
+                if (ConnectState != ConnectStateType.TelnetUser || !SignedIn
                     || _telnetLoginEffectsActive || _telnetDisconnectHandled
                     || !Om.LoginIdentities.Owns(call, replacement)) return false;
                 if (Om.UserCmdProcessor != null
@@ -1429,7 +1429,7 @@ namespace ArcEngine.ArcObjs {
                 if (UtilsString.IsMsgRequestingLogin(msg)) {
                     Io.Send(Io.IoCfg.ConnectAs + "\r\n");
                     SignedIn = true;
-                    if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.LocalClient));
+                    if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.SpotSuckerOut));
                 }
                 else if (msg.Contains("Welcome to the Skimmer Server Telnet cluster port!")) {
                     Io.IoCfg.ConnectAs = UtilsCallsign.GetNoSsidCall(Io.IoCfg.ConnectAs);
@@ -1451,14 +1451,14 @@ namespace ArcEngine.ArcObjs {
 
         private void CompleteUserLogin()
         {
-            if (ConnectState == ConnectStateType.Telnet_User)
+            if (ConnectState == ConnectStateType.TelnetUser)
                 lock (_connectionLifecycleGate) _telnetPc16PublicationStarted = true;
             PcxxNodeUser.SendPcxxPc16UserConnect(this);
             var logEntry = new LogEntry(Io, Call, "Connected");
             _log.Info(Call + " - Telnet connection from: " + Call);
             Om.Caches.Log.Add(logEntry);
-            if (ConnectState == ConnectStateType.Telnet_User) UpdateTelnetUi(true);
-            else if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.LocalUser));
+            if (ConnectState == ConnectStateType.TelnetUser) UpdateTelnetUi(true);
+            else if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.AgwBpqIn));
         }
 
         private void UpdateTelnetUi(bool connected)
@@ -1466,7 +1466,7 @@ namespace ArcEngine.ArcObjs {
             try {
                 var ui = Om.Ui;
                 if (ui == null) return;
-                if (connected) ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.LocalUser));
+                if (connected) ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.TelnetIn));
                 else ui.DeleteLocalConnect(Id);
             }
             catch (Exception ex) {
@@ -1487,14 +1487,14 @@ namespace ArcEngine.ArcObjs {
             }
             NodeCmdProcessor.CancelOwner(NodeWorkOwner);
             var incomingTransport = _incomingConnection;
-            if (incomingTransport || ConnectState == ConnectStateType.Telnet_User) {
+            if (incomingTransport || ConnectState == ConnectStateType.TelnetUser) {
                 lock (_connectionLifecycleGate) {
                     if (incomingTransport) {
                         _incomingConnectionClosed = true;
                         if (_incomingDisconnectHandled) return;
                         _incomingDisconnectHandled = true;
                     }
-                    if (ConnectState == ConnectStateType.Telnet_User) {
+                    if (ConnectState == ConnectStateType.TelnetUser) {
                         _telnetLoginExpired = true;
                         SignedIn = false; IsVisible = false;
                         Om.SecurityAdmission.ReleaseSession(Id);
@@ -1513,11 +1513,11 @@ namespace ArcEngine.ArcObjs {
 
         private void CompleteDisconnect(string msg)
         {
-            if (ConnectState == ConnectStateType.Telnet_User && Om.UserCmdProcessor != null)
+            if (ConnectState == ConnectStateType.TelnetUser && Om.UserCmdProcessor != null)
                 Om.UserCmdProcessor.Dispatcher.CancelOwner(this);
             WriteLoginWarnings(_loginWarnings.Flush("connection closed"));
             if (Interlocked.Exchange(ref _healthConnected, 0) != 0) HealthEvents.Disconnected();
-            if ((_incomingConnection || ConnectState == ConnectStateType.Telnet_User)) {
+            if ((_incomingConnection || ConnectState == ConnectStateType.TelnetUser)) {
                 try { NotifyDisconnect(msg); } finally {
                     try { DetachDisconnectedConnection(); }
                     finally { Om.LoginIdentities.Release(Id); }
@@ -1536,7 +1536,7 @@ namespace ArcEngine.ArcObjs {
             ChangePcxxSession(true);
             if (Parent.Id == Om.ThisNode.Id) {
                 _log.Info(Call + "[" + Io.EndPoint + "]");
-                if (ConnectState == ConnectStateType.Telnet_User) UpdateTelnetUi(false);
+                if (ConnectState == ConnectStateType.TelnetUser) UpdateTelnetUi(false);
                 else if (Om.Ui != null) Om.Ui.DeleteLocalConnect(Id);
                 Io.ConnectDts = DateTime.MinValue;
                 var logEntry = new LogEntry(Io, Call, msg);
@@ -1544,13 +1544,13 @@ namespace ArcEngine.ArcObjs {
             }
             // A PC17 disconnect is sent for a telnet user only if the PC16 connect was started, so
             // peers never see a disconnect without a connect.
-            var publishedTelnetPresence = ConnectState != ConnectStateType.Telnet_User;
+            var publishedTelnetPresence = ConnectState != ConnectStateType.TelnetUser;
             if (!publishedTelnetPresence)
                 lock (_connectionLifecycleGate) publishedTelnetPresence = _telnetPc16PublicationStarted;
             if (publishedTelnetPresence) {
-                if (ConnectState == ConnectStateType.ArcUser ||
-                    ConnectState == ConnectStateType.Telnet_User ||
-                    ConnectState == ConnectStateType.BpqAgw)
+                if (ConnectState == ConnectStateType.ArxClient ||
+                    ConnectState == ConnectStateType.TelnetUser ||
+                    ConnectState == ConnectStateType.AgwBpqUser)
                     PcxxNodeUser.SendPcxxPc17UserDisconnect(this);
             }
         }
@@ -1558,10 +1558,10 @@ namespace ArcEngine.ArcObjs {
         private void DetachDisconnectedConnection()
         {
             switch (Io.IoCfg.Category) {
-                case IoCategoryType.ClientIo:
+                case IoCategoryType.Client:
                     SignedIn = false; IsVisible = false;
                     break;
-                case IoCategoryType.ServerIo:
+                case IoCategoryType.Server:
                     if (Parent != null) {
                         Parent.RemoveConnect(Id);
                         Io.OnRxEvent -= OnRx;
@@ -1587,15 +1587,15 @@ namespace ArcEngine.ArcObjs {
             if (Io != null && Io.IsConnected) Interlocked.Exchange(ref _healthConnected, 1);
             ChangePcxxSession(false);
             if (Io.IoCfg is ClientIoCfg clientCfg
-                    && (clientCfg.Type == ClientIoType.Arc5_Server
-                    || clientCfg.Type == ClientIoType.Pcxx_Client
-                    || clientCfg.Type == ClientIoType.ArcCmd
-                    || clientCfg.Type == ClientIoType.Arc5_Client)
+                    && (clientCfg.Type == ClientIoType.Arc4Passive
+                    || clientCfg.Type == ClientIoType.PCxx
+                    || clientCfg.Type == ClientIoType.Arc4Active
+                    || clientCfg.Type == ClientIoType.Ar6Node)
                     && !TryAdmitPeerIdentity(Call)) return;
             Io.ConnectDts = DateTime.UtcNow;
             RecordNodeConnected();
             switch (Io.IoCfg.Category) {
-                case IoCategoryType.ServerIo: {
+                case IoCategoryType.Server: {
                         var security = Om.ArcServerCfg.Security;
                         var legacyInboundMatch = security.MatchLegacyInboundIp(Io.EndPoint);
                         if (security.LegacyIpMigrationRevision >= 1 && legacyInboundMatch != null
@@ -1618,25 +1618,25 @@ namespace ArcEngine.ArcObjs {
                             if (Io.IoCfg.GetType() != typeof(ServerIoCfg)) break;
                             switch (((ServerIoCfg)Io.IoCfg).Type)
                             {
-                                case ServerIoType.Telnet_RfUser:
+                                case ServerIoType.Telnet:
                                     if (!AdmitUserSocketIp()) break;
                                     Login.PreLoginMessages(this, Io.IoCfg);
                                     break;
-                                case ServerIoType.Telnet_Node:
+                                case ServerIoType.AgwBpqTcp:
                                 break;
-                                case ServerIoType.Pcxx_Server:
-                                case ServerIoType.Pcxx_Client:
-                                case ServerIoType.Pcxx_Node:
+                                case ServerIoType.Arc4Active:
+                                case ServerIoType.Arc4Passive:
+                                case ServerIoType.PCxx:
                                     Send("login:");
                                     break;
-                                case ServerIoType.Arc5_Server:
-                                    ConnectState = ConnectStateType.ArcUser;
+                                case ServerIoType.ArxClient:
+                                    ConnectState = ConnectStateType.ArxClient;
                                     CrLf = string.Empty;
                                     var tmpArcMsg = new ArcLogInRqst(Om.ThisNode.Call, "Connection Registered", "ArcNode").SerializeNode();
                                     Send(tmpArcMsg);
                                     break;
-                                case ServerIoType.Arc5_Client: {
-                                        ConnectState = ConnectStateType.ArcNode;
+                                case ServerIoType.ArxNode: {
+                                        ConnectState = ConnectStateType.ArxNode;
                                         CrLf = string.Empty;
                                         var arxLogin = new ArcLogInRqst(Om.ThisNode.Call, "Connection Registered", "ArcNode") {
                                             ArcVersion = ArxProtocol.LocalVersion,
@@ -1649,11 +1649,11 @@ namespace ArcEngine.ArcObjs {
                         }
                         break;
                     }
-                case IoCategoryType.ClientIo: {
+                case IoCategoryType.Client: {
                         if (Io.IoCfg.GetType() != typeof(ClientIoCfg)) break;
                         switch (((ClientIoCfg)Io.IoCfg).Type) {
-                            case ClientIoType.ArcCmd:
-                            case ClientIoType.Arc5_Server:
+                            case ClientIoType.Arc4Active:
+                            case ClientIoType.Arc4Passive:
                                 _log.Info("Connected to " + Call + "[" + Io.IoCfg.Description + "]");
                                 var logEntry = new LogEntry(Io, Call, msg);
                                 IsVisible = true;
@@ -1663,27 +1663,27 @@ namespace ArcEngine.ArcObjs {
                                 Io.Send(tmpMsg);
                                 tmpMsg = "AR1^" + Call + "^" + Io.IoCfg.ConnectAs + "^0^";
                                 Io.Send(tmpMsg);
-                                if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.RemoteNode));
+                                if (Om.Ui != null) Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.Arc4NodeOut));
                                 break;
-                            case ClientIoType.Pcxx_Client:
-                            case ClientIoType.Telnet_Ak1a:
-                            case ClientIoType.RBN_CwRtty:
-                            case ClientIoType.ArcNode:
+                            case ClientIoType.PCxx:
+                            case ClientIoType.Telnet:
+                            case ClientIoType.TelnetExtComment:
+                            case ClientIoType.Mirc:
                                 SignedIn = false;
                                 _log.Info("Connected to " + Io.IoCfg.ConnectTo + "[" + Io.IoCfg.Description + "]");
                                 var logEntry2 = new LogEntry(Io, msg);
                                 Om.Caches.Log.Add(logEntry2);
                                 break;
-                            case ClientIoType.Arc5_Client:
-                                ConnectState = ConnectStateType.ArcNode;
+                            case ClientIoType.Ar6Node:
+                                ConnectState = ConnectStateType.ArxNode;
                                 CrLf = string.Empty;
                                 break;
                             default:
                                 break;
                         }
 
-                        if (((ClientIoCfg)Io.IoCfg).Type == ClientIoType.ArcNode && Om.Ui != null) {
-                            Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.LocalClient));
+                        if (((ClientIoCfg)Io.IoCfg).Type == ClientIoType.Mirc && Om.Ui != null) {
+                            Om.Ui.AddLocalConnect(new LocalConnect(Call, Id, UiConnectType.SpotSuckerOut));
                         }
 
                         break;
@@ -1698,15 +1698,15 @@ namespace ArcEngine.ArcObjs {
             if (Om == null || Parent != Om.ThisNode || Io == null || Io.IoCfg == null) return false;
             var client = Io.IoCfg as ClientIoCfg;
             if (client != null)
-                return client.Type == ClientIoType.ArcCmd
-                    || client.Type == ClientIoType.Pcxx_Client
-                    || client.Type == ClientIoType.Arc5_Client
-                    || client.Type == ClientIoType.Arc5_Server;
+                return client.Type == ClientIoType.Arc4Active
+                    || client.Type == ClientIoType.PCxx
+                    || client.Type == ClientIoType.Ar6Node
+                    || client.Type == ClientIoType.Arc4Passive;
             var server = Io.IoCfg as ServerIoCfg;
-            return server != null && (server.Type == ServerIoType.Arc5_Client
-                || server.Type == ServerIoType.Pcxx_Node
-                || server.Type == ServerIoType.Pcxx_Server
-                || server.Type == ServerIoType.Pcxx_Client);
+            return server != null && (server.Type == ServerIoType.ArxNode
+                || server.Type == ServerIoType.PCxx
+                || server.Type == ServerIoType.Arc4Active
+                || server.Type == ServerIoType.Arc4Passive);
         }
 
         /// <summary>
@@ -1717,12 +1717,12 @@ namespace ArcEngine.ArcObjs {
             if (_arxPc9xSelected) return "PC9X over ARX";
             var client = Io == null ? null : Io.IoCfg as ClientIoCfg;
             var server = Io == null ? null : Io.IoCfg as ServerIoCfg;
-            if (LegacyArc4Protocol || (client != null && (client.Type == ClientIoType.ArcCmd
-                    || client.Type == ClientIoType.Arc5_Server))
-                || (server != null && (server.Type == ServerIoType.Pcxx_Server
-                    || server.Type == ServerIoType.Pcxx_Client))) return "ARC4";
-            if (!(client != null && client.Type == ClientIoType.Arc5_Client)
-                && !(server != null && server.Type == ServerIoType.Arc5_Client)) return "PCXX";
+            if (LegacyArc4Protocol || (client != null && (client.Type == ClientIoType.Arc4Active
+                    || client.Type == ClientIoType.Arc4Passive))
+                || (server != null && (server.Type == ServerIoType.Arc4Active
+                    || server.Type == ServerIoType.Arc4Passive))) return "ARC4";
+            if (!(client != null && client.Type == ClientIoType.Ar6Node)
+                && !(server != null && server.Type == ServerIoType.ArxNode)) return "PCXX";
             return "ARX";
         }
 
@@ -1768,7 +1768,7 @@ namespace ArcEngine.ArcObjs {
         }
 
         internal void SendCommandPrompt() {
-            if (ConnectState == ConnectStateType.Telnet_User && SignedIn && Io != null && Io.IsConnected)
+            if (ConnectState == ConnectStateType.TelnetUser && SignedIn && Io != null && Io.IsConnected)
                 SendId();
         }
 
@@ -1781,7 +1781,7 @@ namespace ArcEngine.ArcObjs {
         }
 
         internal List<ArcConnect> GetNodeList(List<ArcConnect> arcNodeList) {
-            if (ConnectState == ConnectStateType.ArcNode || ConnectState == ConnectStateType.PcxxServer) {
+            if (ConnectState == ConnectStateType.ArxNode || ConnectState == ConnectStateType.PcxxNode) {
                 arcNodeList.Add(this);
                 foreach (var tmpArcObj in ArcConnects.Values) {
                     tmpArcObj.GetNodeList(arcNodeList);
@@ -1797,10 +1797,10 @@ namespace ArcEngine.ArcObjs {
             foreach (var arcNode in arcNodeList) {
                 cnt.NodeCnt++;
                 foreach (var arcConnect in arcNode.ArcConnects.Values) {
-                    if (arcConnect.ConnectState == ConnectStateType.Telnet_User ||
-                        arcConnect.ConnectState == ConnectStateType.ArcUser ||
+                    if (arcConnect.ConnectState == ConnectStateType.TelnetUser ||
+                        arcConnect.ConnectState == ConnectStateType.ArxClient ||
                         arcConnect.ConnectState == ConnectStateType.PcxxUser ||
-                        arcConnect.ConnectState == ConnectStateType.BpqAgw) {
+                        arcConnect.ConnectState == ConnectStateType.AgwBpqUser) {
                         cnt.UserCnt++;
                     }
                 }

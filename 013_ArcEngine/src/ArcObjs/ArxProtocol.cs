@@ -1,5 +1,6 @@
 using System;
 using ArcInterfaces.Io;
+using ArcEngine.ArcObjs.Log;
 using log4net;
 
 using ArcInterfaces.Arcx;
@@ -23,7 +24,7 @@ namespace ArcEngine.ArcObjs
         internal static bool CanPreferPc9x(ArcConnect connection) {
             if (connection == null || connection.Om == null || connection.Om.Pc9x == null) return false;
             // The connection must be a node link and all three PC9x options must be enabled.
-            ArcServerConfig.PcxxCfg cfg = connection.Om.ArcServerCfg.PcxxCfg; return connection.ConnectState == ArcInterfaces.ConnectStateType.NODE && cfg.EnablePc9x && cfg.EnableNodeUserProtocol && cfg.PreferPc9xForArc6;
+            ArcServerConfig.PcxxCfg cfg = connection.Om.ArcServerCfg.PcxxCfg; return connection.ConnectState == ArcInterfaces.ConnectStateType.ArxNode && cfg.EnablePc9x && cfg.EnableNodeUserProtocol && cfg.PreferPc9xForArc6;
         }
         internal static bool SupportsPc9x(string capabilities) { return SupportsCapability(capabilities, Pc9xCapability); }
         internal static bool SupportsArcTags(string capabilities) { return SupportsCapability(capabilities, ArcTagCapability); }
@@ -91,7 +92,7 @@ namespace ArcEngine.ArcObjs
             // A repeated login request after sign-in is ignored. The message is still deserialized
             // first, so malformed XML reaches the catch in OnRx.
             if (arcBase.SignedIn) return;
-            bool nodePeer=arcBase.ConnectState == ArcInterfaces.ConnectStateType.NODE || arcBase.ArxPc9xSelected, clientType=(rqst.Type=="ArcNode");
+            bool nodePeer=arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxNode || arcBase.ArxPc9xSelected, clientType=(rqst.Type=="ArcNode");
             // A node peer must identify as ArcNode and a user must not. A mismatch disconnects.
             if (nodePeer != clientType) { arcBase.Io.Disconnect(); return; }
             // Node calls are canonicalized. Users keep the call already bound to the connection,
@@ -110,12 +111,12 @@ namespace ArcEngine.ArcObjs
 
             //Gui
             if (arcBase.Om.Ui != null)
-                arcBase.Om.Ui.AddLocalConnect(new ArcInterfaces.Ui.LocalConnect(arcBase.Call, arcBase.Id, ArcInterfaces.Ui.UiConnectType.NODE));
+                arcBase.Om.Ui.AddLocalConnect(new ArcInterfaces.Ui.LocalConnect(arcBase.Call, arcBase.Id, ArcInterfaces.Ui.UiConnectType.Arc6NodeOut));
 
             ArcLogInResp resp = new ArcLogInResp(arcBase.Om.ThisNode.Call, string.Empty, "Connection Registered", "ArcNode");
             // Only node peers get a version and capability list. Once PC9x is selected it is
             // always advertised back.
-            if (rqst.Type == "ArcNode"&&(arcBase.ConnectState==ArcInterfaces.ConnectStateType.NODE||arcBase.ArxPc9xSelected)) { resp.ArcVersion=LocalVersion; resp.Capabilities=arcBase.ArxPc9xSelected ? LocalCapabilities+","+Pc9xCapability : CapabilitiesFor(arcBase); }
+            if (rqst.Type == "ArcNode"&&(arcBase.ConnectState==ArcInterfaces.ConnectStateType.ArxNode||arcBase.ArxPc9xSelected)) { resp.ArcVersion=LocalVersion; resp.Capabilities=arcBase.ArxPc9xSelected ? LocalCapabilities+","+Pc9xCapability : CapabilitiesFor(arcBase); }
 
             string xmlResp = ArcShared.ExtensionMethods.Login.ArcLogInRespExt.SerializeNode(resp);
             arcBase.Send(xmlResp);
@@ -159,12 +160,12 @@ namespace ArcEngine.ArcObjs
             ArcLogInResp resp = new ArcLogInResp();
             ArcShared.ExtensionMethods.Login.ArcLogInRespExt.DeserializeNode(resp, xml);
             if (arcBase.SignedIn) return;
-            bool nodePeer=arcBase.ConnectState == ArcInterfaces.ConnectStateType.NODE || arcBase.ArxPc9xSelected, clientType=(resp.Type=="ArcNode");
+            bool nodePeer=arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxNode || arcBase.ArxPc9xSelected, clientType=(resp.Type=="ArcNode");
             if (nodePeer != clientType) { arcBase.Io.Disconnect(); return; }
             // Peer and user identities go through separate admission paths, as in
             // OnRxArcLogInRqst.
-            if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.NODE || arcBase.ArxPc9xSelected) { if (!arcBase.TryAdmitPeerIdentity(resp.Call)) return; resp.Call = LoginIdentityAdmission.Canonical(resp.Call); }
-            else if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.USER) { if (!arcBase.TryAdmitUserIdentity(resp.Call)) return; resp.Call = arcBase.Call; }
+            if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxNode || arcBase.ArxPc9xSelected) { if (!arcBase.TryAdmitPeerIdentity(resp.Call)) return; resp.Call = LoginIdentityAdmission.Canonical(resp.Call); }
+            else if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxClient) { if (!arcBase.TryAdmitUserIdentity(resp.Call)) return; resp.Call = arcBase.Call; }
             arcBase.Call = resp.Call;
             arcBase.SetArxPeerCapabilities(resp.ArcVersion, resp.Capabilities, resp.Type == "ArcNode");
             arcBase.Cfg.Call = resp.Call;
@@ -177,11 +178,11 @@ namespace ArcEngine.ArcObjs
            LogEntry logEntry = new LogEntry(arcBase.Io, arcBase.Call, "Connected");
             arcBase.Om.Caches.Log.Add(logEntry);
 
-            if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.USER)
+            if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxClient)
             {
-                ArcEngine.ArxWebService.WsArxNode.BackgroundLogInUser(arcBase);
+                new ArcWebService(arcBase.Om).Process();
                 if (arcBase.Om.Ui != null)
-                    arcBase.Om.Ui.AddLocalConnect(new ArcInterfaces.Ui.LocalConnect(arcBase.Call, arcBase.Id, ArcInterfaces.Ui.UiConnectType.LINKED));
+                    arcBase.Om.Ui.AddLocalConnect(new ArcInterfaces.Ui.LocalConnect(arcBase.Call, arcBase.Id, ArcInterfaces.Ui.UiConnectType.Arc6ClientIn));
 
                 SendRecentWwv(arcBase);
             }
@@ -189,7 +190,7 @@ namespace ArcEngine.ArcObjs
             {
                 //Gui
                 if (arcBase.Om.Ui != null)
-                    arcBase.Om.Ui.AddLocalConnect(new ArcInterfaces.Ui.LocalConnect(arcBase.Call, arcBase.Id, ArcInterfaces.Ui.UiConnectType.INCOMING));
+                    arcBase.Om.Ui.AddLocalConnect(new ArcInterfaces.Ui.LocalConnect(arcBase.Call, arcBase.Id, ArcInterfaces.Ui.UiConnectType.Arc6NodeIn));
             }
             arcBase.StartArxPc9x();
         }

@@ -30,7 +30,7 @@ c=c.Substring(0,m.Index)+(n==0?"":"-"+n);
 }
 return c;
 }
-internal bool Reserve(string call,Guid id,bool node,bool replace,out Owner prior){
+internal bool Reserve(string call,Guid id,bool requireNode,bool replaceDuplicate,out Owner prior){bool node=requireNode,replace=replaceDuplicate;
 call=Canonical(call);
 lock(gate){
 prior=null;

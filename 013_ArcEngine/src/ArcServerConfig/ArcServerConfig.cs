@@ -3,10 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.ComponentModel.Design;
-using ArcShared.ArcServerConfig;
 using ArcShared.ArcUtils;
 using System.Xml.Serialization;
-using ArcEngine.ArcObjs.Server;
 using ArcEngine.ArcObjs;
 using System.Linq;
 

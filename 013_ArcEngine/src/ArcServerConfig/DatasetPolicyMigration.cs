@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Xml;
 using ArcEngine.ArcObjs;
+using ArcShared.ArcUtils;
 using ArcEngine.ArcServerConfig.Caches;
 namespace ArcEngine.ArcServerConfig
 {
@@ -82,7 +83,7 @@ namespace ArcEngine.ArcServerConfig
     }
     outFs.Flush(true);
    }
-   cfg.Security.LegacyInboundBlockedIps=combined;cfg.Security.LegacyInboundIpMode=combined.Length==0?SecurityMode.Off:SecurityMode.BlockIps;cfg.Security.LegacyIpMigrationRevision=1;
+   cfg.Security.LegacyInboundBlockedIps=combined;cfg.Security.LegacyInboundIpMode=combined.Length==0?SecurityMode.Off:SecurityMode.Enforce;cfg.Security.LegacyIpMigrationRevision=1;
    // Stops the lockout cache from fetching or reloading the file it replaced.
    cfg.Caches.IpLockout.AutoDownload=cfg.Caches.IpLockout.AutoReload=false;
    HostedFeedMigration.Record(changes,"Security/LegacyIpMigrationRevision","0","1");

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net;
 using ArcEngine.ArcObjs;
+using ArcShared.ArcUtils;
 namespace ArcEngine.ArcServerConfig
 {
  public sealed class SecurityPolicyRow { public string Entry {get;set;} public string Coverage {get;set;} }

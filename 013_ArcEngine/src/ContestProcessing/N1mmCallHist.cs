@@ -6,13 +6,11 @@ using System.Reflection;
 using ArcInterfaces;
 using ArcShared;
 using ArcShared.ArcCfg;
-using ArcShared.ArcLib;
 using ArcShared.ArcUtils;
-using ArcShared.CallBookTypes;
 using ArcEngine.ArcCmds;
 using ArcEngine.ArcObjs;
 using ArcEngine.ArcServerConfig.Caches;
-using Common.Logging;
+using log4net;
 
 namespace ArcEngine.ContestProcessing
 {
@@ -47,12 +45,12 @@ namespace ArcEngine.ContestProcessing
                 string resultFile = Path.Combine(dir, "users.hst");
 
                 // home station position used for the bearings
-                var node = ObjectManager.Instance.Us;
+                var node = ObjectManager.Instance.ThisNode;
                 // This overwrites the shared station configuration on ObjectManager.Instance, so
-                // everything else reading DE_Lat/DE_Lon afterwards sees these coordinates too;
+                // everything else reading Station.Lat/Lon afterwards sees these coordinates too;
                 // GetBearing reads them back from there rather than taking them as arguments.
-                node.Cfg.Station.DE_Lat = 30.898f;
-                node.Cfg.Station.DE_Lon = -97.3791f;
+                node.Cfg.Station.Lat = 30.898f;
+                node.Cfg.Station.Lon = -97.3791f;
 
                 // The header is written before the input is opened, so a missing "users" file
                 // leaves a result file holding only the header.
@@ -76,13 +74,13 @@ namespace ArcEngine.ContestProcessing
                                     // used as the callsign.
                                     if (Line.Length > 0 && !Line.Contains("#"))
                                     {
-                                        CtyInfo cty = om.Actx.CtyLookup.CtyInfoFromCall(Line) as CtyInfo;
+                                        CtyInfo cty = om.Caches.Cty.CtyInfoFromCall(Line) as CtyInfo;
                                         // Only stations whose prefix or country is in the accepted
                                         // lists are searched in the callbook; others are silently
                                         // dropped.
                                         if (cty != null && IsCallbookCountry(cty))
                                         {
-                                            CallbookData cb = om.Actx.UsVeCallbook.Search(Line) as CallbookData;
+                                            CallbookData cb = om.Caches.UsVeCallbook.Search(Line) as CallbookData;
                                             if (cb != null)
                                             {
                                                 string userText = " " + GetBearing(cb);
@@ -116,15 +114,15 @@ namespace ArcEngine.ContestProcessing
 
         private bool IsCallbookCountry(CtyInfo cty)
         {
-            return AcceptedPrefixes.Contains(cty.Prefix) || AcceptedCountries.Contains(cty.Cty);
+            return AcceptedPrefixes.Contains(cty.Cty) || AcceptedCountries.Contains(cty.Country);
         }
 
         private string GetBearing(CallbookData s)
         {
             float bearing = 0, distance = 0;
-            var node = ObjectManager.Instance.Us;
+            var node = ObjectManager.Instance.ThisNode;
 
-            UtilsLatLon.CalcGeodesic(node.Cfg.Station.DE_Lat, node.Cfg.Station.DE_Lon,
+            UtilsLatLon.CalcGeodesic(node.Cfg.Station.Lat, node.Cfg.Station.Lon,
                                      s.Lat, s.Lon,
                                      ref distance, ref bearing);
 

@@ -1,6 +1,5 @@
 using System.Reflection;
 using ArcEngine.ArcCmds.Publish;
-using ArcShared.ArcCmds;
 using log4net;
 using static System.Reflection.MethodBase;
 

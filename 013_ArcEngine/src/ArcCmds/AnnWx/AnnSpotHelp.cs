@@ -1,5 +1,4 @@
 using System.Reflection;
-using ArcShared.ArcCmds;
 using log4net;
 using static System.Reflection.MethodBase;
 

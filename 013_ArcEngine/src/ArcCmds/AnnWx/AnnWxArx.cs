@@ -19,9 +19,10 @@ namespace ArcEngine.ArcCmds.AnnWx
                 var pt = new PrecisionTimer();
                 pt.Start();
 
-                // Every field, including the WX flag, comes from the node payload; DistroType is
-                // not set here.
+                // Every field, including the WX flag, comes from the node payload; like PC12, the
+                // message goes on to every connection.
                 AnnWx.DeserializeNode(cmd.Rx.Msg);
+                cmd.Tx.DistroType = DistroType.ToAll;
                 var good = ProcessSpot(cmd);
                 pt.Stop();
 

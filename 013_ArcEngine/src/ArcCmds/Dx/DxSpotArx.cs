@@ -1,9 +1,5 @@
 using ArcShared;
 using ArcShared.ArcUtils;
-using ArcShared.ArcUtils.NodeUtils;
-using ArcShared.CallbookCache;
-using ArcShared.DataCache;
-using ArcShared.DataCache.DataProtogs;
 using ArcShared.ExtensionMethods;
 using log4net;
 using System;

@@ -1,4 +1,3 @@
-using ArcInterfaces.Pc6x;
 using System;
 using System.Text;
 using System.Diagnostics;
@@ -420,12 +419,12 @@ namespace ArcEngine.ArcCmds.Dx
                 return true;
             }
 
-            // Only the Connected, Validating and LoggedIn states count as a local submitter. Every
-            // other state is treated as a spot relayed from another node, with the IP taken from
-            // PC61 or PC92 data.
-            bool local = cmd.Requester.ConnectState == ConnectStateType.Connected ||
-                cmd.Requester.ConnectState == ConnectStateType.Validating ||
-                cmd.Requester.ConnectState == ConnectStateType.LoggedIn;
+            // Only local Telnet, ARC6 client and AGW/BPQ users count as a local submitter. Every
+            // other connection is treated as a spot relayed from another node, with the IP taken
+            // from PC61 or PC92 data.
+            bool local = cmd.Requester.ConnectState == ConnectStateType.TelnetUser ||
+                cmd.Requester.ConnectState == ConnectStateType.ArxClient ||
+                cmd.Requester.ConnectState == ConnectStateType.AgwBpqUser;
             string ip = local && cmd.Requester.Io != null ? cmd.Requester.Io.EndPoint : cmd.Pc9xSpotterIp;
             string provenance = local ? "socket" : ip == null ? "unknown" : "PC61 reported";
             if (!local && ip == null && om.Pc9x != null)
@@ -441,9 +440,9 @@ namespace ArcEngine.ArcCmds.Dx
             // Monotonic seconds from Stopwatch are used, so rate windows are unaffected by
             // wall-clock changes.
             double time = Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency;
-            // Registration and probation apply only to sessions in the Connected state, not to
-            // Validating or LoggedIn sessions and not to remote spots.
-            if (cmd.Requester.ConnectState == ConnectStateType.Connected)
+            // Registration and probation apply only to Telnet user sessions, not to ARC6 client
+            // or AGW/BPQ sessions and not to remote spots.
+            if (cmd.Requester.ConnectState == ConnectStateType.TelnetUser)
             {
                 ArcEngine.ArcObjs.SecurityAdmission.Decision unregistered = om.SecurityAdmission.Registration(om.ArcServerCfg.Security, actor, time);
                 if (!ApplyAdmission(cmd, unregistered, om.ArcServerCfg.Security.RegistrationMode, true, ip, provenance)) { return false; }

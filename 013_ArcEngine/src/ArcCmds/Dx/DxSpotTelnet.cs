@@ -32,7 +32,7 @@ namespace ArcEngine.ArcCmds.Dx
 					cmd.Tx.MsgType = MsgType.DxLocal;
 					// Assumes the requester's IoCfg is a ClientIoCfg; any other type throws and is
 					// logged as a parsing exception.
-					if (((ClientIoCfg)cmd.Requester.Io.IoCfg).Type == ClientIoType.RbnTelnet)
+					if (((ClientIoCfg)cmd.Requester.Io.IoCfg).Type == ClientIoType.TelnetExtComment)
 						success = ProcessRevBcnSpot(cmd);
 					else
 						success = ProcessClusterSpot(cmd);

@@ -8,8 +8,6 @@ using log4net;
 using System.Reflection;
 using static System.Reflection.MethodBase;
 using ArcInterfaces;
-using ArcShared.ArcCmds;
-using ArcShared.ArcCmds.Cache;
 
 namespace ArcEngine.ArcCmds.Dx
 {

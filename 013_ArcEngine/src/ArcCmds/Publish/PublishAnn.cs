@@ -15,7 +15,7 @@ internal sealed class PublishAnn
         // Variables: Stn.Ann.Mode = Normal (0), Filter (1), Filter+/-SpecialTags (2)
 
         // User has output off
-        if (user.Cfg.Ann.Output == OutputType.Silence)
+        if (user.Cfg.Ann.Output == OutputType.Off)
         {
             return;
         }
@@ -23,7 +23,7 @@ internal sealed class PublishAnn
         bool isFilterOk;
         // Filter modes query the cache by spot Id plus the user's filter. With Tx.Id 42 and filter
         // "Band = 20" the query is "(Id = '42') AND (Band = 20)".
-        if (user.Cfg.Ann.Mode == ModeType.Filter || user.Cfg.Ann.Mode == ModeType.FilterSpecialTags)
+        if (user.Cfg.Ann.Mode == ModeType.Filter || user.Cfg.Ann.Mode == ModeType.Debug)
         {
             // Filter Tests
             string filter = $"(Id = '{cmd.Tx.Id}')";  // Build query with Spot Id
@@ -46,21 +46,21 @@ internal sealed class PublishAnn
         }
 
         // Spot does not passes filter
-        if (!isFilterOk && user.Cfg.Ann.Mode != ModeType.FilterSpecialTags)
+        if (!isFilterOk && user.Cfg.Ann.Mode != ModeType.Debug)
         {
             return;
         }
 
-        // In FilterSpecialTags mode failing announcements are still sent, marked "-"; passing ones
+        // In Debug mode failing announcements are still sent, marked "-"; passing ones
         // are marked "+".
         string tag = string.Empty;
-        if (user.Cfg.Ann.Mode == ModeType.FilterSpecialTags) // Filter and show special tags
+        if (user.Cfg.Ann.Mode == ModeType.Debug) // Filter and show special tags
         {
             tag = isFilterOk ? "+" : "-";
         }
 
-        // Output is sent only for Cr, and only the first line of Tx.Msg.
-        if (user.Cfg.Ann.Output == OutputType.Cr)
+        // Output is sent only for On, and only the first line of Tx.Msg.
+        if (user.Cfg.Ann.Output == OutputType.On)
         {
             string msg = tag + cmd.Tx.Msg[0];
             if (user.Cfg.Ann.Wrap)

@@ -8,9 +8,7 @@ using ArcInterfaces.Io;
 using ArcInterfaces.Spots;
 
 namespace ArcEngine.ArcCmds.Publish {
-  using static ArcShared.ArcCfg;
-  using static ArcShared.Model;
-  using static Globals;
+  using ArcShared.ArcCfg;
 
   sealed class PublishDx {
     internal sealed class FirstValidWindow {
@@ -72,11 +70,11 @@ namespace ArcEngine.ArcCmds.Publish {
       var deliveryRevision = userDx.GetDeliveryRevision();
       var filter = userDx.Filter;
 
-      // Skimmer spots are never echoed back to skimmer server connections.
-      if(dx.Skimmer && user.Io.IoCfg.Category == IoCategoryType.Server && (ArcShared.ServerIoCfg)user.Io.IoCfg is { Type: ServerIoType.Skimmer }) {
+      // Skimmer spots are never echoed back to receive-only (skimmer server) connections.
+      if(dx.Skimmer && user.Io.IoCfg.Category == IoCategoryType.Server && user.ConnectState == ArcInterfaces.ConnectStateType.RcvOnly) {
         return;
       }
-      if(user.Cfg.Dx.Output == OutputType.None || !ArcEngine.ArcCmds.Dx.BeaconSpotPolicy.Allows(user.Cfg.Dx, dx)) {
+      if(user.Cfg.Dx.Output == OutputType.Off || !ArcEngine.ArcCmds.Dx.BeaconSpotPolicy.Allows(user.Cfg.Dx, dx)) {
         return;
       }
 
@@ -87,19 +85,19 @@ namespace ArcEngine.ArcCmds.Publish {
           return;
         }
         var firstValidMode = userDx.Mode;
-        if(firstValidMode is DxModeType.One or DxModeType.Three) {
+        if(firstValidMode is DxModeType.Filter or DxModeType.Debug) {
           var report = dx.SkimmerReport;
           asOne = FilterPreparation.CompoundFirstValid(asOne)?.WithFirst ?? asOne;
           var matches = IsFirstValidCandidate(report) && (asOne.Length is 0 || cmd.Requester.Om.Caches.Dx.IsSpotFilterOk(cmd.Tx.Id, asOne));
           var ownReport = user.Call == cmd.Requester.Call;
-          // Mode Three still shows non-matching spots, marked with "-".
-          if(!matches && !ownReport && firstValidMode is not DxModeType.Three) {
+          // Mode Debug still shows non-matching spots, marked with "-".
+          if(!matches && !ownReport && firstValidMode is not DxModeType.Debug) {
             return;
           }
           // The config is checked again inside the delivery scope because it may have been
           // replaced or switched off since the revision was read.
           userDx.WithCurrentDelivery(deliveryRevision, () => {
-            if(!ReferenceEquals(user.Cfg.Dx, userDx) || userDx.Output == OutputType.None) {
+            if(!ReferenceEquals(user.Cfg.Dx, userDx) || userDx.Output == OutputType.Off) {
               return;
             }
             // The user's own spot is always shown and never recorded in the window.
@@ -107,8 +105,8 @@ namespace ArcEngine.ArcCmds.Publish {
             if(!emit && matches) {
               emit = FirstValidWindows.GetOrCreateValue(user).GetOrCreateValue(userDx).Admit(deliveryRevision, report, cmd.Requester.Om.ArcServerCfg.Caches.Dx.DupeFrequencyRange);
             }
-            if(emit || firstValidMode is DxModeType.Three) {
-              SendSpot(user, cmd, firstValidMode is DxModeType.Three ? emit ? "+" : "-" : "");
+            if(emit || firstValidMode is DxModeType.Debug) {
+              SendSpot(user, cmd, firstValidMode is DxModeType.Debug ? emit ? "+" : "-" : "");
             }
           });
           return;
@@ -126,19 +124,19 @@ namespace ArcEngine.ArcCmds.Publish {
       }
 
       var mode = userDx.Mode;
-      if(compoundFilter is not null && mode is DxModeType.One or DxModeType.Three) {
+      if(compoundFilter is not null && mode is DxModeType.Filter or DxModeType.Debug) {
         SendWithCompoundFirstValid(user, cmd, userDx, deliveryRevision, mode, compoundFilter, needsFilterMatch);
         return;
       }
       var needsFilter = true;
       switch(user.Cfg.Dx.Mode) {
-      case DxModeType.One:
-      case DxModeType.Three:
+      case DxModeType.Filter:
+      case DxModeType.Debug:
         if(filter.Length > 0) {
           needsFilter = needsFilterMatch ?? cmd.Requester.Om.Caches.Dx.IsSpotFilterOk(cmd.Tx.Id, filter);
         }
         break;
-      case DxModeType.Two:
+      case DxModeType.Needs:
         needsFilter = CheckNeedsFilter(user, cmd.Tx.DxCmdMsgExt.Mode, "," + cmd.Tx.DxCmdMsgExt.Cty + ",");
         break;
       default:
@@ -150,13 +148,13 @@ namespace ArcEngine.ArcCmds.Publish {
         needsFilter = true;
       }
 
-      if(!needsFilter && user.Cfg.Dx.Mode != DxModeType.Three) {
+      if(!needsFilter && user.Cfg.Dx.Mode != DxModeType.Debug) {
         return;
       }
 
       var filterChar = string.Empty;
-      // Mode Three prefixes every text line with "+" for a filter match or "-" for a miss.
-      if(user.Cfg.Dx.Mode == DxModeType.Three) {
+      // Mode Debug prefixes every text line with "+" for a filter match or "-" for a miss.
+      if(user.Cfg.Dx.Mode == DxModeType.Debug) {
         filterChar = needsFilter ? "+" : "-";
       }
       SendSpot(user, cmd, filterChar);
@@ -179,11 +177,11 @@ namespace ArcEngine.ArcCmds.Publish {
       var matchesWithoutFirst = ownReport || (evaluatedFilter ?? cache.IsSpotFilterOk(cmd.Tx.Id, filter.WithoutFirst));
       var matchesWithFirst = !ownReport && IsFirstValidCandidate(report) ?
         cache.IsSpotFilterOk(cmd.Tx.Id, filter.WithFirst) : matchesWithoutFirst;
-      if(!matchesWithoutFirst && !matchesWithFirst && mode is not DxModeType.Three) {
+      if(!matchesWithoutFirst && !matchesWithFirst && mode is not DxModeType.Debug) {
         return;
       }
       settings.WithCurrentDelivery(deliveryRevision, () => {
-        if(!ReferenceEquals(user.Cfg.Dx, settings) || settings.Output == OutputType.None) {
+        if(!ReferenceEquals(user.Cfg.Dx, settings) || settings.Output == OutputType.Off) {
           return;
         }
         var emitFirstValid = matchesWithoutFirst;
@@ -194,8 +192,8 @@ namespace ArcEngine.ArcCmds.Publish {
             cmd.Requester.Om.ArcServerCfg.Caches.Dx.DupeFrequencyRange, matchesWithFirst)) {
           emitFirstValid = matchesWithFirst;
         }
-        if(emitFirstValid || mode is DxModeType.Three) {
-          SendSpot(user, cmd, mode is DxModeType.Three ? emitFirstValid ? "+" : "-" : "");
+        if(emitFirstValid || mode is DxModeType.Debug) {
+          SendSpot(user, cmd, mode is DxModeType.Debug ? emitFirstValid ? "+" : "-" : "");
         }
       });
     }
@@ -203,14 +201,14 @@ namespace ArcEngine.ArcCmds.Publish {
     static void SendSpot(ArcConnect user, NodeUserCmd cmd, string filterChar)
     {
       switch(user.Cfg.Dx.Output) {
-      case OutputType.Text:
+      case OutputType.On:
         user.Send(filterChar + GetEnhancedDxSpot(user, cmd));
         break;
-      case OutputType.ThirteenChar:
+      case OutputType.AR17:
         // The filter marker is applied to text output only.
         user.Send(cmd.Tx.Arxx);
         break;
-      case OutputType.Xml:
+      case OutputType.XML:
         user.Send(cmd.Tx.ClientXml);
         break;
       }

@@ -1,20 +1,19 @@
 using ArcEngine.ArcObjs;
 
 namespace ArcEngine.ArcCmds.Publish {
-  using static ArcShared.ArcCfg;
-  using static Globals;
+  using ArcShared.ArcCfg;
 
   sealed class PublishWx {
     public static void SendToTelnetUser(ArcConnect user, NodeUserCmd cmd)
     {
-      if(user.Cfg.Wx.Output == OutputType.None) {
+      if(user.Cfg.Wx.Output == OutputType.Off) {
         return;
       }
 
       bool needsFilter;
       // The spot's own id is always ANDed in, so the cache tests only this report against the
       // user's filter.
-      if(user.Cfg.Wx.Mode is ModeType.One or ModeType.Two) {
+      if(user.Cfg.Wx.Mode is ModeType.Filter or ModeType.Debug) {
         var filter = "(Id = '" + cmd.Tx.Id + "')";
         if(user.Cfg.Wx.Filter.Length > 0) {
           filter += " AND (" + user.Cfg.Wx.Filter + ")";
@@ -27,16 +26,16 @@ namespace ArcEngine.ArcCmds.Publish {
         needsFilter = true;
       }
       
-      if(!needsFilter && user.Cfg.Wx.Mode != ModeType.Two) {
+      if(!needsFilter && user.Cfg.Wx.Mode != ModeType.Debug) {
         return;
       }
 
       var filterChar = string.Empty;
-      // Mode Two marks matches "+" and misses "-" rather than dropping them.
-      if(user.Cfg.Wx.Mode == ModeType.Two) {
+      // Mode Debug marks matches "+" and misses "-" rather than dropping them.
+      if(user.Cfg.Wx.Mode == ModeType.Debug) {
         filterChar = needsFilter ? "+" : "-";
       }
-      if(user.Cfg.Wx.Output == OutputType.Text) {
+      if(user.Cfg.Wx.Output == OutputType.On) {
         user.Send(filterChar + cmd.Tx.Msg[0]);
       }
     }

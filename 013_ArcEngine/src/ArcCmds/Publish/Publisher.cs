@@ -7,8 +7,6 @@ using ArcEngine.ArcObjs;
 using ArcInterfaces;
 
 namespace ArcEngine.ArcCmds.Publish {
-  using static ArcShared.Xml;
-  using static Globals;
 
   public sealed class Publisher {
     public NodeUserCmd Process(NodeUserCmd cmd)
@@ -49,6 +47,17 @@ namespace ArcEngine.ArcCmds.Publish {
       case DistroType.ToNode:
         SendToNode(cmd);
         break;
+      case DistroType.ToConnectedClientsOnly:
+        SendToNodes(cmd);
+        SendToUsers(cmd);
+        break;
+      case DistroType.ToMatchingEchoReqt:
+        SendEchoToRequester(cmd);
+        break;
+      case DistroType.ToSourceOnly:
+        // A refused spot relayed by another node goes no further; the notice stays in Tx.Msg for
+        // the caller's log.
+        break;
       }
 
       CleanTmpCaches(cmd);
@@ -83,7 +92,7 @@ namespace ArcEngine.ArcCmds.Publish {
       foreach(var arcConnect in nodeConnects) {
         if(cmd.Tx.MsgType != MsgType.DxLocal && arcConnect.SignedIn && arcConnect.IsVisible && arcConnect.Io.IsConnected && arcConnect.Id != cmd.Requester.Id) {
           switch(arcConnect.ConnectState) {
-            case ConnectStateType.Cluster: {
+            case ConnectStateType.ArxNode: {
               // Wcy goes only to peers that support it, and peers get nothing when no node XML was
               // built.
               if((cmd.Tx.MsgType == MsgType.Wcy && !arcConnect.SupportsArxWcy) || string.IsNullOrEmpty(cmd.Tx.NodeXml)) {
@@ -92,7 +101,7 @@ namespace ArcEngine.ArcCmds.Publish {
               arcConnect.Send(cmd.Tx.NodeXml);
               break;
             }
-            case ConnectStateType.Pcxx:
+            case ConnectStateType.PcxxNode:
               SendPcxx(arcConnect, cmd);
               break;
           }
@@ -107,7 +116,7 @@ namespace ArcEngine.ArcCmds.Publish {
       }
       var nodeConnects = new List<ArcConnect>(cmd.Requester.Om.ThisNode.ArcConnects.Values);
       foreach(var arcConnect in nodeConnects) { 
-        if(arcConnect.ConnectState == ConnectStateType.Pcxx && cmd.Tx.MsgType != MsgType.DxLocal && arcConnect.SignedIn && arcConnect.IsVisible && arcConnect.Io.IsConnected && arcConnect.Id != cmd.Requester.Id) {
+        if(arcConnect.ConnectState == ConnectStateType.PcxxNode && cmd.Tx.MsgType != MsgType.DxLocal && arcConnect.SignedIn && arcConnect.IsVisible && arcConnect.Io.IsConnected && arcConnect.Id != cmd.Requester.Id) {
           SendPcxx(arcConnect, cmd);
         }
       }
@@ -128,7 +137,7 @@ namespace ArcEngine.ArcCmds.Publish {
     {
       var users = new List<ArcConnect>(cmd.Requester.Om.ThisNode.ArcConnects.Values);
       foreach(var arcConnect in users) {
-        if(arcConnect.SignedIn && arcConnect.ConnectState != ConnectStateType.Halted) {
+        if(arcConnect.SignedIn && arcConnect.ConnectState != ConnectStateType.RcvOnly) {
           // A targeted message reaches only users whose list names the target: the sysop recipient
           // list for SYSOP, otherwise the user's chat rooms. Names are compared ignoring case.
           if(cmd.Pc9xTarget != null && cmd.Pc9xTarget != "*" && cmd.Pc9xTarget != "WX") {
@@ -142,8 +151,8 @@ namespace ArcEngine.ArcCmds.Publish {
             }
           }
           switch(arcConnect.ConnectState) {
-            case ConnectStateType.Telnet: {
-                // Telnet-state connections get client XML after the same beacon and FT4/FT8
+            case ConnectStateType.ArxClient: {
+                // ARC6 client connections get client XML after the same beacon and FT4/FT8
                 // skimmer checks as text users.
                 if(cmd.Tx.MsgType is MsgType.Dx or MsgType.DxLocal && !ArcEngine.ArcCmds.Dx.BeaconSpotPolicy.Allows(arcConnect.Cfg.Dx, cmd.Tx.DxCmdMsgExt)) {
                   break;
@@ -155,8 +164,8 @@ namespace ArcEngine.ArcCmds.Publish {
                 arcConnect.Send(cmd.Tx.ClientXml);
                 break;
               }
-            case ConnectStateType.CmdSet:
-            case ConnectStateType.Chatroom:
+            case ConnectStateType.TelnetUser:
+            case ConnectStateType.AgwBpqUser:
               SendToTelnetUser(arcConnect, cmd);
               break;
           }
@@ -166,9 +175,9 @@ namespace ArcEngine.ArcCmds.Publish {
 
     static void SendToTelnetUser(ArcConnect user, NodeUserCmd cmd)
     {
-      // Requester delivery checks sign-in and halt state again, because it is also reached without
+      // Requester delivery checks sign-in and receive-only state again, because it is also reached without
       // passing through SendToUsers.
-      if(!user.SignedIn || user.ConnectState == ConnectStateType.Halted) {
+      if(!user.SignedIn || user.ConnectState == ConnectStateType.RcvOnly) {
         return;
       }
       switch(cmd.Tx.MsgType) {
@@ -192,6 +201,19 @@ namespace ArcEngine.ArcCmds.Publish {
         user.Send(cmd.Tx.Msg);
         break;
       }
+    }
+
+    static void SendEchoToRequester(NodeUserCmd cmd)
+    {
+      // A spot that was accepted is echoed through the requester's own DX settings; a refusal
+      // notice, which has no formatted spot, goes to the requester as plain text.
+      if(cmd.Tx.MsgType is MsgType.Dx or MsgType.DxLocal && string.IsNullOrEmpty(cmd.Tx.ClientXml)) {
+        if(cmd.Requester.SignedIn) {
+          cmd.Requester.Send(cmd.Tx.Msg);
+        }
+        return;
+      }
+      SendToTelnetUser(cmd.Requester, cmd);
     }
 
     static void SendToCall()

@@ -1,7 +1,6 @@
 using ArcEngine.ArcCmds.Publish;
 
 namespace ArcEngine.ArcCmds.Talk {
-  using static ArcEngine.Globals;
 
   sealed class TalkSpotHelp: IArcCmd {
     public void Exec(NodeUserCmd cmd) 

@@ -299,7 +299,7 @@ internal sealed class UserCmdProcessor
         var cmd = new NodeUserCmd(requester) { Rx = { Msg = msg } };
 
         // Give greeting
-        if (string.IsNullOrEmpty(msg) && requester.ConnectState != ArcInterfaces.ConnectStateType.Normal)
+        if (string.IsNullOrEmpty(msg) && requester.ConnectState != ArcInterfaces.ConnectStateType.ArxClient)
         {
             requester.SendId();
             return;

@@ -68,7 +68,7 @@ namespace ArcEngine.ArcIo.Arc4
 
 
 
-            ArcConnect con = new ArcConnect(_om, sname) { Io = ioClient };
+            ArcConnect con = new ArcConnect(_om, sname) { Io = ioClient, ConnectState = ArcInterfaces.ConnectStateType.PcxxNode };
 
 
 

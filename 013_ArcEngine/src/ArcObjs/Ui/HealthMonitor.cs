@@ -168,13 +168,13 @@ namespace ArcEngine.ArcObjs.Ui
             => ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.IsFeed(cfg);
 
         internal static bool IsPeer(ConnectStateType state)
-            => state == ConnectStateType.Peering || state == ConnectStateType.ConnectAsPeer
-            || state == ConnectStateType.ConnectAsPeerAccepted;
+            => state == ConnectStateType.ArxNode || state == ConnectStateType.PcxxNode
+            || state == ConnectStateType.Pc92Node;
 
         internal static bool IsUser(ConnectStateType state)
-            => state == ConnectStateType.LoggedInAsA || state == ConnectStateType.LoggedInAsU
-              || state == ConnectStateType.LoggedInAsUA || state == ConnectStateType.LoggedInAsUC
-              || state == ConnectStateType.LoggedInAsUD;
+            => state == ConnectStateType.TelnetUser || state == ConnectStateType.ArxClient
+              || state == ConnectStateType.AgwBpqUser || state == ConnectStateType.PcxxUser
+              || state == ConnectStateType.Pc92User;
 
         private void Connections(HealthSample row)
         {
@@ -183,8 +183,8 @@ namespace ArcEngine.ArcObjs.Ui
             foreach (var cfg in om.ArcServerCfg.IoDevices.Client.List.ToArray())
             {
                 bool feed = IsFeed(cfg);
-                bool peer = cfg.Type == ClientIoType.Callsign || cfg.Type == ClientIoType.Bpq32Node
-                    || cfg.Type == ClientIoType.Ax25Node || cfg.Type == ClientIoType.Ax25UserMode;
+                bool peer = cfg.Type == ClientIoType.Ar6Node || cfg.Type == ClientIoType.PCxx
+                    || cfg.Type == ClientIoType.Arc4Active || cfg.Type == ClientIoType.Arc4Passive;
                 if (!feed && !peer) continue;
                 upstreams[cfg.Id] = new HealthFeed {
                     Id = cfg.Id, IsPeer = !feed, Name = cfg.ConnectTo + " (" + cfg.Port + ")",
@@ -207,7 +207,7 @@ namespace ArcEngine.ArcObjs.Ui
                         feed.Connected = true;
                         feed.ProtocolReady = !feed.IsPeer || arc.SignedIn
                             && IsPeer(arc.ConnectState)
-                            && (client.Type == ClientIoType.Callsign && !arc.ArxPc9xSelected
+                            && (client.Type == ClientIoType.Ar6Node && !arc.ArxPc9xSelected
                                 || arc.LegacyArc4Protocol
                                 || (om.Pc9x?.PeerHealthReady(arc.Id) ?? false));
                         if (io.ConnectDts > DateTime.MinValue)

@@ -15,7 +15,7 @@ namespace ArcEngine.ArcObjs.Ui {
         /// missing from a sample are forgotten.
         /// </summary>
         internal void Evaluate(HealthSample sample, HealthMonitorCfg config) {
-            sample.Status = HealthStatus.Ok;
+            sample.Status = HealthStatus.Healthy;
             var reasons = new List<string>();
             bool grace = false;
             int peers = 0, peerReady = 0, peerAllDown = 0;
@@ -89,14 +89,14 @@ namespace ArcEngine.ArcObjs.Ui {
             }
             foreach (Guid disabled in states.Keys.Where(id => !seen.Contains(id)).ToArray())
                 states.Remove(disabled);
-            // Error requires every feed of the kind to be past its down grace, and none connected
+            // Failure requires every feed of the kind to be past its down grace, and none connected
             // or ready.
             if (peers > 0 && peerAllDown == peers && peerReady == 0) {
-                sample.Status = HealthStatus.Error;
+                sample.Status = HealthStatus.Failure;
                 reasons.Add("All enabled peer connections are disconnected");
             }
             if (rbn > 0 && rbnAllDown == rbn && rbnConnected == 0) {
-                sample.Status = HealthStatus.Error;
+                sample.Status = HealthStatus.Failure;
                 reasons.Add("All enabled RBN feeds are disconnected");
             }
             int minimumPeers = config.EffectivePeerMinimum(peers);
@@ -112,9 +112,9 @@ namespace ArcEngine.ArcObjs.Ui {
             if (config.MinimumDxPerMinute > 0 && sample.Seconds >= 600 &&
                 sample.TotalDxPerMinute < config.MinimumDxPerMinute)
                 reasons.Add("Accepted DX spots/min below the configured activity minimum");
-            if (sample.Status != HealthStatus.Error)
-                sample.Status = reasons.Count > 0 ? HealthStatus.Review :
-                    (grace || peers + rbn == 0 ? HealthStatus.Waiting : HealthStatus.Ok);
+            if (sample.Status != HealthStatus.Failure)
+                sample.Status = reasons.Count > 0 ? HealthStatus.Warning :
+                    (grace || peers + rbn == 0 ? HealthStatus.Unknown : HealthStatus.Healthy);
             if (reasons.Count == 0)
                 reasons.Add(peers + rbn == 0 ? "No upstream peer or RBN connections enabled" :
                     (grace ? "Waiting for connection or feed activity" :
@@ -124,29 +124,29 @@ namespace ArcEngine.ArcObjs.Ui {
 
         /// <summary>
         /// Derives the displayed status from the latest completed sample; a
-        /// missing, failed or stale sample reports waiting.
+        /// missing, failed or stale sample reports Unknown.
         /// </summary>
         internal static void CurrentStatus(HealthData data) {
-            data.Status = data.Current == null ? HealthStatus.Waiting : data.Current.Status;
+            data.Status = data.Current == null ? HealthStatus.Unknown : data.Current.Status;
             data.StatusReason = data.Current == null ? "Waiting for first health sample" : data.Current.StatusReason;
             // Samples older than 15 seconds, or that errored, override any computed status,
-            // including Error.
+            // including Failure.
             if (data.Current == null || data.SampleError != null || data.SampleAgeSeconds > 15 ||
                 data.Current.ConnectionError != null) {
-                data.Status = HealthStatus.Waiting;
+                data.Status = HealthStatus.Unknown;
                 data.StatusReason = "Health connection information is unavailable or stale";
             } else {
                 HealthOperation dxSave = data.Operations.FirstOrDefault(
                     op => op.Name == "DX history save");
-                // A failed DX history save is raised to Error only when the sample itself is
+                // A failed DX history save is raised to Failure only when the sample itself is
                 // current.
                 if (dxSave != null && dxSave.CompletedUtc.HasValue && dxSave.Result == "Failed") {
-                    data.Status = HealthStatus.Error;
+                    data.Status = HealthStatus.Failure;
                     data.StatusReason += "; latest DX history save failed";
                 }
             }
-            data.ActivityAlert = data.Status == HealthStatus.Review ||
-                data.Status == HealthStatus.Error;
+            data.ActivityAlert = data.Status == HealthStatus.Warning ||
+                data.Status == HealthStatus.Failure;
         }
 
         sealed class State {

@@ -23,9 +23,9 @@ namespace ArcEngine.ArcObjs.Ui {
             // Only enabled peer-type clients count toward the effective minimum. RBN and other
             // clients are excluded.
             int enabledPeers = System.Linq.Enumerable.Count(om.ArcServerCfg.IoDevices.Client.List,
-                cfg => cfg.Enabled && (cfg.Type == ClientIoType.Pcxx ||
-                cfg.Type == ClientIoType.Arx || cfg.Type == ClientIoType.Ann ||
-                cfg.Type == ClientIoType.ArcCluster));
+                cfg => cfg.Enabled && (cfg.Type == ClientIoType.PCxx ||
+                cfg.Type == ClientIoType.Ar6Node || cfg.Type == ClientIoType.Arc4Active ||
+                cfg.Type == ClientIoType.Arc4Passive));
             data.AlertNodeCnt = data.NodeCnt < om.ArcServerCfg.HealthMonitor.EffectivePeerMinimum(enabledPeers);
             return data;
         }
@@ -36,23 +36,23 @@ namespace ArcEngine.ArcObjs.Ui {
         /// </summary>
         static int GetUsers(ObjectManager om){
             int count = 0;
-            // Counts connections in login or active states as users.
+            // Counts user connections as users.
             foreach(var arcpair in om.ThisNode.ArcConnects)                 // ConcurrentDictionary<Guid, ArcConnect>
-                if(arcpair.Value.ConnectState==ConnectStateType.Active ||
-                   arcpair.Value.ConnectState==ConnectStateType.LoginOK ||
-                   arcpair.Value.ConnectState==ConnectStateType.VarAmpFound ||
-                   arcpair.Value.ConnectState==ConnectStateType.Reconnect||
-		           arcpair.Value.ConnectState==ConnectStateType.Login)
+                if(arcpair.Value.ConnectState==ConnectStateType.TelnetUser ||
+                   arcpair.Value.ConnectState==ConnectStateType.ArxClient ||
+                   arcpair.Value.ConnectState==ConnectStateType.AgwBpqUser ||
+                   arcpair.Value.ConnectState==ConnectStateType.PcxxUser||
+		           arcpair.Value.ConnectState==ConnectStateType.Pc92User)
 					count++;
 			return count;
 		}
         static int GetNodes(ObjectManager om){
             int count = 0;
-            // Counts connections in None, Reinit or Logoff states as nodes.
+            // Counts ARX, PCxx and PC92 node connections as nodes.
             foreach(var arcpair in om.ThisNode.ArcConnects)                 // ConcurrentDictionary<Guid, ArcConnect>
-                if(arcpair.Value.ConnectState==ConnectStateType.None ||
-                   arcpair.Value.ConnectState==ConnectStateType.Reinit||
-                   arcpair.Value.ConnectState==ConnectStateType.Logoff)
+                if(arcpair.Value.ConnectState==ConnectStateType.ArxNode ||
+                   arcpair.Value.ConnectState==ConnectStateType.PcxxNode||
+                   arcpair.Value.ConnectState==ConnectStateType.Pc92Node)
                     count++;
 			return count;
 		}

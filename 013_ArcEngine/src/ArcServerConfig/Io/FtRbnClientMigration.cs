@@ -61,7 +61,7 @@ namespace ArcEngine.ArcServerConfig.Io
                     identity = prefix + i.ToString(CultureInfo.InvariantCulture) + "RBN";
                     if (!clients.Exists(c => c != null && string.Equals(c.ConnectTo, identity, StringComparison.OrdinalIgnoreCase))) break;
                 }
-                clients.Add(new ClientIoCfg(ClientIoType.TelnetClient, description, false,
+                clients.Add(new ClientIoCfg(ClientIoType.Telnet, description, false,
                     "telnet.reversebeacon.net", port, identity, nodeCall, string.Empty));
                 changes.Add(new[] { "IoDevices/Client/" + identity, "(absent)",
                     "telnet.reversebeacon.net:" + port.ToString(CultureInfo.InvariantCulture) + "; disabled" });

@@ -68,6 +68,7 @@ namespace ArcEngine.ArcServerConfig.Io
         [DisplayName("Incoming Listeners")]
         [Description("Incoming listener definitions. Enable/disable changes apply when Setup closes. Welcome messages, descriptions and new-user filters apply to subsequent connections without restarting. For an existing listener protocol/port change, disable it and close Setup, then re-enable it; this disconnects only its attached sessions, not the whole server. New enabled listeners start when Setup closes.")]
         [Editor("ArcServer.ArcForms.ConnectionCollectionEditor, ArcServer", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")] 
+        [System.Xml.Serialization.XmlArrayItem("ServerIoDevice")]
         public List<ServerIoCfg> List { get; set; }
 		#endregion
 
@@ -101,7 +102,7 @@ namespace ArcEngine.ArcServerConfig.Io
             // Incoming node listener on port 3607.
             List.Add(new ServerIoCfg
             {
-                Type = ServerIoType.ArcCluster,
+                Type = ServerIoType.ArxNode,
                 Description = "ARC6 Nodes",
                 Enabled = false,
                 Port = 3607

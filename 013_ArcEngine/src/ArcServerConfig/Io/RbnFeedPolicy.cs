@@ -33,7 +33,7 @@ namespace ArcEngine.ArcServerConfig.Io
             return string.Equals(saved.ConnectAs, running.ConnectAs, StringComparison.Ordinal)
                 || (RbnFeedEndpoint.IsFeed(saved) && string.Equals(UtilsCallsign.GetNoSsidCall(saved.ConnectAs), running.ConnectAs, StringComparison.Ordinal));
         }
-        public static bool IsFeed(ArcShared.ServerIoCfg cfg) { return cfg != null && RbnFeedEndpoint.Kind(cfg.IpAddress, cfg.Port) != RbnFeedKind.NotRbn; }
+        public static bool IsFeed(ArcShared.ServerIoCfg cfg) { return cfg != null && RbnFeedEndpoint.Kind(cfg.IpAddress, cfg.Port) != RbnFeedKind.None; }
         public static IEnumerable<ClientIoCfg> Feeds(ArcServerCfg config)
         {
             // Feeds kept in the server list are projected as telnet client configs with their Id

@@ -40,7 +40,7 @@ namespace ArcEngine.ArcServerConfig.Io
             // Cluster clients are enabled only if picked. Of the other clients, the CwRtty role
             // follows cwRtty and any other follows ftModes.
             foreach (var c in cfg.IoDevices.Client.List)
-                c.Enabled = c.Type == ClientIoType.ArcCluster ? peers.Contains(c.ConnectTo) :
+                c.Enabled = c.Type == ClientIoType.Ar6Node ? peers.Contains(c.ConnectTo) :
                     c.RbnFeedRole == "CwRtty" ? cwRtty : ftModes;
             foreach (var s in cfg.IoDevices.Server.List)
                 s.Enabled = s.Type == ArcInterfaces.Io.ServerIoType.Telnet ? telnetUsers : incomingNodes;

@@ -39,7 +39,7 @@ namespace ArcShared.ArcUtils
         /// <summary>
         /// True for a valid call or a text that normalises as a telnet user call.
         /// </summary>
-        public static bool IsValidCallOrTelnetUserCall(string call)
+        public static bool IsValidCallOrTelnetUserCall(this string call)
         {
             string normalized;
             return IsValidCall(call) || TryNormalizeTelnetUserCall(call, out normalized);

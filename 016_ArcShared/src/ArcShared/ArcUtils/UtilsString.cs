@@ -53,7 +53,7 @@ namespace ArcShared.ArcUtils
         /// <summary>
         /// Dupe keys ignore case and white space.
         /// </summary>
-        public static string ScrubKey(string key)
+        public static string ScrubKey(this string key)
         {
             if (string.IsNullOrEmpty(key))
                 return string.Empty;

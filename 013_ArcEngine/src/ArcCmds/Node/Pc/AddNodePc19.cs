@@ -4,7 +4,6 @@ using ArcEngine.ArcCmds.Publish;
 using ArcShared.ArcUtils;
 using ArcInterfaces;
 using ArcInterfaces.Io;
-using ArcInterfaces.SqlStore;
 using ArcShared;
 using log4net;
 using ArcEngine.ArcObjs;
@@ -108,7 +107,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
 				// marked online.
 				if (call == cmd.Requester.Call)
 				{
-					cmd.Requester.ConnectState = ConnectStateType.Online;
+					cmd.Requester.ConnectState = ConnectStateType.PcxxNode;
 					cmd.Requester.Here = here;
 					cmd.Requester.Conference = conference;
 					cmd.Requester.SwVersion = versionString;
@@ -121,7 +120,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
 						Conference = conference,
 						SwVersion = versionString,
 						Parent = cmd.Requester,
-						ConnectState = ConnectStateType.Online,
+						ConnectState = ConnectStateType.PcxxNode,
 						IsVisible = true,
 						SignedIn = true
 					};

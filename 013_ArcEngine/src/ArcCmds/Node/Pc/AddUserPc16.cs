@@ -1,5 +1,4 @@
 using ArcEngine.ArcCmds.Node.Pc;
-using ArcShared.ArcCmds;
 using ArcShared.ArcUtils;
 using log4net;
 using System;
@@ -78,7 +77,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
                 nodeObj = new ArcObjs.ArcConnect(cmd.Requester.Om, nodeCall)
                 {
                     Parent = cmd.Requester,
-                    ConnectState = ArcInterfaces.ConnectStateType.ReadyForNodeUser,
+                    ConnectState = ArcInterfaces.ConnectStateType.PcxxNode,
                     IsVisible = true,
                     SignedIn = true
                 };
@@ -101,7 +100,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
                     {
                         Here = connectHere,
                         Parent = nodeObj,
-                        ConnectState = ArcInterfaces.ConnectStateType.Connected,
+                        ConnectState = ArcInterfaces.ConnectStateType.PcxxUser,
                         IsVisible = true,
                         SignedIn = true
                     };

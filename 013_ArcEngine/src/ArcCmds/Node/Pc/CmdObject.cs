@@ -1,6 +1,5 @@
 using System;
 using ArcEngine.ArcCmds.Publish;
-using ArcShared.ArcCmds;
 using ArcShared.ArcUtils;
 using log4net;
 using System.Reflection;

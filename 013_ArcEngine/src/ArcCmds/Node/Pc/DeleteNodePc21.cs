@@ -1,5 +1,4 @@
 using ArcEngine.ArcObjs;
-using ArcShared.ArcCmds;
 using ArcShared.ArcUtils;
 using log4net;
 using System;

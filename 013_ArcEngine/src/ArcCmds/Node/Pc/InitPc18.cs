@@ -1,5 +1,4 @@
 using ArcEngine.ArcCmds.Publish;
-using ArcShared.ArcCmds;
 using ArcShared.ArcUtils;
 using log4net;
 using System;
@@ -44,7 +43,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
         private void ProcessPc18(NodeUserCmd cmd)
         {
             cmd.Tx.DistroType = DistroType.ToNode;
-            cmd.Requester.ConnectState = ArcInterfaces.ConnectStateType.ReadyForNodeUser;
+            cmd.Requester.ConnectState = ArcInterfaces.ConnectStateType.PcxxNode;
             PcxxNodeUser pcxxNodeUser = new PcxxNodeUser();
             pcxxNodeUser.BuildAndSend(cmd);
             SendPc20InitTurnaround(cmd);

@@ -1,5 +1,4 @@
 using ArcEngine.ArcCmds.Publish;
-using ArcShared.ArcCmds;
 using ArcShared.ArcUtils;
 using log4net;
 using System;

@@ -9,5 +9,7 @@ enum Pc9xMode
     Negotiating,
     Legacy,
     Pc9x,
-    Closed
+    Closed,
+    /// <summary>PC9x is offered on the link, but the peer has not yet shown that it speaks it.</summary>
+    Pending
 }

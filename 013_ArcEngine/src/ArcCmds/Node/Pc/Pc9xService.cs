@@ -107,13 +107,13 @@ internal sealed class Pc9xService
         if (connection.ArxPc9xSelected) { status = "advertised (mutually negotiated ARC6 transport)"; return true; }
         var outgoing = connection.Io.IoCfg as ArcInterfaces.Io.ClientIoCfg;
         var incoming = connection.Io.IoCfg as ArcShared.ServerIoCfg;
-        if (outgoing != null) { status = outgoing.Type == ArcInterfaces.Io.ClientIoType.LegacySocket ? "advertised" : "omitted (outgoing transport is " + outgoing.Type + ")"; return status == "advertised"; }
+        if (outgoing != null) { status = outgoing.Type == ArcInterfaces.Io.ClientIoType.PCxx ? "advertised" : "omitted (outgoing transport is " + outgoing.Type + ")"; return status == "advertised"; }
         if (incoming != null)
         {
-            if (incoming.Type == ArcInterfaces.Io.ServerIoType.LegacySocket) { status = "advertised"; return true; }
+            if (incoming.Type == ArcInterfaces.Io.ServerIoType.PCxx) { status = "advertised"; return true; }
             // ARC4 listeners advertise PC9x only when the peer did not select the legacy ARC4
             // protocol.
-            if ((incoming.Type == ArcInterfaces.Io.ServerIoType.Arc4Socket || incoming.Type == ArcInterfaces.Io.ServerIoType.Arc4SslSocket) && !connection.LegacyArc4Protocol) { status = "advertised (ordinary PCxx login on ARC4-compatible listener)"; return true; }
+            if ((incoming.Type == ArcInterfaces.Io.ServerIoType.Arc4Active || incoming.Type == ArcInterfaces.Io.ServerIoType.Arc4Passive) && !connection.LegacyArc4Protocol) { status = "advertised (ordinary PCxx login on ARC4-compatible listener)"; return true; }
             if (connection.LegacyArc4Protocol) { status = "omitted (peer selected legacy ARC4 protocol)"; return false; }
             status = "omitted (incoming transport is " + incoming.Type + ")"; return false;
         }
@@ -176,9 +176,9 @@ internal sealed class Pc9xService
     internal static string PublicAddress(string value) => Pc92Frame.PublicAddress(value);
     private void SendInitialConfiguration(Peer p, DateTime now) { Send(p, New92("A", "^5" + p.Connection.Call, now)); Send(p, Keepalive(p, now)); }
     private ArcConnect[] Direct() => om.ThisNode.ArcConnects.Values.Where(c => c.SignedIn && c.IsVisible && c.Io != null && c.Io.IsConnected).ToArray();
-    private static bool IsNode(ArcConnect c) => c.ConnectState == ArcInterfaces.ConnectStateType.Node || c.ConnectState == ArcInterfaces.ConnectStateType.Merge;
+    private static bool IsNode(ArcConnect c) => c.ConnectState == ArcInterfaces.ConnectStateType.ArxNode || c.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode || c.ConnectState == ArcInterfaces.ConnectStateType.Pc92Node;
     private bool IsOwnCall(ArcConnect c) => string.Equals(c.Call, om.ThisNode.Call, StringComparison.Ordinal);
-    private string[] LocalUsers() => Direct().Where(c => !IsNode(c) && c.ConnectState != ArcInterfaces.ConnectStateType.Local && !IsOwnCall(c)).Select(c => c.Call).Where(Pc92Frame.IsCall).Distinct(StringComparer.Ordinal).ToArray();
+    private string[] LocalUsers() => Direct().Where(c => !IsNode(c) && c.ConnectState != ArcInterfaces.ConnectStateType.RcvOnly && !IsOwnCall(c)).Select(c => c.Call).Where(Pc92Frame.IsCall).Distinct(StringComparer.Ordinal).ToArray();
     private string LocalUserSlot(ArcConnect user)
     {
         string endpoint = Pc9xMessage.NormalizeIp(user.Io == null ? null : user.Io.EndPoint);
@@ -188,14 +188,14 @@ internal sealed class Pc9xService
     /// One slot per user call. Where a call has several connections, a slot that includes an
     /// endpoint is preferred, then the ordinal smallest.
     /// </summary>
-    private string[] LocalUserSlots() => Direct().Where(c => !IsNode(c) && c.ConnectState != ArcInterfaces.ConnectStateType.Local && !IsOwnCall(c) && Pc92Frame.IsCall(c.Call)).GroupBy(c => c.Call, StringComparer.Ordinal).Select(g => g.Select(LocalUserSlot).OrderByDescending(s => s.Contains(':')).ThenBy(s => s, StringComparer.Ordinal).First()).ToArray();
+    private string[] LocalUserSlots() => Direct().Where(c => !IsNode(c) && c.ConnectState != ArcInterfaces.ConnectStateType.RcvOnly && !IsOwnCall(c) && Pc92Frame.IsCall(c.Call)).GroupBy(c => c.Call, StringComparer.Ordinal).Select(g => g.Select(LocalUserSlot).OrderByDescending(s => s.Contains(':')).ThenBy(s => s, StringComparer.Ordinal).First()).ToArray();
 
     private string LocalMessageIp(NodeUserCmd cmd, string from, string origin)
     {
         var requester = cmd.Requester;
         // The sender's address is disclosed only for messages originated here by the directly
         // connected user who sent them.
-        if (requester == null || requester.Call != from || origin != om.ThisNode.Call || (requester.ConnectState != ArcInterfaces.ConnectStateType.Incoming && requester.ConnectState != ArcInterfaces.ConnectStateType.Login && requester.ConnectState != ArcInterfaces.ConnectStateType.User)) return "";
+        if (requester == null || requester.Call != from || origin != om.ThisNode.Call || (requester.ConnectState != ArcInterfaces.ConnectStateType.TelnetUser && requester.ConnectState != ArcInterfaces.ConnectStateType.ArxClient && requester.ConnectState != ArcInterfaces.ConnectStateType.AgwBpqUser)) return "";
         string endpoint = requester.Io == null ? null : requester.Io.EndPoint;
         return Pc9xMessage.NormalizeIp(endpoint) ?? "";
     }
@@ -508,7 +508,7 @@ internal sealed class Pc9xService
             var snapshot = topology.NetworkSnapshot(now, direct.ToArray());
             if (localPeerCount > 299) snapshot.Truncated = true;
             // Only sockets already owned by transport are displayed.
-            var ircSources = om.ThisNode.ArcConnects.Values.Where(c => c.Io != null && c.Io.IsConnected).Select(c => c.Io.IoCfg as ArcInterfaces.Io.ClientIoCfg).Where(c => c != null && c.Type == ArcInterfaces.Io.ClientIoType.Irc).OrderBy(c => c.Id).Take(17).Select(IrcMapSource).ToArray();
+            var ircSources = om.ThisNode.ArcConnects.Values.Where(c => c.Io != null && c.Io.IsConnected).Select(c => c.Io.IoCfg as ArcInterfaces.Io.ClientIoCfg).Where(c => c != null && c.Type == ArcInterfaces.Io.ClientIoType.Mirc).OrderBy(c => c.Id).Take(17).Select(IrcMapSource).ToArray();
             return NetworkTopologySnapshot.IncludeSpotSources(snapshot, ircSources);
         }
     }
@@ -666,12 +666,12 @@ internal sealed class Pc9xService
         if (!MessageAllowed(message)) return;
         if (Pc92Frame.IsCall(message.To))
         {
-            foreach (var target in Direct().Where(c => !IsNode(c) && c.Call == message.To && c.Cfg != null && c.Cfg.Talk.Output != ArcInterfaces.ConnectCfg.NotifyType.No))
+            foreach (var target in Direct().Where(c => !IsNode(c) && c.Call == message.To && c.Cfg != null && c.Cfg.Talk.Output != ArcShared.ArcCfg.OutputType.Off))
                 target.Send(message.From + " de " + message.OriginalNode + ": " + message.Text.Replace("%5E", "^").Replace('~', '^'));
             // Hop counts of 1 or less, and LOCAL scope, deliver locally only.
             if (message.Hops <= 1 || message.Via == "LOCAL") return;
             string[] exactRoute = topology.RoutesTo(message.Via != "*" ? message.Via : message.To);
-            foreach (var peer in Direct().Where(c => c.ConnectState == ArcInterfaces.ConnectStateType.Node && c.Id != cmd.Requester.Id))
+            foreach (var peer in Direct().Where(c => c.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode && c.Id != cmd.Requester.Id))
                 if (exactRoute.Contains(peer.Call) || (!Modern(peer) && HasCall(peer, message.To))) peer.Send(!Modern(peer) ? message.Legacy() : cmd.Pc9xWire ?? message.Encode(message.Hops - 1));
         }
         else { cmd.Pc9xWire = message.Hops > 1 && message.Via != "LOCAL" ? cmd.Pc9xWire ?? message.Encode(message.Hops - 1) : ""; cmd.Pc9xLocalOnly = message.Hops <= 1 || message.Via == "LOCAL"; cmd.Pc9xTarget = message.To; cmd.Pc9xLegacyWire = message.Legacy(); cmd.Rx.Msg = cmd.Pc9xLegacyWire; new AnnWxPc12().Exec(cmd); }
@@ -725,7 +725,7 @@ internal sealed class Pc9xService
             // A spot typed by a directly connected user on this node carries that user's endpoint
             // to PC9x peers.
             if (spotterIp == null && cmd.Requester != null
-                && (cmd.Requester.ConnectState == ArcInterfaces.ConnectStateType.Incoming || cmd.Requester.ConnectState == ArcInterfaces.ConnectStateType.Login || cmd.Requester.ConnectState == ArcInterfaces.ConnectStateType.User)
+                && (cmd.Requester.ConnectState == ArcInterfaces.ConnectStateType.TelnetUser || cmd.Requester.ConnectState == ArcInterfaces.ConnectStateType.ArxClient || cmd.Requester.ConnectState == ArcInterfaces.ConnectStateType.AgwBpqUser)
                 && cmd.Requester.Io != null && p.Length > 7 && cmd.Requester.Call == p[6] && p[7] == om.ThisNode.Call)
                 spotterIp = cmd.Requester.Io.EndPoint;
             return Pc9xMessage.WithSpotterIp(wire, spotterIp) ?? wire;
@@ -831,7 +831,7 @@ internal sealed class Pc9xService
     private void ForwardLegacyTransit(ArcConnect source, string wire)
     {
         // Only authenticated legacy PCxx links may receive transit data.
-        foreach (var peer in Direct().Where(c => c.ConnectState == ArcInterfaces.ConnectStateType.Node && c.Id != source.Id && ReadyForTopology(c) && !Modern(c)))
+        foreach (var peer in Direct().Where(c => c.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode && c.Id != source.Id && ReadyForTopology(c) && !Modern(c)))
             peer.Send(wire);
     }
     /// <summary>
@@ -890,14 +890,14 @@ internal sealed class Pc9xService
             // dropped when no direct link is currently present on its route.
             var parent = direct.FirstOrDefault(c => routes[call].Contains(c.Call));
             if (parent == null) continue;
-            var item = previousLookup.TryGetValue("N^" + call, out var value) ? value : new ArcConnect(om, call) { ConnectState = ArcInterfaces.ConnectStateType.Node, IsVisible = true, SignedIn = true };
+            var item = previousLookup.TryGetValue("N^" + call, out var value) ? value : new ArcConnect(om, call) { ConnectState = ArcInterfaces.ConnectStateType.Pc92Node, IsVisible = true, SignedIn = true };
             AttachProjection(item, parent); item.Here = IdentityHere(call); item.SwVersion = IdentityVersion(call); retained.Add(item.Id); projectedNodes[call] = item;
         }
         foreach (var e in edges.Where(e => e[3] == "U").GroupBy(e => e[1] + "^" + e[2]).Select(g => g.First()))
         {
             // Users connected locally are not projected again under a remote node.
             if (!projectedNodes.TryGetValue(e[1], out var parent) || localUsers.Contains(e[2])) continue;
-            var item = previousLookup.TryGetValue("U^" + e[1] + "^" + e[2], out var value) ? value : new ArcConnect(om, e[2]) { ConnectState = ArcInterfaces.ConnectStateType.Logout, IsVisible = true, SignedIn = true };
+            var item = previousLookup.TryGetValue("U^" + e[1] + "^" + e[2], out var value) ? value : new ArcConnect(om, e[2]) { ConnectState = ArcInterfaces.ConnectStateType.Pc92User, IsVisible = true, SignedIn = true };
             string identity = topology.UserIdentity(e[0], e[1], e[2]);
             int colon = (identity ?? "").IndexOf(':');
             item.Pc9xReportedUserIp = colon < 0 ? null : Pc9xMessage.NormalizeIp(identity.Substring(colon + 1));
@@ -953,7 +953,7 @@ internal sealed class Pc9xService
             if (!retained.Add(key) || !projectionNodes.TryGetValue(edge[1], out var parent) || localUsers.Contains(edge[2])) continue;
             if (!projectionUsers.TryGetValue(key, out var item))
             {
-                item = new ArcConnect(om, edge[2]) { ConnectState = ArcInterfaces.ConnectStateType.Logout, IsVisible = true, SignedIn = true };
+                item = new ArcConnect(om, edge[2]) { ConnectState = ArcInterfaces.ConnectStateType.Pc92User, IsVisible = true, SignedIn = true };
                 projectionUsers[key] = item;
             }
             string identity = topology.UserIdentity(edge[0], edge[1], edge[2]);

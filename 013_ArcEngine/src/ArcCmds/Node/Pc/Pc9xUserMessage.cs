@@ -1,6 +1,5 @@
 using System;
 using ArcEngine.ArcCmds.Node;
-using ArcShared.ArcCmds;
 using log4net;
 
 namespace ArcEngine.ArcCmds.Node.Pc

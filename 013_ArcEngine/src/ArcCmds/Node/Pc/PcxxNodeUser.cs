@@ -4,7 +4,6 @@ using ArcEngine.ArcObjs;
 using ArcInterfaces;
 using ArcInterfaces.Io;
 using ArcShared;
-using ArcShared.ArcCmds;
 using ArcShared.ArcUtils;
 using log4net;
 using System.Reflection;
@@ -62,15 +61,15 @@ namespace ArcEngine.ArcCmds.Node.Pc
             }
         }
 
-        // PcxxClient Repeater and PcxxServer Relay cluster ports don't publish node/user info
+        // ARC4 passive-mode links, outgoing or incoming, don't publish node/user info
         private static bool IsArcPassive(NodeUserCmd cmd)
         {
             switch (cmd.Requester.Io.IoCfg.Category)
             {
                 case IoCategoryType.Client:
-                    return ((ClientIoCfg)cmd.Requester.Io.IoCfg).Type == ClientIoType.ClusterPcxxRepeater;
+                    return ((ClientIoCfg)cmd.Requester.Io.IoCfg).Type == ClientIoType.Arc4Passive;
                 case IoCategoryType.Server:
-                    return ((ServerIoCfg)cmd.Requester.Io.IoCfg).Type == ServerIoType.ClusterPcxxRelay;
+                    return ((ServerIoCfg)cmd.Requester.Io.IoCfg).Type == ServerIoType.Arc4Passive;
             }
             // An unknown IO category counts as passive, so nothing is published on it.
             _log.Error("Missing case in switch");
@@ -82,9 +81,9 @@ namespace ArcEngine.ArcCmds.Node.Pc
             // Nodes that the PC9X handler does not allow are skipped, together with their whole
             // subtree.
             if (cmd.Requester.Om.Pc9x != null && !cmd.Requester.Om.Pc9x.CanPublishProjection(node)) return;
-            // This node is always included, and other nodes only when they are ready and are not
+            // This node is always included, and other PCxx nodes only when they are not
             // the peer being sent to, so the peer is never told about itself.
-            if (node.ConnectState == ConnectStateType.ReadyForNodeUser && node.Call != cmd.Requester.Call ||
+            if (node.ConnectState == ConnectStateType.PcxxNode && node.Call != cmd.Requester.Call ||
                 node.Id == cmd.Requester.Om.ThisNode.Id)
             {
                 // This node needs to know the call of the client node that this node is talking to
@@ -122,11 +121,11 @@ namespace ArcEngine.ArcCmds.Node.Pc
                 // Users that cannot be published or are inactive are left out, including a user
                 // that is logging in but not yet signed in.
                 if (cmd.Requester.Om.Pc9x != null && !cmd.Requester.Om.Pc9x.CanPublishProjection(user.Value)
-                    || user.Value.ConnectState == ConnectStateType.LoggingIn && !user.Value.SignedIn
-                    || user.Value.ConnectState != ConnectStateType.Connected
-                    && user.Value.ConnectState != ConnectStateType.Connecting
-                    && user.Value.ConnectState != ConnectStateType.LoggedIn
-                    && user.Value.ConnectState != ConnectStateType.LoggingIn) continue;
+                    || !user.Value.SignedIn
+                    || user.Value.ConnectState != ConnectStateType.TelnetUser
+                    && user.Value.ConnectState != ConnectStateType.ArxClient
+                    && user.Value.ConnectState != ConnectStateType.AgwBpqUser
+                    && user.Value.ConnectState != ConnectStateType.PcxxUser) continue;
 
                 nodestr += user.Value.CallAndHere + "^";
                 if (nodestr.Length > MaxMsgLength)
@@ -195,9 +194,10 @@ namespace ArcEngine.ArcCmds.Node.Pc
         {
             // Only users attached directly to this node cause a PC17; remote users do not.
             if (disconnectingUserObj.Parent.Id != disconnectingUserObj.Om.ThisNode.Id) return;
-            // The disconnect is announced only for users that were logged in or were logging in.
-            if (disconnectingUserObj.ConnectState == ConnectStateType.LoggedIn
-                || disconnectingUserObj.ConnectState == ConnectStateType.LoggingIn)
+            // The disconnect is announced only for local Telnet, ARC6 client and AGW/BPQ users.
+            if (disconnectingUserObj.ConnectState == ConnectStateType.TelnetUser
+                || disconnectingUserObj.ConnectState == ConnectStateType.ArxClient
+                || disconnectingUserObj.ConnectState == ConnectStateType.AgwBpqUser)
             {
                 // PC17^Callsign^Node^Hop^
                 string pc17 = "PC17^" + disconnectingUserObj.Call + "^" + disconnectingUserObj.Parent.Call + "^"

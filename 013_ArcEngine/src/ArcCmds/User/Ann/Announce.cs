@@ -1,8 +1,6 @@
 using System;
 using System.Text.RegularExpressions;
 using ArcShared.ArcUtils;
-using ArcExtensions;
-using ArcEngine.Struct;
 
 namespace ArcEngine.ArcCmds.User.Ann
 {
@@ -224,7 +222,7 @@ namespace ArcEngine.ArcCmds.User.Ann
             // user cache if a later command saves the record.
             cmd.Tx.DistroType = DistroType.ToRequester;
             cmd.Requester.Cfg.Ann.Filter = string.Empty;
-            cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.FILTER;
+            cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.Filter;
             cmd.Requester.Cfg.Ann.Output = ArcShared.ArcCfg.OutputType.On;
             // The count default of 20 is fixed here and is not checked against the server maximum
             // that SetAnnCount applies.
@@ -380,7 +378,7 @@ namespace ArcEngine.ArcCmds.User.Ann
                     {
                         case "OPEN":
                             {
-                                cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.OPEN;
+                                cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.Open;
                                 cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                                 cmd.Tx.Msg.Add("Announce mode set to: OPEN");
                                 pub.Process(cmd);
@@ -388,7 +386,7 @@ namespace ArcEngine.ArcCmds.User.Ann
                             }
                         case "FILTER":
                             {
-                                cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.FILTER;
+                                cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.Filter;
                                 cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                                 cmd.Tx.Msg.Add("Announce mode set to: FILTER");
                                 pub.Process(cmd);
@@ -396,7 +394,7 @@ namespace ArcEngine.ArcCmds.User.Ann
                             }
                         case "DEBUG":
                             {
-                                cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.DEBUG;
+                                cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.Debug;
                                 cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                                 cmd.Tx.Msg.Add("Announce mode set to: DEBUG");
                                 pub.Process(cmd);

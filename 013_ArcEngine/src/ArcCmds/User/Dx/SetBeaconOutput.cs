@@ -1,4 +1,3 @@
-using ArcEngine.Interface;
 using System;
 
 namespace ArcEngine.ArcCmds.User.Dx

@@ -1,6 +1,5 @@
 using System;
 using ArcEngine.ArcCmds.Publish;
-using ArcEngine.Interface;
 using ArcInterfaces;
 using ArcShared.ArcCfg;
 

@@ -1,4 +1,3 @@
-using ArcEngine.Interface;
 using ArcShared;
 using ArcShared.ArcCfg;
 

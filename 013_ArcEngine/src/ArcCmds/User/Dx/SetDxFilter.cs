@@ -1,5 +1,4 @@
 using ArcEngine.ArcCaches;
-using ArcEngine.Interface;
 using ArcShared.ArcUtils;
 using System;
 using System.Linq;
@@ -48,12 +47,12 @@ namespace ArcEngine.ArcCmds.User.Dx
           if (useSavedDefault)
           {
             // The default comes from the server config entry matching the listener's Id and of
-            // type Arc; a non-server connection yields null and is treated as having no default.
+            // type Telnet; a non-server connection yields null and is treated as having no default.
             ArcShared.ServerIoCfg? incoming = cmd.Requester.Io?.IoCfg as ArcShared.ServerIoCfg;
             ArcShared.ServerIoCfg? ioCfg = incoming is null ? null :
               cmd.Requester.Om.ArcServerCfg.IoDevices.Server.List
                 .FirstOrDefault(item => item.Id == incoming.Id &&
-                  item.Type == ArcInterfaces.Io.ServerIoType.Arc);
+                  item.Type == ArcInterfaces.Io.ServerIoType.Telnet);
             filter = ioCfg?.DefaultDxFilter;
             // Blank or whitespace defaults return early, before any change to the requester's
             // filter.

@@ -1,4 +1,3 @@
-using ArcEngine.Interface;
 using System;
 using ArcShared.ArcCfg;
 

@@ -1,5 +1,4 @@
 using ArcEngine.ArcCmds.Publish;
-using ArcEngine.Interface;
 using System;
 using ArcShared.ArcCfg;
 

@@ -1,4 +1,3 @@
-using ArcEngine.Interface;
 
 namespace ArcEngine.ArcCmds.User.Dx
 {

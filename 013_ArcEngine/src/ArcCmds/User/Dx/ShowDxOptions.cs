@@ -62,11 +62,11 @@ namespace ArcEngine.ArcCmds.User.Dx
                     msg += "AR17";
                     break;
 
-                case OutputType.OFF:
+                case OutputType.Off:
                     msg += "OFF";
                     break;
 
-                case OutputType.ON:
+                case OutputType.On:
                     msg += "ON";
                     break;
 
@@ -87,19 +87,19 @@ namespace ArcEngine.ArcCmds.User.Dx
 
             switch (cmd.Requester.Cfg.Dx.Mode)
             {
-                case DxModeType.OPEN:
+                case DxModeType.Open:
                     msg += "OPEN";
                     break;
 
-                case DxModeType.FILTER:
+                case DxModeType.Filter:
                     msg += "FILTER";
                     break;
 
-                case DxModeType.NEEDS:
+                case DxModeType.Needs:
                     msg += "NEEDS";
                     break;
 
-                case DxModeType.DEBUG:
+                case DxModeType.Debug:
                     msg += "DEBUG";
                     break;
 

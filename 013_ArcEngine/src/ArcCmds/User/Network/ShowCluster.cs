@@ -30,8 +30,8 @@ namespace ArcEngine.ArcCmds.User.Network
         {
           if (node.Value.SignedIn)
           {
-            if (node.Value.ConnectState == ArcInterfaces.ConnectStateType.NodeState ||
-              node.Value.ConnectState == ArcInterfaces.ConnectStateType.NodeConnect)
+            if (node.Value.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode ||
+              node.Value.ConnectState == ArcInterfaces.ConnectStateType.ArxNode)
             {
               nodeList.Add(node.Value);
             }
@@ -42,8 +42,9 @@ namespace ArcEngine.ArcCmds.User.Network
           {
             if (node2.Value.SignedIn)
             {
-              if (node2.Value.ConnectState == ArcInterfaces.ConnectStateType.NodeState ||
-                node2.Value.ConnectState == ArcInterfaces.ConnectStateType.NodeConnect)
+              if (node2.Value.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode ||
+                node2.Value.ConnectState == ArcInterfaces.ConnectStateType.ArxNode ||
+                node2.Value.ConnectState == ArcInterfaces.ConnectStateType.Pc92Node)
               {
                 nodeList.Add(node2.Value);
               }
@@ -75,10 +76,11 @@ namespace ArcEngine.ArcCmds.User.Network
       {
         if (user.Value.SignedIn)
         {
-          if (user.Value.ConnectState == ArcInterfaces.ConnectStateType.SignOnConnect ||
-            user.Value.ConnectState == ArcInterfaces.ConnectStateType.SignedOn ||
-            user.Value.ConnectState == ArcInterfaces.ConnectStateType.Registered ||
-            user.Value.ConnectState == ArcInterfaces.ConnectStateType.HttpConnect)
+          if (user.Value.ConnectState == ArcInterfaces.ConnectStateType.TelnetUser ||
+            user.Value.ConnectState == ArcInterfaces.ConnectStateType.ArxClient ||
+            user.Value.ConnectState == ArcInterfaces.ConnectStateType.AgwBpqUser ||
+            user.Value.ConnectState == ArcInterfaces.ConnectStateType.PcxxUser ||
+            user.Value.ConnectState == ArcInterfaces.ConnectStateType.Pc92User)
           {
             nodeList.Add(user.Value);
           }

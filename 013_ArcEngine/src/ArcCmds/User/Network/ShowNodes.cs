@@ -40,8 +40,8 @@ namespace ArcEngine.ArcCmds.User.Network
       {
         ambiguousPeers = om.ThisNode.ArcConnects.Values
           .Where(c => c.SignedIn && c.IsVisible && c.Io != null && c.Io.IsConnected &&
-                      (c.ConnectState == ArcInterfaces.ConnectStateType.NodeConnect ||
-                       c.ConnectState == ArcInterfaces.ConnectStateType.NodeState))
+                      (c.ConnectState == ArcInterfaces.ConnectStateType.ArxNode ||
+                       c.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode))
           .Select(c => c.Call).ToArray();
         reachability = new System.Collections.Generic.Dictionary<string,string[]>(System.StringComparer.Ordinal);
         complete = true;

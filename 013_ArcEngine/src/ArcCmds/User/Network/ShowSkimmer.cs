@@ -45,7 +45,7 @@ namespace ArcEngine.ArcCmds.User.Network
                 cmd.Tx.Msg.Add(" Call      FreqQSY%  TotCnt   ?Cnt  ValidCnt  QsyCnt BustCnt");
 
                 //add arc id to request if connected to non-user instance (call+ssid)
-                if (cmd.Requester.ConnectState != ConnectStateType.User)
+                if (cmd.Requester.ConnectState != ConnectStateType.TelnetUser)
                 {
                     cmd.Tx.Msg.Add(UtilsString.GetArcId(cmd.Requester.Call, cmd.Requester.Om.ThisNode.Call));
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using ArcEngine.ArcCmds.Publish;
-using ArcEngine.Interface;
 using ArcInterfaces;
 using ArcEngine.ArcObjs;
 
@@ -43,11 +42,11 @@ namespace ArcEngine.ArcCmds.User.Network
             var users = new List<string>();
             foreach (KeyValuePair<Guid, ArcEngine.ArcObjs.ArcConnect> kvp in cmd.Requester.Om.ThisNode.ArcConnects)
             {
-                // Configured and Outbound connections are listed even when not visible. Connected
-                // ones are listed only when visible.
-                if ((kvp.Value.IsVisible && kvp.Value.ConnectState == ConnectStateType.Connected) ||
-                    (kvp.Value.ConnectState == ConnectStateType.Configured ||
-                     kvp.Value.ConnectState == ConnectStateType.Outbound))
+                // AGW/BPQ and ARC6 client users are listed even when not visible. Telnet users are
+                // listed only when visible.
+                if ((kvp.Value.IsVisible && kvp.Value.ConnectState == ConnectStateType.TelnetUser) ||
+                    (kvp.Value.ConnectState == ConnectStateType.AgwBpqUser ||
+                     kvp.Value.ConnectState == ConnectStateType.ArxClient))
                 {
                     // Filter lines are sent unsorted, in dictionary order. The continue keeps
                     // these users out of the name grid.

@@ -1,6 +1,7 @@
 using System;
 using ArcEngine.ArcCmds.Publish;
 using ArcShared;
+using ArcShared.ArcUtils;
 
 namespace ArcEngine.ArcCmds.User.Operating
 {

@@ -49,7 +49,7 @@ namespace ArcEngine.ArcCmds.User.Operating
             }
 
             //add arc id to request if connected to non-user instance (call+ssid)
-            if (cmd.Requester.ConnectState != ConnectStateType.User)
+            if (cmd.Requester.ConnectState != ConnectStateType.TelnetUser)
             {
                 cmd.Tx.Msg.Add(UtilsString.GetArcId(cmd.Requester.Call, cmd.Requester.Om.ThisNode.Call));
             }

@@ -5,7 +5,6 @@ using ArcEngine.ArcObjs;
 using ArcInterfaces;
 using ArcShared;
 using ArcShared.ArcUtils;
-using ArcShared.SeHelpers;
 
 namespace ArcEngine.ArcCmds.User.Operating
 {

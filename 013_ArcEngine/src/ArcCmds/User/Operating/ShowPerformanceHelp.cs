@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using ArcEngine.ArcCmds.Publish;
 using ArcShared;
-using ArcShared.SeHelpers;
  
 namespace ArcEngine.ArcCmds.User.Operating 
 { 

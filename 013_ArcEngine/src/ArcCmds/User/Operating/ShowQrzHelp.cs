@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using ArcEngine.ArcCmds.Publish;
 using ArcEngine.ArcIo.Arc4;
-using ArcEngine.ArcIo.Arc4.V4NodeParser;
 using HtmlAgilityPack;
 using log4net;
 

@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using ArcEngine.ArcCmds.Publish;
 using ArcShared.ArcUtils;
-using ArcShared.SeHelpers;
 using log4net;
 
 namespace ArcEngine.ArcCmds.User.Operating

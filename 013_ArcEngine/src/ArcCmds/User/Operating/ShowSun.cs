@@ -5,7 +5,6 @@ using ArcEngine.ArcCmds.User.Station;
 using ArcEngine.ArcObjs;
 using ArcShared;
 using ArcShared.ArcUtils;
-using ArcShared.SeHelpers;
 
 namespace ArcEngine.ArcCmds.User.Operating
 {

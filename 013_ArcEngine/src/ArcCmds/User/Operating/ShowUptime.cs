@@ -1,6 +1,5 @@
 using System;
 using ArcEngine.ArcCmds.Publish;
-using ArcShared.SeHelpers;
 
 namespace ArcEngine.ArcCmds.User.Operating
 {

@@ -2,7 +2,6 @@ using System;
 using ArcEngine.ArcCmds.Publish;
 using ArcShared;
 using ArcShared.ArcUtils;
-using ArcShared.SeHelpers;
 
 namespace ArcEngine.ArcCmds.User.Operating
 {

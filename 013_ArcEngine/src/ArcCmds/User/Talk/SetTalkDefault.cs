@@ -9,7 +9,7 @@ public sealed class SetTalkDefault:IArcCmd
   public void Exec(NodeUserCmd cmd)
   {
     cmd.Tx.DistroType = DistroType.ToRequester;
-    cmd.Requester.Cfg.Talk.Output = OutputType.User;
+    cmd.Requester.Cfg.Talk.Output = OutputType.On;
     cmd.Requester.Cfg.Talk.NmbrSpots = 10;
     cmd.Tx.Msg.Add("Talk configuration set to factory default settings.");
 

@@ -43,7 +43,7 @@ public sealed class SetTalkOutput : IArcCmd
         return;
       }
 
-      cmd.Requester.Cfg.Talk.Output = value == "ON" ? OutputType.User : OutputType.Off;
+      cmd.Requester.Cfg.Talk.Output = value == "ON" ? OutputType.On : OutputType.Off;
       cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
       cmd.Tx.Msg.Add("Talk output set to: " + value);
       new Publisher().Process(cmd);

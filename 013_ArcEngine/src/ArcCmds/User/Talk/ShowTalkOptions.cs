@@ -49,7 +49,7 @@ public sealed class ShowTalkOptions:IArcCmd
       case OutputType.Off:
         mode += "OFF";
         break;
-      case OutputType.User:
+      case OutputType.On:
         mode += "USER";
         break;
     }

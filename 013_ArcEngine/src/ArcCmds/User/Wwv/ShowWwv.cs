@@ -3,7 +3,6 @@ using System;
 using System.Data;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using ArcEngine.Interface;
 
 namespace ArcEngine.ArcCmds.User.Wwv
 {

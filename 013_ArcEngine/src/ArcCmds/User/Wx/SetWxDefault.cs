@@ -10,8 +10,8 @@ public sealed class SetWxDefault:IArcCmd
   {
     cmd.Tx.DistroType = DistroType.ToRequester;
     cmd.Requester.Cfg.Wx.Filter = string.Empty;
-    cmd.Requester.Cfg.Wx.Mode = ModeType.Off;
-    cmd.Requester.Cfg.Wx.Output = OutputType.User;
+    cmd.Requester.Cfg.Wx.Mode = ModeType.Open;
+    cmd.Requester.Cfg.Wx.Output = OutputType.On;
     cmd.Requester.Cfg.Wx.NmbrSpots = 10;
     cmd.Tx.Msg.Add("WX configuration set to factory default settings.");
 

@@ -36,7 +36,7 @@ public sealed class SetWxFilter:IArcCmd
                 cmd.Requester.Om.Caches.Wx.DataSet.Tables[0],
                 cmd.Rx.GetRawMsgEnd(3),
                 cmd.Requester.Call,
-                ArcShared.ArcUtils.SqlFilterType.Where,
+                ArcShared.ArcUtils.SqlFilterType.WhereClause,
                 out var cmdMsgSql,
                 out var filterError,
                 out var operatorNormalized))
