@@ -5,10 +5,12 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Windows.Forms;
-using ArcShared;
+using ArcUtils = ArcShared.ArcUtils;
 
 namespace Arc6Upgrade
 {
+    // The records built are the fuller copies in 005 InstanceCatalog.cs (shared Arc6Upgrade library).
+#if INSTANCE_MAINTENANCE_OWN_RECORDS
     /// <summary>
     /// This is an instance registration as read from the catalog. StorageId is null until the data
     /// has moved to ProgramData.
@@ -63,6 +65,7 @@ namespace Arc6Upgrade
         public InstanceRecord Previous { get; set; }
     }
 
+#endif
     /// <summary>
     /// Exit code 0 means success. Exit code 2 means any failure, reported on standard error or in a
     /// dialog depending on the mode.
@@ -82,19 +85,19 @@ namespace Arc6Upgrade
                 }
                 if (args.Length == 3 && args[0] == "--set-gc")
                 {
-                    InstanceRecord record = InstanceCatalog.Read(args[1]);
+                    InstanceRecord gcRecord = InstanceCatalog.Read(args[1]);
                     // Changing the runtime mode is refused while any removal or registration is
                     // still pending for this instance.
-                    if (record.Removed || InstanceCatalog.PendingRemoval(record) != null || InstanceCatalog.PendingRegistration(record.Installation) != null)
+                    if (gcRecord.Removed || InstanceCatalog.PendingRemoval(gcRecord) != null || InstanceCatalog.PendingRegistration(gcRecord.Installation) != null)
                         throw new InvalidOperationException("Finish the existing instance maintenance operation before changing the runtime mode.");
-                    InstanceCatalog.AssertRegistrationOwner(record);
+                    InstanceCatalog.AssertRegistrationOwner(gcRecord);
                     bool server;
                     // The mode word is matched case-insensitively. Anything other than server or
                     // workstation is rejected before the file is touched.
                     if (string.Equals(args[2], "server", StringComparison.OrdinalIgnoreCase)) server = true;
                     else if (string.Equals(args[2], "workstation", StringComparison.OrdinalIgnoreCase)) server = false;
                     else throw new ArgumentException("The garbage collection mode must be workstation or server.");
-                    RuntimeGcConfiguration.Write(InstanceCatalog.OwnedPath(record.Installation, "ArcServer.exe.config"), server);
+                    RuntimeGcConfiguration.Write(InstanceCatalog.OwnedPath(gcRecord.Installation, "ArcServer.exe.config"), server);
                     return 0;
                 }
                 if (args.Length == 2 && args[0] == "--refresh-restored-version")

@@ -91,7 +91,7 @@ namespace Arc6Upgrade
                 // folder name itself, and the drive-letter check below accepts only paths like
                 // "C:\x". UNC paths and bare drive roots go to review.
                 string full = Path.GetFullPath(installation).TrimEnd('\\');
-                if (full.Length < 3 || full[1] != ':' || full[2] != '\\') return State("REVIEW", "Select a local installation directory.");
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT ? (full.Length < 3 || full[1] != ':' || full[2] != '\\') : full.Length < 2) return State("REVIEW", "Select a local installation directory.");
                 // Maintenance records sit beside the installation, not inside it. For "C:\Arc"
                 // they are in "C:\Arc.ARC6-maintenance", so they survive removal of the program
                 // folder.

@@ -65,7 +65,7 @@ static class UpgradeHeadless
                 if (!File.Exists(Path.Combine(record.Installation, "ArcServer.exe"))) throw new FileNotFoundException("The installed program is missing.");
                 if (args[0] == "--start-new")
                 {
-                    using (var active = InstanceProcessControl.Find(record.Installation)) if (active != null) throw new InvalidOperationException("This instance is already running.");
+                    using (var active = InstanceProcessControl.Find(record.Installation, null)) if (active != null) throw new InvalidOperationException("This instance is already running.");
                     Process.Start(new ProcessStartInfo(Path.Combine(record.Installation, "ArcServer.exe")) { UseShellExecute = false, WorkingDirectory = record.Installation });
                 }
                 return 0;

@@ -20,7 +20,6 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml;
-using ArcEngine.ArcNetworking;
 using ArcEngine.ArcServerConfig;
 using ArcEngine.ArcServerConfig.Caches;
 using ArcShared.ArcUtils;
@@ -44,8 +43,8 @@ namespace Arc6Upgrade {
                         CleanInstallPlan contextPlan=Json.Deserialize<CleanInstallPlan>(File.ReadAllText(args[2]));
                         // A plan file supplies only the operator account, resolved to a SID. The
                         // rest of the record stays new.
-                        SecurityIdentifier inheritedSid=(SecurityIdentifier)new NTAccount(contextPlan.OperatorAccount).Translate(typeof(SecurityIdentifier));
-                        record=new InstanceRecord{OperatorSid=inheritedSid.Value};
+                        SecurityIdentifier inheritedSid=Environment.OSVersion.Platform!=PlatformID.Win32NT ? null : (SecurityIdentifier)new NTAccount(contextPlan.OperatorAccount).Translate(typeof(SecurityIdentifier));
+                        record=new InstanceRecord{OperatorSid=inheritedSid==null ? null : inheritedSid.Value};
                     } else if (InstanceCatalog.PendingRegistration(args[1])!=null) record=InstanceCatalog.PendingRegistration(args[1]);
                     else if (File.Exists(Path.Combine(InstanceCatalog.Control(args[1]),"instance.json"))) record=InstanceCatalog.Read(args[1]);
                     else record=new InstanceRecord();
@@ -151,7 +150,7 @@ namespace Arc6Upgrade {
             // After trimming, a drive root such as "C:" is three characters or fewer and fails
             // here. So does a UNC path, because its second character is not a colon. "C:\ARC"
             // passes with length 6.
-            if(full.Length<4 || full[1]!=':' || full[2]!='\\') throw new InvalidDataException("Select a local directory below a drive root.");
+            if(Environment.OSVersion.Platform==PlatformID.Win32NT ? (full.Length<4 || full[1]!=':' || full[2]!='\\') : full.Length<2) throw new InvalidDataException("Select a local directory below a drive root.");
             RejectLinks(full);
             // A directory is usable only if it is absent or empty, is not a file, and has no
             // maintenance sibling left by a retained instance unless that instance can start
@@ -202,14 +201,14 @@ namespace Arc6Upgrade {
             // The data folder must not already exist, so an existing node's data is never
             // overwritten.
             InstanceCatalog.RejectLinks(final.InstanceRoot); RequireAvailableData(final);
-            SecurityIdentifier sid=(SecurityIdentifier)new NTAccount(plan.OperatorAccount).Translate(typeof(SecurityIdentifier));
+            SecurityIdentifier sid=Environment.OSVersion.Platform!=PlatformID.Win32NT ? null : (SecurityIdentifier)new NTAccount(plan.OperatorAccount).Translate(typeof(SecurityIdentifier));
             // Refuses broad principals: Everyone, Authenticated Users, Users, Administrators and
             // LocalSystem. The data folder must grant Modify to one individual account.
-            if(new[]{"S-1-1-0","S-1-5-11","S-1-5-32-545","S-1-5-32-544","S-1-5-18"}.Contains(sid.Value)) throw new ArgumentException("Choose the individual Windows account that will run this node.");
+            if(sid!=null && new[]{"S-1-1-0","S-1-5-11","S-1-5-32-545","S-1-5-32-544","S-1-5-18"}.Contains(sid.Value)) throw new ArgumentException("Choose the individual Windows account that will run this node.");
             // Both staging folders get fresh Guid suffixes. This keeps concurrent or retried
             // installs from colliding, and the real names never exist until publishing.
             string staging=target+".clean-"+Guid.NewGuid().ToString("N"), dataStaging=final.InstanceRoot+".clean-"+Guid.NewGuid().ToString("N");
-            Directory.CreateDirectory(staging); Directory.CreateDirectory(dataStaging); InstanceCatalog.Permissions(staging,null,false); InstanceCatalog.Permissions(dataStaging,sid.Value,true);
+            Directory.CreateDirectory(staging); Directory.CreateDirectory(dataStaging); InstanceCatalog.Permissions(staging,null,false); InstanceCatalog.Permissions(dataStaging,sid==null ? null : sid.Value,true);
             Console.WriteLine("STAGE|Preparing program files and isolated instance data");
             try {
                 foreach(CleanPayloadFile file in payload) { string dataRelative=DataRelative(file.Path), destination=dataRelative==null ? PayloadPath(staging,file.Path) : PayloadPath(dataStaging,dataRelative); Directory.CreateDirectory(Path.GetDirectoryName(destination)); InstanceCatalog.CopyVerifiedPayload(PayloadPath(defaults,file.Path),destination,file.SHA256); }
@@ -309,7 +308,7 @@ namespace Arc6Upgrade {
             installation=InstanceCatalog.LocalPath(installation);
             using(InstallationLease.AcquireForMaintenance(installation)) {
                 // Registration needs the instance to be stopped as well as the lease to be held.
-                using(Process owner=InstanceProcessControl.Find(installation)) { if(owner!=null) throw new InvalidOperationException("Stop this selected instance before registering maintenance."); }
+                using(Process owner=InstanceProcessControl.Find(installation,null)) { if(owner!=null) throw new InvalidOperationException("Stop this selected instance before registering maintenance."); }
                 // Identity is the authority for registration and therefore for whether
                 // Settings may manage this installation. A data folder can narrow the
                 // support level, but it must never make an identity-less server eligible.
@@ -362,7 +361,7 @@ namespace Arc6Upgrade {
                 if(shortcutChoices.Length==7) { record.StartMenuScope=shortcutChoices[4]=='O'?"Operator":"AllUsers"; record.DesktopScope=shortcutChoices[6]=='O'?"Operator":"AllUsers"; }
                 record.CreateStartMenu=shortcutChoices[0]=='1'; record.CreateDesktop=shortcutChoices[2]=='1';
             }
-            if(paths.UsesProgramData) {
+            if(paths.UsesProgramData && Environment.OSVersion.Platform==PlatformID.Win32NT) {
                 AuthorizationRuleCollection rules=Directory.GetAccessControl(paths.InstanceRoot).GetAccessRules(true,false,typeof(SecurityIdentifier));
                 // Take explicit Allow rules granting full Modify, excluding the broad built-in
                 // principals refused at install time.

@@ -74,6 +74,8 @@ namespace Arc6Upgrade
             string root = System.IO.Path.GetFullPath(installation).TrimEnd('\\');
             string expected = System.IO.Path.Combine(root, "ArcServer.exe");
             System.Diagnostics.Process selected = null;
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) selected = FindByCommandLine(expected);
+            else
             using (System.Management.ManagementObjectSearcher search = new System.Management.ManagementObjectSearcher(
                 "SELECT ProcessId, ExecutablePath FROM Win32_Process WHERE Name='ArcServer.exe'"))
             using (System.Management.ManagementObjectCollection rows = search.Get())
@@ -116,6 +118,32 @@ namespace Arc6Upgrade
                     selected.Dispose();
                     throw new InvalidOperationException("A different process now runs from the bound installation. Stop it manually; Setup will not close it automatically.");
                 }
+            }
+            return selected;
+        }
+
+        /// <summary>
+        /// Off Windows there is no WMI; the runtime host starts ArcServer.exe with its full path as
+        /// a command-line argument, read here from /proc. Two matches are refused as with WMI.
+        /// </summary>
+        private static System.Diagnostics.Process FindByCommandLine(string expected)
+        {
+            System.Diagnostics.Process selected = null;
+            foreach (string directory in System.IO.Directory.GetDirectories("/proc"))
+            {
+                int candidateId;
+                if (!int.TryParse(System.IO.Path.GetFileName(directory), out candidateId)) continue;
+                string[] words;
+                try { words = System.IO.File.ReadAllText(System.IO.Path.Combine(directory, "cmdline")).Split('\0'); }
+                catch (System.IO.IOException) { continue; }
+                catch (UnauthorizedAccessException) { continue; }
+                if (!Array.Exists(words, word => string.Equals(word, expected, StringComparison.OrdinalIgnoreCase))) continue;
+                System.Diagnostics.Process candidate;
+                try { candidate = System.Diagnostics.Process.GetProcessById(candidateId); }
+                catch (ArgumentException) { continue; }
+                if (selected != null) { candidate.Dispose(); selected.Dispose();
+                    throw new InvalidOperationException("More than one process is running from this installation; stop them manually."); }
+                selected = candidate;
             }
             return selected;
         }

@@ -87,11 +87,16 @@ namespace ArcEngine.Api
         }
         public void Start()
         {
-            listener.TimeoutManager.HeaderWait = TimeSpan.FromSeconds(5);
-            listener.TimeoutManager.IdleConnection = TimeSpan.FromSeconds(5);
-            listener.TimeoutManager.EntityBody = TimeSpan.FromSeconds(5);
-            listener.TimeoutManager.DrainEntityBody = TimeSpan.FromSeconds(1);
-            listener.TimeoutManager.RequestQueue = TimeSpan.FromSeconds(5);
+            // Mono's HttpListener has no TimeoutManager (it throws NotImplementedException); off
+            // Windows the per-request 5-second abort timer in Serve is the only bound.
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                listener.TimeoutManager.HeaderWait = TimeSpan.FromSeconds(5);
+                listener.TimeoutManager.IdleConnection = TimeSpan.FromSeconds(5);
+                listener.TimeoutManager.EntityBody = TimeSpan.FromSeconds(5);
+                listener.TimeoutManager.DrainEntityBody = TimeSpan.FromSeconds(1);
+                listener.TimeoutManager.RequestQueue = TimeSpan.FromSeconds(5);
+            }
             listener.Start();
             for (int i = 0; i < 4; i++)
             {

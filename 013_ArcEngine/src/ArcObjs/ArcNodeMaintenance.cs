@@ -73,10 +73,10 @@ namespace ArcEngine.ArcObjs
             Step("log file retention", () => LogFileMaintenance.ScrubLogs(cfg));
             if (!RecoveryRuntime.IsOffline)
             {
-                Step("CTY dataset", DownloadCty);
+                Step("CTY dataset", () => DownloadCty(cfg));
                 foreach (var dataset in Datasets)
                 {
-                    Step(dataset[0] + " dataset", () => DownloadDataset(dataset[0], dataset[1]));
+                    Step(dataset[0] + " dataset", () => DownloadDataset(cfg, dataset[0], dataset[1]));
                 }
                 if (refreshCallbook)
                 {
@@ -106,9 +106,9 @@ namespace ArcEngine.ArcObjs
             }
         }
 
-        private void DownloadCty()
+        internal static void DownloadCty(ArcServerConfig.ArcServerCfg cfg)
         {
-            var cty = om.ArcServerCfg.Caches.Cty;
+            var cty = cfg.Caches.Cty;
             if (!cty.AutoDownload || string.IsNullOrWhiteSpace(cty.Url))
             {
                 return;
@@ -125,13 +125,13 @@ namespace ArcEngine.ArcObjs
         /// swaps it into the setup folder, keeping the old file as .previous. The legacy IP
         /// lockout list is no longer downloaded once IP rules have moved into Security.
         /// </summary>
-        private void DownloadDataset(string name, string file)
+        internal static void DownloadDataset(ArcServerConfig.ArcServerCfg cfg, string name, string file)
         {
-            if (name == "IpLockout" && om.ArcServerCfg.Security.LegacyIpMigrationRevision >= 1)
+            if (name == "IpLockout" && cfg.Security.LegacyIpMigrationRevision >= 1)
             {
                 return;
             }
-            var settings = typeof(ArcServerConfig.Caches.CacheCfgManager).GetProperty(name)?.GetValue(om.ArcServerCfg.Caches, null);
+            var settings = typeof(ArcServerConfig.Caches.CacheCfgManager).GetProperty(name)?.GetValue(cfg.Caches, null);
             if (settings == null)
             {
                 return;

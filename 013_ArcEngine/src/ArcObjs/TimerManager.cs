@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using ArcEngine.ArcDatabase.Sqlite;
 using ArcShared.ArcUtils;
 using log4net;
 using Timer = System.Threading.Timer;
@@ -13,7 +14,8 @@ namespace ArcEngine.ArcObjs
     /// The engine's periodic work. Every 10 seconds: unsigned Telnet logins older than a minute
     /// are dropped and idle links get their keep-alive. Every minute: the DX rate window moves
     /// on, the skimmer tables age, managed IP feeds are refreshed when due and the daily maintenance is queued at the
-    /// configured UTC time. Every 10 minutes the history caches are written and trimmed.
+    /// configured UTC time. Every 10 minutes the history caches are written and trimmed; between
+    /// those, the history write-behind saves admitted rows every 10 seconds.
     /// Offline recovery runs no downloads and no maintenance. Maintenance jobs run one at a time
     /// through QueueExclusiveMaintenance.
     /// </summary>
@@ -25,6 +27,7 @@ namespace ArcEngine.ArcObjs
         private readonly object timerGate = new object();
         private Timer fastTimer;
         private Timer minuteTimer;
+        private HistoryFlushCoordinator historyFlush;
         private int fastRunning;
         private int minuteRunning;
         private int maintenanceBusy;
@@ -42,6 +45,7 @@ namespace ArcEngine.ArcObjs
             // A start after today's maintenance time waits for tomorrow's run.
             lastScheduledDay = now >= ScheduledTime(now) ? now.Date : now.Date.AddDays(-1);
             nextCacheMaintenance = now.AddMinutes(10);
+            historyFlush = new HistoryFlushCoordinator(FlushHistory);
             fastTimer = new Timer(FastTick, null, 10000, 10000);
             minuteTimer = new Timer(MinuteTick, null, 60000, 60000);
         }
@@ -116,6 +120,7 @@ namespace ArcEngine.ArcObjs
                 fastTimer = null;
                 minuteTimer = null;
             }
+            Interlocked.Exchange(ref historyFlush, null)?.Dispose();
             var wait = Stopwatch.StartNew();
             while (MaintenanceBusy && wait.Elapsed < TimeSpan.FromSeconds(30))
             {
@@ -229,6 +234,17 @@ namespace ArcEngine.ArcObjs
             {
                 Interlocked.Exchange(ref minuteRunning, 0);
             }
+        }
+
+        /// <summary>The write-behind: saves the rows the history caches have admitted.</summary>
+        private void FlushHistory()
+        {
+            om.Caches.Dx.SaveToDb();
+            om.Caches.Ann.SaveToDb();
+            om.Caches.Wx.SaveToDb();
+            om.Caches.Wwv.SaveToDb();
+            om.Caches.Wcy.SaveToDb();
+            om.Caches.Log.SaveToDb();
         }
 
         /// <summary>Writes pending history rows and trims the in-memory caches.</summary>

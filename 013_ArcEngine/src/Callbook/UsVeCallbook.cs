@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using ArcEngine.ArcCaches;
 using ArcInterfaces;
 using ArcShared.ArcUtils;
 using log4net;
@@ -66,7 +67,7 @@ namespace ArcEngine.Callbook
                     CallbookFileActivation.Recover(_directory);
                     CallbookFileActivation.EnsureCurrentIndexes(_directory);
                     CallbookFileActivation.Validate(_directory);
-                    var us = new UsCallbook(ObjectManager.Instance?.Caches?.CallBookExt, _directory);
+                    var us = new UsCallbook(new CallBookExtCache(), _directory);
                     var ve = new VeCallbook(_directory, true);
                     us.Load();
                     ve.Load();

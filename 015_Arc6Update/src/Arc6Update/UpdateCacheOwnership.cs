@@ -12,7 +12,9 @@ namespace Arc6Update {
   /// Per-user cache under LocalApplicationData, so each account has its own Updates folder.
   /// </summary>
   internal static string CacheBase { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AR-Cluster", "Updates"); } }
-  internal static string CurrentSid { get { return WindowsIdentity.GetCurrent().User.Value; } }
+  internal static string CurrentSid { get { return Environment.OSVersion.Platform != PlatformID.Win32NT ? UnixAccountSid() : WindowsIdentity.GetCurrent().User.Value; } }
+  // Off Windows there are no account SIDs; the process uid in the S-1-22-1 (Unix user) form stands for the account.
+  private static string UnixAccountSid() {foreach(var line in File.ReadAllLines("/proc/self/status"))if(line.StartsWith("Uid:",StringComparison.Ordinal))return "S-1-22-1-"+line.Split(new[]{'\t',' '},StringSplitOptions.RemoveEmptyEntries)[1];throw new InvalidOperationException("The current account id is unknown.");}
   internal sealed class Receipt { internal string Root, Kit, Installation, Sid, ArchiveHash; internal Version Version; internal long ArchiveBytes; }
   private static string Canonical(string path) {
    var full=Path.GetFullPath(path).TrimEnd('\\');
