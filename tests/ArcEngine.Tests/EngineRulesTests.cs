@@ -12,6 +12,7 @@ using Xunit;
 
 namespace ArcEngine.Tests
 {
+    [Collection("ServerDataRuntime")]
     public class EngineRulesTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "arc-engine-" + Guid.NewGuid().ToString("N"));
