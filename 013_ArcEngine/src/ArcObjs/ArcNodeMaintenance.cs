@@ -121,6 +121,25 @@ namespace ArcEngine.ArcObjs
         }
 
         /// <summary>
+        /// The calls of the ARRL activity CSV (call,date,time) or of a one-call-per-line list, one
+        /// a line, as the LoTW cache reads them.
+        /// </summary>
+        private static string[] LotwCalls(string path)
+        {
+            var calls = File.ReadLines(path)
+                .Where(line => !line.StartsWith("#", StringComparison.Ordinal))
+                .Select(line => line.Split(',')[0].Trim().ToUpperInvariant())
+                .Where(call => call.Length > 0)
+                .Distinct(StringComparer.Ordinal)
+                .ToArray();
+            if (calls.Length == 0)
+            {
+                throw new InvalidDataException("LotwUsers.dat holds no callsigns.");
+            }
+            return calls;
+        }
+
+        /// <summary>
         /// Downloads one dataset whose AutoDownload is on into the download folder, checks it and
         /// swaps it into the setup folder, keeping the old file as .previous. The legacy IP
         /// lockout list is no longer downloaded once IP rules have moved into Security.
@@ -151,6 +170,10 @@ namespace ArcEngine.ArcObjs
                     return;
                 }
                 HostedDatasets.Validate(file, candidate);
+                if (name == "Lotw")
+                {
+                    File.WriteAllLines(candidate, LotwCalls(candidate));
+                }
                 if (LocalPolicyFiles.Names.Contains(name))
                 {
                     LocalPolicyFiles.Parse(name, File.ReadAllText(candidate));
