@@ -11,3 +11,4 @@ using System.Runtime.CompilerServices;
 [assembly: InternalsVisibleTo("CleanInstallHost")]
 [assembly: InternalsVisibleTo("UpdateCacheWorker")]
 [assembly: InternalsVisibleTo("InstanceMaintenance")]
+[assembly: InternalsVisibleTo("ArcEngine.Tests")]

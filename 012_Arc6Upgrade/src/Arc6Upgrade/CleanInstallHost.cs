@@ -90,6 +90,8 @@ namespace Arc6Upgrade {
                     // download. Parent the picker to the same Setup window that will own
                     // the configure wizard.
                     SetupOwnerWindow ownerWindow=new SetupOwnerWindow(args[3]);
+                    // Only Windows lets a window of another process (Setup) own these dialogs.
+                    if(Environment.OSVersion.Platform!=PlatformID.Win32NT) ownerWindow=null;
                     string callbookDirectory=InstallerCallbookCache.Choose(ownerWindow);
                     using(CleanInstallWizard wizard=new CleanInstallWizard(target,Defaults,callbookDirectory)) {
                         if(wizard.ShowDialog(ownerWindow)!=DialogResult.OK) return 1;
@@ -195,7 +197,7 @@ namespace Arc6Upgrade {
             // SQLite journal companions, a server configuration, or a licence. The allowed list is
             // negated, so only program files and reference data pass, and License.art fails even
             // though it matches none of the database suffixes.
-            if(names.Any(n=>!n.EndsWith(".sdf",StringComparison.OrdinalIgnoreCase) && !n.EndsWith(".sqlite",StringComparison.OrdinalIgnoreCase) && !n.EndsWith(".sqlite-wal",StringComparison.OrdinalIgnoreCase) && !n.EndsWith(".sqlite-shm",StringComparison.OrdinalIgnoreCase) && !n.EndsWith("ArcServerCfg.xml",StringComparison.OrdinalIgnoreCase) || n.EndsWith("License.art",StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Clean payload contains installation-specific data.");
+            if(names.Any(n=>!(!n.EndsWith(".sdf",StringComparison.OrdinalIgnoreCase) && !n.EndsWith(".sqlite",StringComparison.OrdinalIgnoreCase) && !n.EndsWith(".sqlite-wal",StringComparison.OrdinalIgnoreCase) && !n.EndsWith(".sqlite-shm",StringComparison.OrdinalIgnoreCase) && !n.EndsWith("ArcServerCfg.xml",StringComparison.OrdinalIgnoreCase)) || n.EndsWith("License.art",StringComparison.OrdinalIgnoreCase))) throw new InvalidDataException("Clean payload contains installation-specific data.");
             string call=ServerIdentity.ValidateCall(plan.Call);
             ServerDataPaths final=ServerDataPaths.ProgramData(target,ServerDataPaths.DefaultProgramDataRoot(),call);
             // The data folder must not already exist, so an existing node's data is never
@@ -271,7 +273,7 @@ namespace Arc6Upgrade {
                 foreach(CleanPayloadFile file in payload.Where(f=>DataRelative(f.Path)==null)) {
                     // This uses the same instance-data filter as a clean install, applied to
                     // program files only.
-                    if(!file.Path.EndsWith(".sdf",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith(".sqlite",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith(".sqlite-wal",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith(".sqlite-shm",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith("ArcServerCfg.xml",StringComparison.OrdinalIgnoreCase)||file.Path.EndsWith("License.art",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Reinstall payload contains instance data.");
+                    if(!(!file.Path.EndsWith(".sdf",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith(".sqlite",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith(".sqlite-wal",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith(".sqlite-shm",StringComparison.OrdinalIgnoreCase)&&!file.Path.EndsWith("ArcServerCfg.xml",StringComparison.OrdinalIgnoreCase))||file.Path.EndsWith("License.art",StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Reinstall payload contains instance data.");
                     string source=PayloadPath(Defaults,file.Path);
                     InstanceCatalog.RejectLinks(source); if(InstallerCallbookCache.Hash(source)!=file.SHA256) throw new InvalidDataException("Program payload hash mismatch.");
                     string destination=PayloadPath(staging,file.Path); Directory.CreateDirectory(Path.GetDirectoryName(destination));

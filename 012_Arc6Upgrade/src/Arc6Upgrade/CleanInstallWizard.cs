@@ -87,8 +87,8 @@ sealed class CleanInstallWizard : Form {
   plan.Draft();
   if (page == 0) {
    // The translation throws when the account does not resolve to a SID, which blocks the wizard on
-   // page 0.
-   new NTAccount(plan.OperatorAccount).Translate(typeof(SecurityIdentifier));
+   // page 0. Account names map to SIDs only on Windows; Install skips the SID elsewhere too.
+   if (Environment.OSVersion.Platform == PlatformID.Win32NT) new NTAccount(plan.OperatorAccount).Translate(typeof(SecurityIdentifier));
    CleanInstallHost.RequireAvailableData(ArcShared.ArcUtils.ServerDataPaths.ProgramData(installation, ArcShared.ArcUtils.ServerDataPaths.DefaultProgramDataRoot(), call));
   }
   // This is set after Draft, so Draft validates the plan without the cache directory.

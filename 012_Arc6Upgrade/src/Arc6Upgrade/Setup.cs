@@ -304,9 +304,15 @@ namespace Arc6Upgrade
         }
         internal static void ShowManualRestart(string installation, string reason)
         {
-            MessageBox(IntPtr.Zero, "Upgrade completed, but automatic restart could not preserve the previous Windows launch context.\r\n\r\n" + reason +
+            Show("Upgrade completed, but automatic restart could not preserve the previous Windows launch context.\r\n\r\n" + reason +
                 "\r\n\r\nStart this installation using your usual shortcut and Windows account:\r\n" + installation,
                 "AR-Cluster: manual restart required", 0x30);
+        }
+        private static void Show(string text, string caption, uint type)
+        {
+            // user32 exists only on Windows; elsewhere the Windows Forms box shows the same warning.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) System.Windows.Forms.MessageBox.Show(text, caption, System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            else MessageBox(IntPtr.Zero, text, caption, type);
         }
     }
 }
