@@ -114,7 +114,9 @@ internal sealed class MinimizeToTray : IDisposable {
 			if (minimizedPlacement != null) MainWindowPlacement.Apply(form,minimizedPlacement);
 			// Show alone does not take the window out of the minimized state. ShowWindow is called
 			// with the restore command before activating.
-			ShowWindow(form.Handle,9); form.Activate();
+			if (Environment.OSVersion.Platform!=PlatformID.Win32NT) { if (form.WindowState==FormWindowState.Minimized) form.WindowState=FormWindowState.Normal; }
+			else ShowWindow(form.Handle,9);
+			form.Activate();
 			icon.Visible = false; minimizedPlacement = null;
 		} finally { changing = false; }
 	}
@@ -323,7 +325,7 @@ internal static class SetupWindowPreference {
         // Bounds are rescaled from the saved DPI to the current one. For example, 800x600 saved at
         // 96 becomes 1200x900 at 144.
         if (saved != null && saved.Dpi>=48 && saved.Dpi<=768) {
-            double scale = (double)form.DeviceDpi/saved.Dpi;
+            double scale = (double)ControlDpi.Of(form)/saved.Dpi;
             bounds.Size = new Size((int)Math.Round(bounds.Width*scale),(int)Math.Round(bounds.Height*scale));
         }
         Rectangle work = monitor.WorkingArea;
@@ -354,8 +356,8 @@ internal static class SetupWindowPreference {
             // should be saved.
             Rectangle normal = form.WindowState==FormWindowState.Normal ? form.Bounds : form.RestoreBounds;
             var saved = new SavedSetupWindow { Bounds=normal,Monitor=Screen.FromRectangle(normal).DeviceName,
-                Maximized=form.WindowState==FormWindowState.Maximized,Dpi=form.DeviceDpi,
-                HelpHeight=Math.Max(1,(int)Math.Round(helpHeight*96.0/form.DeviceDpi)) };
+                Maximized=form.WindowState==FormWindowState.Maximized,Dpi=ControlDpi.Of(form),
+                HelpHeight=Math.Max(1,(int)Math.Round(helpHeight*96.0/ControlDpi.Of(form))) };
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             using (var stream=File.Create(temporary)) new XmlSerializer(typeof(SavedSetupWindow)).Serialize(stream,saved);
             if (File.Exists(path)) File.Replace(temporary,path,null); else File.Move(temporary,path);

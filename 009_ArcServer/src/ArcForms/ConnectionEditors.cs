@@ -6,6 +6,8 @@ using System.Drawing.Design;
 using System.Linq;
 using ArcEngine.ArcServerConfig;
 using ArcShared;
+using ArcShared.ArcUtils;
+using ArcUtils = ArcShared.ArcUtils;
 using ArcInterfaces.Io;
 using System.Windows.Forms;
 using System.Windows.Forms.Design;
@@ -39,10 +41,22 @@ namespace ArcServer.ArcForms
             var draftContext = context == null
                 ? null
                 : new ConnectionDraftContext(context, draftService, draft);
+            cancelled = false;
             var edited = base.EditValue(draftContext, draftService, draft.Working);
             // Complete receives both the acceptance flag and what the base editor returned, so a
-            // canceled dialog can fall back to the value that was passed in.
-            return draft.Complete(draftService.Accepted, edited);
+            // canceled dialog can fall back to the value that was passed in. Mono's collection
+            // form closes without a DialogResult on OK and calls CancelChanges on Cancel, so off
+            // Windows the absence of a cancel counts as acceptance.
+            var accepted = draftService.Accepted || (Environment.OSVersion.Platform != PlatformID.Win32NT && !cancelled);
+            return draft.Complete(accepted, edited);
+        }
+
+        private bool cancelled;
+
+        protected override void CancelChanges()
+        {
+            cancelled = true;
+            base.CancelChanges();
         }
 
         /// <summary>
@@ -282,7 +296,7 @@ namespace ArcServer.ArcForms
                     title.Text = TypeDescriptor.GetConverter(typeof(ServerIoType)).ConvertToInvariantString(incoming.Type)!;
                     // AGW gets its own text because it connects out to a local packet engine
                     // rather than listening.
-                    help.Text = incoming.Type == ServerIoType.AGWInterface
+                    help.Text = incoming.Type == ServerIoType.AgwBpqTcp
                         ? "Run AGW/BPQ on this computer and enable its TCP application interface. Set Packet Engine TCP Port to the same port in both applications (for example 8010). ARC opens one bidirectional TCP connection to 127.0.0.1; radio users arrive through the packet engine. There is no separate ARC listener on that port. Radio users use the post-login welcome and logout messages."
                         : ProtocolSelectionHelp.ForServer(incoming.Type);
                 }
@@ -340,7 +354,7 @@ namespace ArcServer.ArcForms
             {
                 // Renaming and extra guidance apply only to AGW interfaces. Every other type sees
                 // the properties unchanged.
-                if (cfg.Type != ServerIoType.AGWInterface)
+                if (cfg.Type != ServerIoType.AgwBpqTcp)
                 {
                     return property;
                 }
@@ -379,7 +393,7 @@ namespace ArcServer.ArcForms
                     .Where(property => ServerIoMessagePolicy.IsApplicable(cfg.Type, property.Name))
                     .Select(PresentProperty)
                     .ToList();
-                if (cfg.Type == ServerIoType.AGWInterface)
+                if (cfg.Type == ServerIoType.AgwBpqTcp)
                 {
                     filtered.Add(new PacketEngineInformation(
                         "PacketEngineHost",

@@ -144,7 +144,7 @@ namespace ArcServer.ArcForms
         // Group label for the Spot Feeds section: IRC/CQDX links, RBN feeds, or other spot sources.
         internal static string SpotFeedGroup(ArcInterfaces.Io.ClientIoCfg cfg)
         {
-            if (cfg != null && cfg.Type == ClientIoType.IrcClient) return "IRC / CQDX";
+            if (cfg != null && cfg.Type == ClientIoType.Mirc) return "IRC / CQDX";
             if (ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.IsFeed(cfg)) return "RBN Feeds";
             return "Other Spot Feeds";
         }
@@ -169,16 +169,16 @@ namespace ArcServer.ArcForms
         {
             switch (type)
             {
-                case UiConnectType.Incoming: return pc9x ? "Incoming PC9X peer" : "Incoming ARX peer";
-                case UiConnectType.Outgoing: return pc9x ? "Outgoing PC9X peer" : "Outgoing ARX peer";
-                case UiConnectType.ArChat: return "Incoming ARC4 peer";
-                case UiConnectType.ArChatOutgoing: return "Outgoing ARC4 peer";
-                case UiConnectType.PcProtIncoming: return pc9x ? "Incoming PC9X peer" : "Incoming PCxx peer";
-                case UiConnectType.PcProtOutgoing: return pc9x ? "Outgoing PC9X peer" : "Outgoing PCxx peer";
-                case UiConnectType.ArClientIncoming: return "Incoming ARC6 client";
-                case UiConnectType.TelnetIncoming: return "Incoming Telnet user";
-                case UiConnectType.AgwBpqIncoming: return "Incoming AGW/BPQ RF connection";
-                case UiConnectType.SpotFeed: return "Incoming spot feed (outbound connection)";
+                case UiConnectType.Arc6NodeIn: return pc9x ? "Incoming PC9X peer" : "Incoming ARX peer";
+                case UiConnectType.Arc6NodeOut: return pc9x ? "Outgoing PC9X peer" : "Outgoing ARX peer";
+                case UiConnectType.Arc4NodeIn: return "Incoming ARC4 peer";
+                case UiConnectType.Arc4NodeOut: return "Outgoing ARC4 peer";
+                case UiConnectType.PcxxNodeIn: return pc9x ? "Incoming PC9X peer" : "Incoming PCxx peer";
+                case UiConnectType.PcxxNodeOut: return pc9x ? "Outgoing PC9X peer" : "Outgoing PCxx peer";
+                case UiConnectType.Arc6ClientIn: return "Incoming ARC6 client";
+                case UiConnectType.TelnetIn: return "Incoming Telnet user";
+                case UiConnectType.AgwBpqIn: return "Incoming AGW/BPQ RF connection";
+                case UiConnectType.SpotSuckerOut: return "Incoming spot feed (outbound connection)";
                 default: return "Connection";
             }
         }

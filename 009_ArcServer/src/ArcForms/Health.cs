@@ -329,9 +329,9 @@ namespace ArcServer.ArcForms
             if (previousStatus == status)
                 return;
             previousStatus = status;
-            Icon = status == HealthStatus.Bad ? ArcServer.Properties.Resources.HealthBad :
-                status == HealthStatus.Caution ? SystemIcons.Warning :
-                status == HealthStatus.Ok ? ArcServer.Properties.Resources.HealthOk : SystemIcons.Information;
+            Icon = status == HealthStatus.Failure ? ArcServer.Properties.Resources.HealthBad :
+                status == HealthStatus.Warning ? SystemIcons.Warning :
+                status == HealthStatus.Healthy ? ArcServer.Properties.Resources.HealthOk : SystemIcons.Information;
             TabText = "Health";
             if (StripRefreshRequested != null) StripRefreshRequested(this, EventArgs.Empty);
         }

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using ArcEngine;
+using ArcCaches = ArcEngine.ArcCaches;
 
 namespace ArcServer.ArcForms
 {

@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using ArcShared;
+using ArcUtils = ArcShared.ArcUtils;
 using ArcShared.Forms;
 
 namespace ArcServer.ArcForms

@@ -195,7 +195,7 @@ namespace ArcServer.ArcForms
                     graphics.SmoothingMode = SmoothingMode.AntiAlias;
                     // The radius scales with DPI and is clamped to 2..4 pixels: 96 DPI gives 2,
                     // and 192 DPI or more gives 4.
-                    float radius = Math.Max(2f, Math.Min(4f, canvas.DeviceDpi / 48f));
+                    float radius = Math.Max(2f, Math.Min(4f, ControlDpi.Of(canvas) / 48f));
                     foreach (MotionPath path in paths)
                     {
                         // The dots move at 24 pixels per second whatever the link length. A

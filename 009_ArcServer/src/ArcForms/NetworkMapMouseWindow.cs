@@ -19,6 +19,18 @@ namespace ArcServer.ArcForms
             end = afterUp;
         }
 
+        /// <summary>Runs the press callback for a press seen by other means than a window message.</summary>
+        internal void BeforeDown(int clicks)
+        {
+            begin(clicks);
+        }
+
+        /// <summary>Runs the release callback for a release seen by other means than a window message.</summary>
+        internal void AfterUp()
+        {
+            end();
+        }
+
         protected override void WndProc(ref Message message)
         {
             // begin runs before default processing, with 2 for a double-click and 1 for a press.

@@ -418,6 +418,13 @@ internal sealed class NetworkMapWindow : Form
         viewer.DrawingPanel.HandleDestroyed += (_, _) => mouseWindow.Dispose();
         if (viewer.DrawingPanel.IsHandleCreated)
             mouseWindow.AssignHandle(viewer.DrawingPanel.Handle);
+        // Mono passes no messages to a NativeWindow laid over an existing control, so off Windows
+        // the panel's own left-button events, which run before the viewer acts, drive the callbacks.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+        {
+            viewer.DrawingPanel.MouseDown += (_, e) => { if (e.Button == MouseButtons.Left) mouseWindow.BeforeDown(e.Clicks); };
+            viewer.DrawingPanel.MouseUp += (_, e) => { if (e.Button == MouseButtons.Left) mouseWindow.AfterUp(); };
+        }
         horizontal.Scroll += (_, e) => ScrollCamera(true, e.NewValue);
         vertical.Scroll += (_, e) => ScrollCamera(false, e.NewValue);
         viewer.ViewChangeEvent += (_, _) => { SyncScrollbars(); UpdateMotion(); };
@@ -505,7 +512,7 @@ internal sealed class NetworkMapWindow : Form
             var persisted = SetupWindowPreference.Restore(this, preference, true);
             if (persisted < 140)
                 persisted = 275;
-            persisted = (int)Math.Round(persisted * DeviceDpi / 96.0);
+            persisted = (int)Math.Round(persisted * ControlDpi.Of(this) / 96.0);
             split.SplitterDistance = Math.Max(split.Panel1MinSize,
                 Math.Min(split.ClientSize.Width - split.SplitterWidth - split.Panel2MinSize,
                     split.ClientSize.Width - split.SplitterWidth - persisted));

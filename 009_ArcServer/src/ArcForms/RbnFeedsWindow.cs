@@ -176,7 +176,7 @@ namespace ArcServer.ArcForms
                         identity = prefix + (n++) + "RBN";
                     } while (arc.GetArcServerCfg().IoDevices.Client.List
                         .Any(c => string.Equals(c.ConnectTo, identity, StringComparison.OrdinalIgnoreCase)));
-                    entries.Add(new ClientIoCfg(ClientIoType.Rbn, "Reverse Beacon " + Name(port), false,
+                    entries.Add(new ClientIoCfg(ClientIoType.TelnetExtComment, "Reverse Beacon " + Name(port), false,
                         "telnet.reversebeacon.net", port, identity, arc.Call, ""));
                 }
                 Group = new GroupBox { Text = Name(port) + (port == 7000 ? " — standard port 7000" : " — port 7001 or 7002 (TXOffset)"), Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new Padding(10, 26, 10, 12) };
@@ -274,7 +274,7 @@ namespace ArcServer.ArcForms
                 if (entry == null) { entry = Clone(selected); clients.Add(entry); }
                 entry.ConnectTo = connectionName.Text; entry.IpAddress = Host(hostname.Text);
                 entry.Port = (int)endpointPort.Value; entry.RbnFeedRole = port == 7000 ? "CwRtty" : "FtModes";
-                entry.Type = ClientIoType.Rbn; entry.Enabled = enabled.Checked;
+                entry.Type = ClientIoType.TelnetExtComment; entry.Enabled = enabled.Checked;
             }
 
             private void UpdateNotice()
@@ -283,7 +283,7 @@ namespace ArcServer.ArcForms
                 // The endpoint is expected to be Standard on port 7000 and TxOffset on the FT
                 // role. Any other kind gets the custom-endpoint notice.
                 endpointNotice.Text = kind ==
-                    (port == 7000 ? RbnFeedKind.Standard : RbnFeedKind.TxOffset)
+                    (port == 7000 ? RbnFeedKind.CwRtty : RbnFeedKind.FtModes)
                     ? (port == 7000 ? "Standard RBN endpoint"
                         : endpointPort.Value == 7002 ? "FT Modes with TXOffset in Hz; keep only one FT feed enabled."
                         : "Port 7001 has no TXOffset. Use port 7002 for TXOffset filters; keep only one FT feed enabled.")

@@ -456,7 +456,7 @@ namespace ArcServer.ArcForms
             int scroll = grid.FirstDisplayedScrollingRowIndex;
             int horizontal = grid.HorizontalScrollingOffset;
             string selected = SecurityMonitorView.Key(grid.CurrentRow == null ? null : grid.CurrentRow.DataBoundItem);
-            string top = scroll < 0 ? null : SecurityMonitorView.Key(grid.Rows[scroll].DataBoundItem);
+            string top = scroll < 0 || scroll >= grid.Rows.Count ? null : SecurityMonitorView.Key(grid.Rows[scroll].DataBoundItem);
             SecurityGridPreference state = layouts[grid];
             // The current widths, order and visibility are saved into state first, since the
             // column loop below reapplies them from state.
@@ -481,7 +481,7 @@ namespace ArcServer.ArcForms
                 int width = column_preference == null ? (column.Name == "Evidence" ? 160 : (column.Name == "Reason" ? 240 : (column.Name == "LastUtc" ? 170 : 120))) : column_preference.Width;
                 // Saved widths are in 96-DPI units. At 144 DPI a width of 120 becomes 180 px, and
                 // the result is clamped to 30 to 4000 px.
-                column.Width = Math.Max(30, Math.Min(4000, (int)Math.Round(width * DeviceDpi / 96d)));
+                column.Width = Math.Max(30, Math.Min(4000, (int)Math.Round(width * ControlDpi.Of(this) / 96d)));
                 column.Visible = column_preference == null || column_preference.Visible;
                 column.HeaderCell.SortGlyphDirection = column.Name == state.SortColumn ? (state.Descending ? SortOrder.Descending : SortOrder.Ascending) : SortOrder.None;
             }
@@ -900,7 +900,7 @@ namespace ArcServer.ArcForms
             state.Columns = grid.Columns.Cast<DataGridViewColumn>().Select(c => new SecurityColumnPreference
             {
                 Name = c.Name,
-                Width = Math.Max(30, (int)Math.Round(c.Width * 96d / DeviceDpi)),
+                Width = Math.Max(30, (int)Math.Round(c.Width * 96d / ControlDpi.Of(this))),
                 Order = c.DisplayIndex,
                 Visible = c.Visible
             }).ToList();

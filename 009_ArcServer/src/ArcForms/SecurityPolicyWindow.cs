@@ -3,6 +3,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using ArcEngine;
+using ArcServerConfig = ArcEngine.ArcServerConfig;
 
 namespace ArcServer.ArcForms
 {

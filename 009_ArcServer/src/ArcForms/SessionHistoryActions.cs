@@ -1,4 +1,6 @@
 using ArcEngine;
+using ArcCmds = ArcEngine.ArcCmds;
+using ArcServerConfig = ArcEngine.ArcServerConfig;
 using ArcEngine.ArcObjs;
 using ArcShared.ArcUtils;
 using System;

@@ -31,17 +31,22 @@ namespace ArcServer.ArcForms
             bool ping = kind == NetworkDiagnosticKind.Ping;
             string family = ip.AddressFamily == AddressFamily.InterNetwork ? "-4 " : "-6 ";
             string args = family + (ping ? "-n 4 -w 1000 " : ((kind == NetworkDiagnosticKind.TraceAddresses ? "-d " : "") + "-h 30 -w 1000 ")) + ip;
+            // Off Windows the system ping and traceroute take the same limits in their own flags
+            // and write in the default encoding.
+            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            if (!windows) args = family + (ping ? "-c 4 -W 1 " : ((kind == NetworkDiagnosticKind.TraceAddresses ? "-n " : "") + "-m 30 -w 1 ")) + ip;
+            Encoding console = windows ? Encoding.GetEncoding((int)GetOEMCP()) : Encoding.Default;
             return new ProcessStartInfo
             {
-                FileName = Path.Combine(Environment.SystemDirectory, ping ? "ping.exe" : "tracert.exe"),
+                FileName = windows ? Path.Combine(Environment.SystemDirectory, ping ? "ping.exe" : "tracert.exe") : (ping ? "ping" : "traceroute"),
                 Arguments = args,
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardOutputEncoding = Encoding.GetEncoding((int)GetOEMCP()),
-                StandardErrorEncoding = Encoding.GetEncoding((int)GetOEMCP())
+                StandardOutputEncoding = console,
+                StandardErrorEncoding = console
             };
         }
         // Concurrent output/error callbacks share this buffer with the run/stop path and

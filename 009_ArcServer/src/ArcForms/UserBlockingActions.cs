@@ -1,4 +1,5 @@
 using ArcEngine;
+using ArcServerConfig = ArcEngine.ArcServerConfig;
 using ArcEngine.ArcObjs;
 using System;
 using System.Drawing;

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using ArcEngine;
+using ArcServerConfig = ArcEngine.ArcServerConfig;
 
 namespace ArcServer.ArcForms
 {
