@@ -42,9 +42,9 @@ namespace ArcEngine.ArcDatabase {
             return file;
         }
         static void RequireUnder(string file, string root) {
-            // A backslash is appended to the root so that a sibling like "DataOld" does not pass
+            // A directory separator is appended to the root so that a sibling like "DataOld" does not pass
             // as being under "Data". Comparison ignores case, matching Windows paths.
-            if (!Path.GetFullPath(file).StartsWith(Path.GetFullPath(root).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Backup path is outside its instance-owned directory.");
+            if (!Path.GetFullPath(file).StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Backup path is outside its instance-owned directory.");
         }
         static void RejectLinks(string path) {
             // Every ancestor up to the drive root is checked. A junction higher up would redirect
@@ -120,10 +120,11 @@ namespace ArcEngine.ArcDatabase {
         /// This uses the SQLite online backup API in 256-page steps, so the live database stays
         /// usable while it is copied. LOCKED and BUSY simply retry after a 10 ms wait. Any other
         /// code aborts, and the overall time limit bounds how long a busy writer can stall the
-        /// snapshot.
+        /// snapshot. SQLite opens the names itself, so staged names (built with backslashes) are
+        /// made full first, which gives the platform's own separators.
         /// </summary>
         static void SnapshotSqlite(string source,string destination,TimeSpan maximum,CancellationToken cancel){
-            using(var origin=SqliteStore.OpenReadOnly(new SqliteConnectionStringBuilder{DataSource=source}.ToString()))using(var copy=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=destination,Mode=SqliteOpenMode.ReadWriteCreate,Pooling=false,DefaultTimeout=5}.ToString())){
+            using(var origin=SqliteStore.OpenReadOnly(new SqliteConnectionStringBuilder{DataSource=source}.ToString()))using(var copy=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=Path.GetFullPath(destination),Mode=SqliteOpenMode.ReadWriteCreate,Pooling=false,DefaultTimeout=5}.ToString())){
                 copy.Open(); var backup=raw.sqlite3_backup_init(copy.Handle,"main",origin.Handle,"main"); if(backup==null)throw new IOException("SQLite snapshot could not start.");
                 // sqlite3_backup_finish runs in finally so the source connection is never left
                 // with an open backup after a timeout or cancel.
@@ -132,30 +133,30 @@ namespace ArcEngine.ArcDatabase {
             // Switching the copy to DELETE journal mode makes it a self-contained file with no WAL
             // sidecar. The check on the returned "delete" catches the case where the mode could
             // not be changed.
-            using(var c=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=destination,Mode=SqliteOpenMode.ReadWrite,Pooling=false}.ToString())){c.Open();using(var cmd=c.CreateCommand()){cmd.CommandText="PRAGMA journal_mode=DELETE";if(Convert.ToString(cmd.ExecuteScalar())!="delete")throw new IOException("Snapshot could not become a standalone database.");}}
+            using(var c=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=Path.GetFullPath(destination),Mode=SqliteOpenMode.ReadWrite,Pooling=false}.ToString())){c.Open();using(var cmd=c.CreateCommand()){cmd.CommandText="PRAGMA journal_mode=DELETE";if(Convert.ToString(cmd.ExecuteScalar())!="delete")throw new IOException("Snapshot could not become a standalone database.");}}
         }
         /// <summary>
         /// The role check, quick_check and identity contract all run on the snapshot, not the live
         /// file. The history role additionally needs RequireWcy, and the user role needs the User
         /// table with Call, Configuration and Dts columns.
         /// </summary>
-        static void VerifyDatabase(string file,bool history){using(var c=SqliteStore.OpenReadOnly(new SqliteConnectionStringBuilder{DataSource=file}.ToString())){SqliteSchema.RequireRole(c,history,false);using(var q=c.CreateCommand()){q.CommandText="PRAGMA quick_check";if(Convert.ToString(q.ExecuteScalar())!="ok")throw new InvalidDataException("Backup SQLite integrity check failed.");}SqliteIdentityContract.Validate(c,null);if(history)SqliteIdentityContract.RequireWcy(c,null);else{var columns=SqliteSchema.Columns(c,"User",null);foreach(var required in new[]{"Call","Configuration","Dts"})if(!columns.ContainsKey(required))throw new InvalidDataException("User database schema is incomplete.");}}}
+        static void VerifyDatabase(string file,bool history){using(var c=SqliteStore.OpenReadOnly(new SqliteConnectionStringBuilder{DataSource=Path.GetFullPath(file)}.ToString())){SqliteSchema.RequireRole(c,history,false);using(var q=c.CreateCommand()){q.CommandText="PRAGMA quick_check";if(Convert.ToString(q.ExecuteScalar())!="ok")throw new InvalidDataException("Backup SQLite integrity check failed.");}SqliteIdentityContract.Validate(c,null);if(history)SqliteIdentityContract.RequireWcy(c,null);else{var columns=SqliteSchema.Columns(c,"User",null);foreach(var required in new[]{"Call","Configuration","Dts"})if(!columns.ContainsKey(required))throw new InvalidDataException("User database schema is incomplete.");}}}
         /// <summary>
         /// ConfigureForWrite may write to the staged database, so size and hash are recomputed
         /// afterwards. Without that, Publish's hash check against the manifest would fail on every
         /// migrated database.
         /// </summary>
-        static void PrepareMigrationDatabase(string file,BackupFile row,bool history){SqliteStore.InitializeProvider();using(var c=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=file,Mode=SqliteOpenMode.ReadWrite,Pooling=false}.ToString())){c.Open();SqliteLegacyTextContract.ConfigureForWrite(c);}if(File.Exists(file+"-wal")||File.Exists(file+"-shm")||File.Exists(file+"-journal"))throw new InvalidDataException("Migration database maintenance left a SQLite sidecar; import refused.");VerifyDatabase(file,history);row.Bytes=new FileInfo(file).Length;row.Hash=Hash(file);}
+        static void PrepareMigrationDatabase(string file,BackupFile row,bool history){SqliteStore.InitializeProvider();using(var c=new SqliteConnection(new SqliteConnectionStringBuilder{DataSource=Path.GetFullPath(file),Mode=SqliteOpenMode.ReadWrite,Pooling=false}.ToString())){c.Open();SqliteLegacyTextContract.ConfigureForWrite(c);}if(File.Exists(file+"-wal")||File.Exists(file+"-shm")||File.Exists(file+"-journal"))throw new InvalidDataException("Migration database maintenance left a SQLite sidecar; import refused.");VerifyDatabase(file,history);row.Bytes=new FileInfo(file).Length;row.Hash=Hash(file);}
         /// <summary>
         /// The security database must pass quick_check and carry the fixed application_id and
         /// user_version 1. Its single Id=1 row must name the same instance GUID as the manifest, in
         /// "D" format. The payload is capped at 32 MiB.
         /// </summary>
-        static void VerifySecurity(string file,string identity){Guid parsed;if(!Guid.TryParse(identity,out parsed)||parsed==Guid.Empty)throw new InvalidDataException("Backup security identity is invalid.");using(var c=SqliteStore.OpenReadOnly(new SqliteConnectionStringBuilder{DataSource=file}.ToString())){using(var q=c.CreateCommand()){q.CommandText="PRAGMA quick_check";if(Convert.ToString(q.ExecuteScalar())!="ok")throw new InvalidDataException("Security SQLite integrity check failed.");q.CommandText="PRAGMA application_id";if(Convert.ToInt32(q.ExecuteScalar())!=unchecked((int)0x41524353))throw new InvalidDataException("Security database application identity is invalid.");q.CommandText="PRAGMA user_version";if(Convert.ToInt32(q.ExecuteScalar())!=1)throw new InvalidDataException("Security database version is unsupported.");q.CommandText="SELECT Instance, length(Payload) FROM SecurityState WHERE Id=1";using(var reader=q.ExecuteReader()){if(!reader.Read()||reader.GetString(0)!=parsed.ToString("D")||reader.GetInt64(1)>32L*1024*1024)throw new InvalidDataException("Security database identity or payload is incompatible.");}}}}
+        static void VerifySecurity(string file,string identity){Guid parsed;if(!Guid.TryParse(identity,out parsed)||parsed==Guid.Empty)throw new InvalidDataException("Backup security identity is invalid.");using(var c=SqliteStore.OpenReadOnly(new SqliteConnectionStringBuilder{DataSource=Path.GetFullPath(file)}.ToString())){using(var q=c.CreateCommand()){q.CommandText="PRAGMA quick_check";if(Convert.ToString(q.ExecuteScalar())!="ok")throw new InvalidDataException("Security SQLite integrity check failed.");q.CommandText="PRAGMA application_id";if(Convert.ToInt32(q.ExecuteScalar())!=unchecked((int)0x41524353))throw new InvalidDataException("Security database application identity is invalid.");q.CommandText="PRAGMA user_version";if(Convert.ToInt32(q.ExecuteScalar())!=1)throw new InvalidDataException("Security database version is unsupported.");q.CommandText="SELECT Instance, length(Payload) FROM SecurityState WHERE Id=1";using(var reader=q.ExecuteReader()){if(!reader.Read()||reader.GetString(0)!=parsed.ToString("D")||reader.GetInt64(1)>32L*1024*1024)throw new InvalidDataException("Security database identity or payload is incompatible.");}}}}
         public static void Create(ServerDataPaths paths,ServerIdentity identity,string archive,bool history,Action<string,BackupManifest,CancellationToken> capture,CancellationToken cancel,Action<string> progress) {
             // An archive inside the program, data or control folders would end up in its own
             // backup or be overwritten by a restore, so those locations are refused.
-            RequireNoRestore(paths);RejectLinks(archive);var full=Path.GetFullPath(archive);foreach(var protectedRoot in new[]{paths.InstallRoot,paths.InstanceRoot,Control(paths)})if(full.StartsWith(protectedRoot.TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))throw new IOException("Save backups outside this instance's program/data/maintenance folders.");
+            RequireNoRestore(paths);RejectLinks(archive);var full=Path.GetFullPath(archive);foreach(var protectedRoot in new[]{paths.InstallRoot,paths.InstanceRoot,Control(paths)})if(full.StartsWith(protectedRoot.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new IOException("Save backups outside this instance's program/data/maintenance folders.");
             // The stage and .partial file sit beside the destination, so the final move stays on
             // one volume and the destination is never partly written.
             var stage=Path.Combine(Path.GetDirectoryName(full),".arc-backup-"+Guid.NewGuid().ToString("N"));var partial=full+"."+Guid.NewGuid().ToString("N")+".partial";Directory.CreateDirectory(stage);

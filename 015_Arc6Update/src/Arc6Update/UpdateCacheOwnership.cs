@@ -21,7 +21,8 @@ namespace Arc6Update {
    // Accepts only an absolute drive-letter path with no wildcard or percent characters that is
    // already in full form, apart from trailing backslashes and letter case, so relative segments
    // such as ".." are rejected rather than resolved.
-   if(full.Length<4 || full[1]!=':' || full[2]!='\\' || path.IndexOfAny(new[]{'*','?','|','%'})>=0 || !string.Equals(full,path.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Noncanonical updater cache path.");
+   // Off Windows there are no drive letters; a path rooted at / stands for a local one.
+   if((Environment.OSVersion.Platform==PlatformID.Win32NT ? (full.Length<4 || full[1]!=':' || full[2]!='\\') : full.Length<2) || path.IndexOfAny(new[]{'*','?','|','%'})>=0 || !string.Equals(full,path.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Noncanonical updater cache path.");
    // Walks up to the drive root and refuses any existing component that is a reparse point, so a
    // junction or symlink cannot redirect later reads or deletions.
    for(var p=full;!string.IsNullOrEmpty(p);p=Path.GetDirectoryName(p)) if((File.Exists(p)||Directory.Exists(p)) && (File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0) throw new InvalidDataException("Linked updater cache path.");

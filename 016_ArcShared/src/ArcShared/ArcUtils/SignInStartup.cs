@@ -25,14 +25,16 @@ namespace ArcShared.ArcUtils {
             // Only a drive-letter path is accepted. UNC paths, environment-variable text, quotes
             // and line breaks are refused before normalising, because the path is later embedded
             // in the task's quoted argument string.
-            if (string.IsNullOrWhiteSpace(path) || path.Length < 3
-                    || path[1] != ':' || (path[2] != '\\' && path[2] != '/')
+            // Off Windows there are no drive letters; a path rooted at / stands for a local directory.
+            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            if (string.IsNullOrWhiteSpace(path) || (windows ? (path.Length < 3
+                    || path[1] != ':' || (path[2] != '\\' && path[2] != '/')) : !path.StartsWith("/", StringComparison.Ordinal))
                     || path.Contains("%") || path.StartsWith(@"\\")
                     || path.IndexOfAny(new[] { '"', '\r', '\n' }) >= 0) throw new ArgumentException("Use a local installation directory.");
-            string full = Path.GetFullPath(path).TrimEnd('\\');
+            string full = Path.GetFullPath(path).TrimEnd(windows ? '\\' : '/');
             // The check is repeated after GetFullPath because normalising can change the path. A
             // drive root such as C:\ or a stream-style colon after the drive is refused.
-            if (full.Length < 4 || full[1] != ':' || full[2] != '\\' || full.Substring(3).Contains(":")) throw new ArgumentException("Use a local directory below a drive root.");
+            if (windows ? (full.Length < 4 || full[1] != ':' || full[2] != '\\' || full.Substring(3).Contains(":")) : full.Length < 2) throw new ArgumentException("Use a local directory below a drive root.");
             // Every existing ancestor up to the drive root is checked, so a junction or symlink
             // anywhere above the installation is refused, not just at its last segment.
             for (DirectoryInfo current = new DirectoryInfo(full); current != null; current = current.Parent)
@@ -64,7 +66,13 @@ namespace ArcShared.ArcUtils {
         }
 
         private static string Sid {
-            get { return WindowsIdentity.GetCurrent().User.Value; }
+            // Off Windows there are no account SIDs; the process uid in the S-1-22-1 (Unix user) form stands for the account.
+            get { return Environment.OSVersion.Platform != PlatformID.Win32NT ? UnixAccountSid() : WindowsIdentity.GetCurrent().User.Value; }
+        }
+        private static string UnixAccountSid() {
+            foreach (string line in File.ReadAllLines("/proc/self/status"))
+                if (line.StartsWith("Uid:", StringComparison.Ordinal)) return "S-1-22-1-" + line.Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)[1];
+            throw new InvalidOperationException("The current account id is unknown.");
         }
 
         public static string TaskName(string installation, string identity, string sid) {
