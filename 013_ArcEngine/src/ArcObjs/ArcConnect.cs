@@ -1037,7 +1037,8 @@ namespace ArcEngine.ArcObjs {
                             Cfg = Om.Caches.User.GetUserCfg(this);
                             ValidateSavedDxFilter();
                             CheckCt1bohFilter();
-                            if (ConnectState == ConnectStateType.TelnetUser && !TryCompleteTelnetLogin())
+                            // RF users sign in here too, so the welcome text expands {USERCALL}.
+                            if (ConnectState == ConnectStateType.TelnetUser ? !TryCompleteTelnetLogin() : !TryCompleteIdentityLogin())
                                 return;
                             WriteLoginWarnings(_loginWarnings.Flush("login completed"));
                             Login.PostLoginMessages(this, Io.IoCfg);
@@ -1046,7 +1047,6 @@ namespace ArcEngine.ArcObjs {
                                 try { CompleteUserLogin(); }
                                 finally { EndTelnetLoginEffects(); }
                             } else {
-                                if (!TryCompleteIdentityLogin()) return;
                                 CompleteUserLogin();
                                 Om.LoginIdentities.Ready(Call, Id);
                             }
