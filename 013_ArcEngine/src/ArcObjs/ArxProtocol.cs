@@ -42,7 +42,7 @@ namespace ArcEngine.ArcObjs
             if (!useArcTags || string.IsNullOrEmpty(xml) || !xml.StartsWith("<WELVONEX_Node_", StringComparison.Ordinal)) return xml;
             int close=xml.IndexOf('>'); if(close<0) return xml; string original=xml.Substring(1,close-1);
             if (original != "WELVONEX_Node_Dx" && original != "WELVONEX_Node_AnnWx" && original != "WELVONEX_Node_Wwv" && original != "WELVONEX_Node_Wcy") return xml;
-            string replacement="ARC_"+original.Substring(5);
+            string replacement="ARC_"+original.Substring("WELVONEX_".Length);
             return "<"+replacement+xml.Substring(close).Replace("</"+original+">","</"+replacement+">");
         }
         public static void OnRx(ArcConnect arcBase, string msg)

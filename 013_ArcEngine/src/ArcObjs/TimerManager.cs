@@ -200,6 +200,12 @@ namespace ArcEngine.ArcObjs
                 var now = DateTime.UtcNow;
                 om.Caches.Dx.SpotRate.MinuteMaintenance();
                 om.Caches.SkimmerCt1boh.OneMinMaint();
+                // Each connection's last slot counts the current minute; the older minutes move down one.
+                foreach (var rate in om.ThisNode.ArcConnects.Values.Select(c => c.Io == null ? null : c.Io.DxSpotRate).Where(r => r != null && r.Length > 0))
+                {
+                    Array.Copy(rate, 1, rate, 0, rate.Length - 1);
+                    rate[rate.Length - 1] = 0;
+                }
                 if (!RecoveryRuntime.IsOffline)
                 {
                     var security = om.ArcServerCfg.Security;
@@ -245,6 +251,7 @@ namespace ArcEngine.ArcObjs
             om.Caches.Wwv.SaveToDb();
             om.Caches.Wcy.SaveToDb();
             om.Caches.Log.SaveToDb();
+            if (om.Caches.User.HasUnsavedChanges) om.Caches.User.SaveToDb();
         }
 
         /// <summary>Writes pending history rows and trims the in-memory caches.</summary>

@@ -61,8 +61,6 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Tx.Msg.Add("Error processing Set Announce Chatrooms command: " + cmd.Rx.Msg);
             SetAnnChatRoomsHelp setAnnChatroomsHelp = new SetAnnChatRoomsHelp();
             setAnnChatroomsHelp.Exec(cmd);
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }
 
         //--------------------
@@ -145,8 +143,6 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Tx.Msg.Add("Error processing Set Announce Count command: " + cmd.Rx.Msg);
             SetAnnCountHelp setCountHelp = new SetAnnCountHelp();
             setCountHelp.Exec(cmd);
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }   //  End OnError
 
         //--------------------
@@ -267,8 +263,6 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Tx.Msg.Add("Error processing Set Announce Filter command: " + cmd.Rx.Msg);
             SetAnnFilterHelp setFilterHelp = new SetAnnFilterHelp();
             setFilterHelp.Exec(cmd);
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }   //  End OnError
 
         //--------------------
@@ -358,8 +352,6 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Tx.Msg.Add("Error processing Set Announce Mode command: " + cmd.Rx.Msg);
             SetAnnModeHelp setModeHelp = new SetAnnModeHelp();
             setModeHelp.Exec(cmd);
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }   //  End OnError
 
         //--------------------
@@ -446,8 +438,6 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Tx.Msg.Add("Error processing Set Announce Wrap command: " + cmd.Rx.Msg);
             SetAnnWrapHelp setWrapHelp = new SetAnnWrapHelp();
             setWrapHelp.Exec(cmd);
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }   //  End OnError
 
         //--------------------
@@ -521,8 +511,6 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Tx.Msg.Add("Error processing Set Announce Output command: " + cmd.Rx.Msg);
             SetAnnOutputHelp setOutputHelp = new SetAnnOutputHelp();
             setOutputHelp.Exec(cmd);
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }   //  End OnError
 
         //--------------------

@@ -14,8 +14,6 @@ public sealed class ShowAnnOptions : IArcCmd
         cmd.Tx.Msg.Add("Error processing Show Announce Options command: " + cmd.Rx.Msg);
         var showAnnOptionsHelp = new ShowAnnOptionsHelp();
         showAnnOptionsHelp.Exec(cmd);
-        var publisher = new Publish.Publisher();
-        publisher.Process(cmd);
     }
 
     public void Exec(NodeUserCmd cmd)

@@ -36,9 +36,6 @@ namespace ArcEngine.ArcCmds.User.Dx
                cmd.Tx.Msg.Add("Error processing SET/DX_ARPC ON command: " + cmd.Rx.Msg);
                var help = new SetDxArPcHelp();
                help.Exec(cmd);
-
-               var pub = new Publisher();
-               pub.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)
@@ -48,12 +45,12 @@ namespace ArcEngine.ArcCmds.User.Dx
                 cmd.Tx.DistroType = DistroType.ToRequester;
                 var pub = new Publisher();
 
-                   // Needs exactly four tokens. The fourth is compared as upper case, so on, On
-                   // and ON all match.
-                   if (cmd.Rx.Split.Length == 4)
+                   // Needs exactly three words (SET, DX_ARPC, ON). The third is compared as upper
+                   // case, so on, On and ON all match.
+                   if (cmd.Rx.Split.Length == 3)
                    {
                               // Ready to process SET/DX_ARPC
-                              if (cmd.Rx.Split[3].ToUpper() == "ON")
+                              if (cmd.Rx.Split[2].ToUpper() == "ON")
                               {
                                  // Only the output format changes; the filter and count are left
                                  // as they were.

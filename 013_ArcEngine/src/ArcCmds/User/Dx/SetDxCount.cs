@@ -31,9 +31,6 @@ namespace ArcEngine.ArcCmds.User.Dx
             cmd.Tx.Msg.Add("Error processing Set Dx Count command: " + cmd.Rx.Msg);
             var help = new SetDxCountHelp();
             help.Exec(cmd);
-
-            var pub = new Publisher();
-            pub.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

@@ -13,10 +13,6 @@ namespace ArcEngine.ArcCmds.User.Dx
       cmd.Tx.Msg.Add("Error processing Set Dx Mode command: " + cmd.Rx.Msg);
       SetDxModeHelp setDxModeHelp = new();
       setDxModeHelp.Exec(cmd);
-      // Published here because SetDxModeHelp has already published once, so the requester may
-      // receive the queued messages twice.
-      Publish.Publisher publisher = new();
-      publisher.Process(cmd);
     }
 
     public void Exec(NodeUserCmd cmd)

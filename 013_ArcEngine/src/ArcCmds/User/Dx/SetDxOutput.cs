@@ -14,9 +14,6 @@ namespace ArcEngine.ArcCmds.User.Dx
       cmd.Tx.Msg.Add("Error processing Set Dx Output command: " + cmd.Rx.Msg);
       SetDxOutputHelp setDxOutputHelp = new();
       setDxOutputHelp.Exec(cmd);
-      Publisher publisher = new();
-      // SetDxOutputHelp already publishes, so this second publish can repeat messages.
-      publisher.Process(cmd);
     }
 
     public void Exec(NodeUserCmd cmd)

@@ -30,7 +30,6 @@ namespace ArcEngine.ArcCmds.User.Dx
         {
             cmd.Tx.Msg.Add("Error processing Show Filter command: " + cmd.Rx.Msg);
             new ShowDxFilterHelp().Exec(cmd);
-            new Publisher().Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

@@ -17,8 +17,6 @@ namespace ArcEngine.ArcCmds.User.Dx
             cmd.Tx.Msg.Add("Error processing SHow Dx Options command: " + cmd.Rx.Msg);
             ShowDxOptionsHelp dxHelp = new ShowDxOptionsHelp();
             dxHelp.Exec(cmd);
-            Publisher pub = new Publisher();
-            pub.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

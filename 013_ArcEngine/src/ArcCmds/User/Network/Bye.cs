@@ -28,9 +28,6 @@ namespace ArcEngine.ArcCmds.User.Network
       cmd.Tx.Msg.Add("Error processing Bye command: " + cmd.Rx.Msg);
       var h = new ByeHelp();
       h.Exec(cmd);
-
-      var pub = new Publisher();
-      pub.Process(cmd);
     }
 
     public void Exec(NodeUserCmd cmd)

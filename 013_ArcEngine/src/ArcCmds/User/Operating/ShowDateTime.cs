@@ -46,8 +46,6 @@ namespace ArcEngine.ArcCmds.User.Operating
 
 			ShowDateTimeHelp sn = new ShowDateTimeHelp();
 			sn.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

@@ -64,8 +64,6 @@ namespace ArcEngine.ArcCmds.User.Operating
 
 			ShowHamHelp sh = new ShowHamHelp();
 			sh.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

@@ -33,8 +33,6 @@ namespace ArcEngine.ArcCmds.User.Operating
             cmd.Tx.Msg.Add("Error processing Show QSL command: " + cmd.Rx.Msg);
             var help = new ShowQslInfoHelp();
             help.Exec(cmd);
-            var publish = new Publisher();
-            publish.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

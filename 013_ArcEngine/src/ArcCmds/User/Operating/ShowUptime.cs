@@ -26,8 +26,6 @@ namespace ArcEngine.ArcCmds.User.Operating
             cmd.Tx.Msg.Add("Error processing Show Uptime command: " + cmd.Rx.Msg);
             var help = new ShowUptimeHelp();
             help.Exec(cmd);
-            var publish = new Publisher();
-            publish.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

@@ -30,8 +30,6 @@ namespace ArcEngine.ArcCmds.User.Operating
             cmd.Tx.Msg.Add("Error processing Show Version command: " + cmd.Rx.Msg);
             var help = new ShowVersionHelp();
             help.Exec(cmd);
-            var publish = new Publisher();
-            publish.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

@@ -12,8 +12,6 @@ namespace ArcEngine.ArcCmds.User.Station
             cmd.Tx.Msg.Add("Error processing Set Station Email command: " + cmd.Rx.Msg);
             SetStationEmailHelp showHelp = new SetStationEmailHelp();
             showHelp.Exec(cmd);
-            Publish.Publisher output = new Publish.Publisher();
-            output.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

@@ -59,8 +59,6 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			SetStationGridHelp dx = new SetStationGridHelp();
 			dx.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

@@ -15,8 +15,6 @@ namespace ArcEngine.ArcCmds.User.Station
             cmd.Tx.Msg.Add("Error processing Set Station LatLon command: " + cmd.Rx.Msg);
             SetStationLatLonHelp showHelp = new SetStationLatLonHelp();
             showHelp.Exec(cmd);
-            Publish.Publisher output = new Publish.Publisher();
-            output.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

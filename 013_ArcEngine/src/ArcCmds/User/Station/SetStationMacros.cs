@@ -13,8 +13,6 @@ namespace ArcEngine.ArcCmds.User.Station
             cmd.Tx.Msg.Add("Error processing Set Station Macro command: " + cmd.Rx.Msg);
             SetStationMacrosHelp showHelp = new SetStationMacrosHelp();
             showHelp.Exec(cmd);
-            Publish.Publisher output = new Publish.Publisher();
-            output.Process(cmd);
         }
 
         public void Exec(NodeUserCmd cmd)

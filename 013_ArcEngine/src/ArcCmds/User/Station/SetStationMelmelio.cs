@@ -52,8 +52,6 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			SetStationMelmelioHelp dx = new SetStationMelmelioHelp();
 			dx.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

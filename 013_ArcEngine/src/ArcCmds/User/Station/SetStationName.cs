@@ -55,8 +55,6 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			SetStationNameHelp dx = new SetStationNameHelp();
 			dx.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

@@ -153,8 +153,6 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			SetStationNeedsHelp sndh = new SetStationNeedsHelp();
 			sndh.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

@@ -52,8 +52,6 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			SetStationPhoneHelp dx = new SetStationPhoneHelp();
 			dx.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 	}
 }

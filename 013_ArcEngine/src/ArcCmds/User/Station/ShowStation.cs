@@ -90,11 +90,9 @@ namespace ArcEngine.ArcCmds.User.Station
 			cmd.Tx.Msg.Add("Longitude: " + arcbase.Cfg.Station.Lon.ToString("###.0000"));
 			cmd.Tx.Msg.Add("LatLon Grid: " + UtilsLatLon.LatLonToMaidenHeadGrid(arcbase.Cfg.Station.Lat, arcbase.Cfg.Station.Lon));
 			cmd.Tx.Msg.Add("Grid: " + arcbase.Cfg.Station.GridSq);
-			// The needs lines always come from the requester's config, even when another station
-			// is being shown.
-			cmd.Tx.Msg.Add("CW needs: " + UtilsString.RemoveStartAndEndCommas(cmd.Requester.Cfg.Dx.Needs.Cw));
-			cmd.Tx.Msg.Add("SSB needs: " + UtilsString.RemoveStartAndEndCommas(cmd.Requester.Cfg.Dx.Needs.Ssb));
-			cmd.Tx.Msg.Add("RTTY needs: " + UtilsString.RemoveStartAndEndCommas(cmd.Requester.Cfg.Dx.Needs.Rtty));
+			cmd.Tx.Msg.Add("CW needs: " + UtilsString.RemoveStartAndEndCommas(arcbase.Cfg.Dx.Needs.Cw));
+			cmd.Tx.Msg.Add("SSB needs: " + UtilsString.RemoveStartAndEndCommas(arcbase.Cfg.Dx.Needs.Ssb));
+			cmd.Tx.Msg.Add("RTTY needs: " + UtilsString.RemoveStartAndEndCommas(arcbase.Cfg.Dx.Needs.Rtty));
 		}
 
 		private static void ShowMyStationInfo(NodeUserCmd cmd)
@@ -170,8 +168,6 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			ShowStationHelp sn = new ShowStationHelp();
 			sn.Exec(cmd);
-			Publisher pub = new Publisher();
-			pub.Process(cmd);
 		}
 
 		#endregion

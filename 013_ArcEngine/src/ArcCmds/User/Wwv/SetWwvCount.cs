@@ -15,12 +15,9 @@ public sealed class SetWwvCount : IArcCmd
     /// <param name="cmd">Command and user object.</param>
     private static void OnError(NodeUserCmd cmd)
     {
-        cmd.Tx.Msg.Add("Error processing Set Dx Count command: " + cmd.Rx.Msg);
+        cmd.Tx.Msg.Add("Error processing Set WWV Count command: " + cmd.Rx.Msg);
         var replyObj = new SetWwvCountHelp();
         replyObj.Exec(cmd);
-
-        var publisher = new Publisher();
-        publisher.Process(cmd);
     }
 
     /// <summary>

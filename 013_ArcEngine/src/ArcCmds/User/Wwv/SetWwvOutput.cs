@@ -15,12 +15,9 @@ public sealed class SetWwvOutput : IArcCmd
     /// <param name="cmd">Command and user object.</param>
     private static void OnError(NodeUserCmd cmd)
     {
-        cmd.Tx.Msg.Add("Error processing Set WWV Count command: " + cmd.Rx.Msg);
+        cmd.Tx.Msg.Add("Error processing Set WWV Output command: " + cmd.Rx.Msg);
         var replyObj = new SetWwvOutputHelp();
         replyObj.Exec(cmd);
-
-        var publisher = new Publisher();
-        publisher.Process(cmd);
     }
 
     /// <summary>

@@ -15,8 +15,6 @@ namespace ArcEngine.ArcCmds.User.Wwv
             cmd.Tx.Msg.Add("Error processing Show WWV Options command: " + cmd.Rx.Msg);
             ShowWwvOptionsHelp showHelp = new ShowWwvOptionsHelp();
             showHelp.Exec(cmd);
-            Publish.Publisher output = new Publish.Publisher();
-            output.Process(cmd);
         }
 
         /// <inheritdoc />

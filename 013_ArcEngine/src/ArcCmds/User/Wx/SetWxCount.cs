@@ -12,8 +12,6 @@ public sealed class SetWxCount : IArcCmd
     cmd.Tx.Msg.Add("Error processing Set Wx Count command: " + cmd.Rx.Msg);
     var helpCmd = new SetWxCountHelp();
     helpCmd.Exec(cmd);
-    Publisher publisher = new ();
-    publisher.Process(cmd);
   }
 
   public void Exec(NodeUserCmd cmd)

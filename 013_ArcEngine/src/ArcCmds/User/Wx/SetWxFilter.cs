@@ -12,8 +12,6 @@ public sealed class SetWxFilter:IArcCmd
     cmd.Tx.Msg.Add("Error processing Set Wx Filter command: " + cmd.Rx.Msg);
     var helpCmd = new SetWxFilterHelp();
     helpCmd.Exec(cmd);
-    Publisher publisher = new ();
-    publisher.Process(cmd);
   }
   #endregion
 

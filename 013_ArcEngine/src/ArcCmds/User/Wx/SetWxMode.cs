@@ -18,9 +18,6 @@ public sealed class SetWxMode : IArcCmd
         cmd.Tx.Msg.Add("Error processing Set Wx Mode command: " + cmd.Rx.Msg);
         var replyObj = new SetWxModeHelp();
         replyObj.Exec(cmd);
-
-        var publisher = new Publisher();
-        publisher.Process(cmd);
     }
 
     /// <summary>

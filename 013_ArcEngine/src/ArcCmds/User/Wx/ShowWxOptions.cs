@@ -19,9 +19,6 @@ public sealed class ShowWxOptions : IArcCmd
         cmd.Tx.Msg.Add("Error processing Show WX Options command: " + cmd.Rx.Msg);
         var replyObj = new ShowWxOptionsHelp();
         replyObj.Exec(cmd);
-
-        var publisher = new Publisher();
-        publisher.Process(cmd);
     }
 
     /// <summary>

@@ -1,0 +1,226 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using ArcEngine.ArcCmds.UserProcessor;
+using ArcEngine.ArcIo.Telnet;
+using ArcEngine.ArcServerConfig;
+using ArcInterfaces.Io;
+using ArcShared.ArcUtils;
+using Xunit;
+
+namespace ArcEngine.Tests
+{
+    /// <summary>
+    /// Telnet users as the engine serves them: ObjectManager with its Telnet listener on
+    /// 127.0.0.1, login in ArcConnect, UserCmdProcessor, Factory, the command classes and
+    /// Publisher. The engine is built once per process, so this class owns it.
+    /// </summary>
+    [Collection("ServerDataRuntime")]
+    public partial class UserCommandTests : IClassFixture<UserCommandTests.Node>
+    {
+        private readonly Node node;
+
+        public UserCommandTests(Node node)
+        {
+            this.node = node;
+        }
+
+        /// <summary>A node W1AW in a temp folder with one Telnet listener and no outside feeds.</summary>
+        public sealed class Node : IDisposable
+        {
+            private readonly string root = Path.Combine(Path.GetTempPath(), "arc-users-" + Guid.NewGuid().ToString("N"));
+            private readonly TelnetServerIo telnetIo;
+            public readonly int Port;
+
+            public Node()
+            {
+                // The installation's Cfg folder (login texts, setup data) as the build lays it out.
+                string installed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Cfg");
+                foreach (var file in Directory.GetFiles(installed, "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(root, "Cfg", file.Substring(installed.Length + 1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+                ServerDataRuntime.Configure(ServerDataPaths.Legacy(root, "W1AW"));
+                var identity = new ServerIdentity { Call = "W1AW", Id = Guid.NewGuid() };
+                ServerIdentityRuntime.Configure(identity);
+                var cfg = ArcServerCfg.CreateInitialDraft(identity);
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                var telnet = cfg.IoDevices.Server.List.First(d => d.Type == ServerIoType.Telnet);
+                telnet.Enabled = true;
+                telnet.Port = Port;
+                foreach (var feed in new[] { cfg.Security.IpFeed1, cfg.Security.IpFeed2, cfg.Security.IpFeed3,
+                    cfg.Security.IpFeed4, cfg.Security.IpFeed5, cfg.Security.IpFeed6 })
+                {
+                    feed.Mode = ManagedIpFeedMode.Off;
+                }
+                Directory.CreateDirectory(Path.GetDirectoryName(ArcServerCfg.ConfigPath));
+                cfg.SaveToFileOrThrow(ArcServerCfg.ConfigPath);
+                // The listener IoDevices would start for this entry; other tests share the engine.
+                telnetIo = new TelnetServerIo(ObjectManager.Instance, telnet);
+            }
+
+            public void Dispose()
+            {
+                telnetIo.IoServer.Stop();
+                try { Directory.Delete(root, true); } catch (IOException) { }
+            }
+        }
+
+        /// <summary>A scripted telnet user.</summary>
+        private sealed class User : IDisposable
+        {
+            private readonly TcpClient client;
+            private readonly NetworkStream stream;
+            private readonly StringBuilder seen = new StringBuilder();
+
+            public User(int port)
+            {
+                client = new TcpClient("127.0.0.1", port);
+                stream = client.GetStream();
+            }
+
+            public void Send(string line)
+            {
+                var bytes = Encoding.ASCII.GetBytes(line + "\r\n");
+                stream.Write(bytes, 0, bytes.Length);
+            }
+
+            /// <summary>Text received until it holds expected (then true) or the time is up.</summary>
+            public bool WaitFor(string expected, int milliseconds = 3000)
+            {
+                var clock = Stopwatch.StartNew();
+                var buffer = new byte[4096];
+                while (seen.ToString().IndexOf(expected, StringComparison.Ordinal) < 0)
+                {
+                    if (clock.ElapsedMilliseconds > milliseconds) return false;
+                    if (!stream.DataAvailable) { Thread.Sleep(20); continue; }
+                    int read = stream.Read(buffer, 0, buffer.Length);
+                    if (read == 0) return false;
+                    seen.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                }
+                return true;
+            }
+
+            /// <summary>True when the server closed the connection within the time.</summary>
+            public bool Closed(int milliseconds = 3000)
+            {
+                client.ReceiveTimeout = milliseconds;
+                try
+                {
+                    var buffer = new byte[4096];
+                    int read;
+                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) seen.Append(Encoding.ASCII.GetString(buffer, 0, read));
+                    return true;
+                }
+                catch (IOException) { return false; }
+            }
+
+            public string Text { get { return seen.ToString(); } }
+
+            public void Dispose() { client.Close(); }
+        }
+
+        private User Login(string call)
+        {
+            var user = new User(node.Port);
+            Assert.True(user.WaitFor("login: "));
+            user.Send(call);
+            Assert.True(user.WaitFor(call.Trim().ToUpperInvariant() + " de W1AW "), user.Text);
+            return user;
+        }
+
+        [Fact]
+        public void EveryRegisteredUserCommandHasAHandler()
+        {
+            var factory = new Factory();
+            var missing = new UserCmdCfgs().List.Where(c => factory.GetNodeUserCommand(c.ClassName) == null)
+                .Select(c => c.Definition + " -> " + c.ClassName).ToList();
+            Assert.Empty(missing);
+        }
+
+        [Theory]
+        [InlineData("BYE")]
+        [InlineData("quit")]
+        [InlineData("Exit")]
+        public void BadCallGetsTheLoginErrorAndEndCommandsLogOff(string end)
+        {
+            using (var user = new User(node.Port))
+            {
+                Assert.True(user.WaitFor("login: "));
+                user.Send("12345");
+                Assert.True(user.WaitFor("Please enter a valid callsign: "), user.Text);
+                user.Send("  k1low-5 ");
+                Assert.True(user.WaitFor("Hello K1LOW-5, welcome to W1AW."), user.Text);
+                user.Send(end);
+                Assert.True(user.Closed(), user.Text);
+                Assert.Contains("73 de W1AW", user.Text);
+            }
+        }
+
+        [Fact]
+        public void SecondLoginOfACallReplacesTheFirstSession()
+        {
+            using (var first = Login("W2DUP"))
+            using (var second = Login("W2DUP"))
+            {
+                Assert.True(first.WaitFor("Reconnected as W2DUP"), first.Text);
+                Assert.True(first.Closed(), first.Text);
+                second.Send("SH/USERS");
+                Assert.True(second.WaitFor("W2DUP de W1AW", 3000));
+            }
+        }
+
+        [Fact]
+        public void SpotReachesUsersWhoseFilterPassesItAndTalkOnlyItsTarget()
+        {
+            using (var a = Login("K1AAA"))
+            using (var b = Login("K2BBB"))
+            using (var c = Login("K3CCC"))
+            {
+                c.Send("SET DX FILTER Freq>14000");
+                Assert.True(c.WaitFor("DX filter set to: Freq>14000"), c.Text);
+
+                a.Send("DX JA1XYZ 7005.0 forty");
+                Assert.True(b.WaitFor("JA1XYZ       forty"), b.Text);
+                a.Send("DX VK2ABC 14025.0 twenty");
+                Assert.True(c.WaitFor("VK2ABC       twenty"), c.Text);
+                Assert.DoesNotContain("JA1XYZ", c.Text);
+
+                a.Send("TALK K2BBB hello bob");
+                Assert.True(b.WaitFor("K1AAA de W1AW: hello bob"), b.Text);
+                a.Send("ANN hello all");
+                Assert.True(c.WaitFor("To Local de K1AAA"), c.Text);
+                Assert.DoesNotContain("hello bob", c.Text);
+            }
+        }
+
+        [Fact]
+        public void ArPcOptInAndAnotherStationsNeedsAnswerAsTheirHelpSays()
+        {
+            using (var other = Login("K4NED"))
+            {
+                other.Send("SET STATION NEEDS +cw VP8");
+                Assert.True(other.WaitFor("CW needs: VP8"), other.Text);
+            }
+            using (var user = Login("K5ASK"))
+            {
+                user.Send("SET DX_ARPC ON");
+                Assert.True(user.WaitFor("DX ArPc enabled"), user.Text);
+                user.Send("SET STATION NEEDS +cw 3Y0J");
+                user.Send("SH/STATION K4NED");
+                Assert.True(user.WaitFor("RTTY needs: "), user.Text);
+                Assert.Contains("CW needs: VP8", user.Text.Substring(user.Text.IndexOf("for: K4NED", StringComparison.Ordinal)));
+            }
+        }
+    }
+}
