@@ -299,7 +299,7 @@ namespace ArcServer
 
             var setup = new ToolStripMenuItem("Setup");
             setup.DropDownItems.Add("Setup...", null, (s, a) => Run("Setup", ShowSetup));
-            setup.DropDownItems.Add("RBN Feeds...", null, (s, a) => Run("RBN Feeds", () => { using (var feeds = new RbnFeedsWindow(arc)) feeds.ShowDialog(this); }));
+            setup.DropDownItems.Add("RBN Feeds...", null, (s, a) => Run("RBN Feeds", () => { using (var feeds = new RbnFeedsWindow(arc)) { feeds.Shown += (o, e) => KeepOnScreen(feeds); feeds.ShowDialog(this); } }));
             setup.DropDownItems.Add("Local Policy Lists...", null, (s, a) => Run("Local policy lists", () => ShowSingle(() => new LocalPolicyWindow())));
             setup.DropDownItems.Add("Logging Options...", null, (s, a) => Run("Logging options", () => ShowSingle(() => new LoggingOptionsWindow(arc, OpenLogViewer))));
 
@@ -346,6 +346,18 @@ namespace ArcServer
             }
             var window = create();
             window.Show(this);
+            KeepOnScreen(window);
+        }
+
+        /// <summary>
+        /// Windows keeps a window centred on a smaller owner inside the screen; Mono does not, so
+        /// off Windows the window is moved back onto the owner's screen.
+        /// </summary>
+        private void KeepOnScreen(Form window)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT) return;
+            var area = Screen.FromControl(this).WorkingArea;
+            window.Location = new Point(Math.Max(area.Left, Math.Min(window.Left, area.Right - window.Width)), Math.Max(area.Top, Math.Min(window.Top, area.Bottom - window.Height)));
         }
 
         private void OpenLogViewer()
@@ -696,7 +708,7 @@ namespace ArcServer
                 usersLabel.ForeColor = data.AlertUserCnt ? Color.DarkOrange : SystemColors.ControlText;
                 nodesLabel.Text = "Nodes: " + data.NodeCnt;
                 nodesLabel.ForeColor = data.AlertNodeCnt ? Color.DarkOrange : SystemColors.ControlText;
-                rateLabel.Text = "DX/min: " + data.DxRate;
+                rateLabel.Text = "DX rate: " + data.DxRate;
                 rateLabel.ForeColor = data.AlertDxRate ? Color.DarkOrange : SystemColors.ControlText;
             }
             catch (Exception ex)

@@ -254,7 +254,8 @@ namespace ArcServer.ArcForms
                 using (var nameFont = new Font(node.Label.FontName, 12, System.Drawing.FontStyle.Bold))
                 using (var countFont = new Font(node.Label.FontName, 10, System.Drawing.FontStyle.Regular))
                 using (var brush = new SolidBrush(PaintColor(node.Label.FontColor)))
-                using (var format = new StringFormat { Alignment = StringAlignment.Center })
+                // Mono's text drawn under the map's zoom can come out wider than measured; off Windows the line is not wrapped.
+                using (var format = new StringFormat { Alignment = StringAlignment.Center, FormatFlags = Environment.OSVersion.Platform != PlatformID.Win32NT ? StringFormatFlags.NoWrap : 0 })
                 {
                     var left = (float)(center.X - node.Label.Width / 2);
                     var top = (float)(center.Y - node.Label.Height / 2);

@@ -253,6 +253,8 @@ internal sealed class NetworkMapWindow : Form
             ShowItemToolTips = true,
             Padding = new Padding(4, 3, 4, 3)
         };
+        // Mono paints overflowed items over the first ones; off Windows the bar wraps instead.
+        if (Environment.OSVersion.Platform != PlatformID.Win32NT) toolStrip.LayoutStyle = ToolStripLayoutStyle.Flow;
         var pausedIcon = ConfigureButton(pause, "Pause", "Pause automatic map updates");
         var resumeIcon = ToolbarIcon("Play");
         toolbarImages.Add(resumeIcon);

@@ -94,18 +94,22 @@ namespace ArcShared
 
         [DisplayName("Pre-Login Welcome File")]
         [Description("Login message file sent when a user connects, before the callsign prompt.")]
+        [Editor("ArcServer.ArcForms.LoginMessageEditor, ArcServer", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
         public string IntroLoginFile { get; set; }
 
         [DisplayName("Post-Login Welcome File")]
         [Description("Login message file sent after a successful login.")]
+        [Editor("ArcServer.ArcForms.LoginMessageEditor, ArcServer", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
         public string WelcomeLoginFile { get; set; }
 
         [DisplayName("Login Error Message")]
         [Description("Text sent when the callsign is not valid. {CRLF} and {NODECALL} are expanded.")]
+        [Editor("ArcServer.ArcForms.LoginMessageEditor, ArcServer", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
         public string LoginErrorMsg { get; set; }
 
         [DisplayName("Logout Message")]
         [Description("Text sent when a user logs out. {CRLF} and {NODECALL} are expanded.")]
+        [Editor("ArcServer.ArcForms.LoginMessageEditor, ArcServer", "System.Drawing.Design.UITypeEditor, System.Drawing, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b03f5f7f11d50a3a")]
         public string LogoutMsg { get; set; }
 
         [DisplayName("Default DX Filter")]
