@@ -5,7 +5,7 @@ using System.Text;
 using ArcServer;
 using Xunit;
 
-namespace ArcEngine.Tests
+namespace ArcServer.Tests
 {
     /// <summary>
     /// The update check as the update window joins it: the channel it asks for, the manifest it
