@@ -123,8 +123,10 @@ namespace ArcEngine.Tests
             {
                 connection.Open();
                 command.CommandText = "CREATE TABLE Dx (Id INTEGER PRIMARY KEY AUTOINCREMENT, Call nvarchar(20) NOT NULL, Freq float NULL, Dts datetime NULL, Lotw bit NULL);" +
-                    "INSERT INTO Dx (Call,Freq,Dts,Lotw) VALUES ('K1ABC',14025.5,'2024-01-02 03:04:05',1),('JA1AAA',7010,NULL,0),('VK2XX',NULL,'2024-01-02 03:06:05',NULL);" +
-                    "DELETE FROM Dx WHERE Call='JA1AAA'";
+                    "INSERT INTO Dx (Call,Freq,Dts,Lotw) VALUES (@c1,@f1,@d1,@l1),(@c2,@f2,NULL,@l2),(@c3,NULL,@d3,NULL);" +
+                    "DELETE FROM Dx WHERE Call=@c2";
+                object[] values = { "@c1", "K1ABC", "@f1", 14025.5, "@d1", "2024-01-02 03:04:05", "@l1", 1, "@c2", "JA1AAA", "@f2", 7010, "@l2", 0, "@c3", "VK2XX", "@d3", "2024-01-02 03:06:05" };
+                for (int i = 0; i < values.Length; i += 2) command.Parameters.AddWithValue((string)values[i], values[i + 1]);
                 command.ExecuteNonQuery();
             }
             string output = Path.Combine(root, "out");
@@ -143,7 +145,8 @@ namespace ArcEngine.Tests
                     Assert.Equal(new object[] { 3L, "VK2XX", DBNull.Value, "2024-01-02T03:06:05.0000000", DBNull.Value }, Enumerable.Range(0, 5).Select(reader.GetValue).ToArray());
                     Assert.False(reader.Read());
                 }
-                command.CommandText = "INSERT INTO Dx (Call) VALUES ('N0NEW'); SELECT Id FROM Dx WHERE Call='N0NEW'";
+                command.CommandText = "INSERT INTO Dx (Call) VALUES (@call); SELECT Id FROM Dx WHERE Call=@call";
+                command.Parameters.AddWithValue("@call", "N0NEW");
                 Assert.Equal(4L, command.ExecuteScalar());
             }
         }

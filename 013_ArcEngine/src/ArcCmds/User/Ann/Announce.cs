@@ -592,7 +592,7 @@ namespace ArcEngine.ArcCmds.User.Ann
         //--------------------
         private static void OnError(NodeUserCmd cmd)
         {
-            // Unlike the other OnError handlers, this one does not publish; the help class it
+            // Like the other OnError handlers, this one does not publish; the help class it
             // calls publishes the reply.
             cmd.Tx.Msg.Add("Error processing SHow Announce command: " + cmd.Rx.Msg);
             ShowAnnHelp setWrapHelp = new ShowAnnHelp();

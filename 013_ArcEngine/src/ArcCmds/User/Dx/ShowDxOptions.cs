@@ -9,8 +9,7 @@ namespace ArcEngine.ArcCmds.User.Dx
     public sealed class ShowDxOptions : IArcCmd
     {
         /// <summary>
-        /// Adds help text and publishes. ShowDxOptionsHelp also publishes, so the reply is
-        /// processed twice.
+        /// Adds help text; ShowDxOptionsHelp publishes the reply.
         /// </summary>
         private static void OnError(NodeUserCmd cmd)
         {

@@ -104,7 +104,7 @@ namespace ArcEngine.ArcCmds.User.Network
         cmd.Tx.Msg.Add(body);
       }
 
-      if (cmd.Requester.ConnectState != ArcInterfaces.ConnectStateType.TelnetUser)
+      if (cmd.Requester.ConnectState != ArcInterfaces.ConnectStateType.ArxClient)
       {
         cmd.Tx.Msg.Add(ArcShared.ArcUtils.UtilsString.GetArcId(cmd.Requester.Call,
           cmd.Requester.Om.ThisNode.Call));

@@ -144,7 +144,8 @@ namespace ArcEngine.ArcCmds.User.Station
 								if (arcbase.Cfg.Station.Lon == 0) arcbase.Cfg.Station.Lon = website.Lon;
 								if (string.IsNullOrEmpty(arcbase.Cfg.Station.GridSq)) arcbase.Cfg.Station.GridSq = website.Grid;
 							}
-						} break;
+							// A position the callbook does not give comes from the country, as below.
+						} goto default;
 
 						default :
 						{

@@ -8,7 +8,7 @@ namespace ArcEngine.ArcCmds.User.Wwv
     public sealed class ShowWwvOptions : IArcCmd
     {
         /// <summary>
-        /// Adds the help text, whose Exec already publishes, and then publishes again.
+        /// Adds the help text, whose Exec publishes the reply.
         /// </summary>
         private static void OnError(NodeUserCmd cmd)
         {
