@@ -464,10 +464,9 @@ namespace ArcEngine.ArcCmds.User.Ann
                             cmd.Tx.Msg.Add("Announce wrap set to: off");
                             break;
                         default:
-                            // After OnError has already published, the shared publish below runs a
-                            // second time for the same cmd.
+                            // The help that OnError runs has published already; skip the shared publish below.
                             OnError(cmd);
-                            break;
+                            return;
                     }   //  End Switch
                     Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
                     pub.Process(cmd);
