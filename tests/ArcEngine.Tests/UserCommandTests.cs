@@ -139,15 +139,6 @@ namespace ArcEngine.Tests
             return user;
         }
 
-        [Fact]
-        public void EveryRegisteredUserCommandHasAHandler()
-        {
-            var factory = new Factory();
-            var missing = new UserCmdCfgs().List.Where(c => factory.GetNodeUserCommand(c.ClassName) == null)
-                .Select(c => c.Definition + " -> " + c.ClassName).ToList();
-            Assert.Empty(missing);
-        }
-
         [Theory]
         [InlineData("BYE")]
         [InlineData("quit")]

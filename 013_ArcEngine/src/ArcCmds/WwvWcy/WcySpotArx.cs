@@ -1,7 +1,4 @@
-using System;
 using System.Reflection;
-using ArcEngine.ArcCmds.Publish;
-using ArcShared.ArcUtils;
 using ArcShared.ExtensionMethods;
 using log4net;
 
@@ -16,30 +13,8 @@ namespace ArcEngine.ArcCmds.WwvWcy
 
         public void Exec(NodeUserCmd cmd)
         {
-            try
-            {
-                var pt = new PrecisionTimer();
-                pt.Start();
-
-                // Every field comes from the node payload; the route then gains this node.
-                Wcy.DeserializeNode(cmd.Rx.Msg);
-                var good = ProcessSpot(cmd);
-                pt.Stop();
-
-                if (good)
-                {
-                    _log.Info(pt + cmd.Requester.Call + "->" + cmd.Tx.Msg[0]);
-                    new Publisher().Process(cmd);
-                }
-                else if (!Wcy.IsDupe)
-                {
-                    _log.Warn(pt + cmd.Requester.Call + "->" + cmd.Tx.Msg[0]);
-                }
-            }
-            catch (Exception ex)
-            {
-                _log.Warn("Parsing exception - " + cmd.Rx.Msg + " - " + ex.Message);
-            }
+            // Every field comes from the node payload; the route then gains this node.
+            ReportCmd.Exec(cmd, _log, () => Wcy.DeserializeNode(cmd.Rx.Msg), ProcessSpot, () => Wcy.IsDupe);
         }
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Globalization;
 using System.Reflection;
-using ArcEngine.ArcCmds.Publish;
-using ArcShared.ArcUtils;
 using log4net;
 
 namespace ArcEngine.ArcCmds.WwvWcy
@@ -16,40 +14,22 @@ namespace ArcEngine.ArcCmds.WwvWcy
 
         public void Exec(NodeUserCmd cmd)
         {
-            try
-            {
-                var pt = new PrecisionTimer();
-                pt.Start();
+            ReportCmd.Exec(cmd, _log, () => Read(cmd), ProcessSpot, () => IsDupe);
+        }
 
-                // A short message throws into the catch below.
-                var splits = cmd.Rx.Msg.Split('^');
-                Wwv.Dts = DateTime.ParseExact(splits[1].Trim() + " " + splits[2].Trim(), "d-MMM-yyyy H",
-                    CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
-                Wwv.Sfi = splits[3].Trim();
-                Wwv.A = splits[4].Trim();
-                Wwv.K = splits[5].Trim();
-                Wwv.Forecast = splits[6].Trim();
-                Wwv.Spotter = splits[7].Trim();
-                Wwv.SpotterNode = splits[8].Trim();
-                Wwv.Route = cmd.Requester.Call;
-
-                var good = ProcessSpot(cmd);
-                pt.Stop();
-
-                if (good)
-                {
-                    _log.Info(pt + cmd.Requester.Call + "->" + cmd.Tx.Msg[0]);
-                    new Publisher().Process(cmd);
-                }
-                else if (!IsDupe)
-                {
-                    _log.Warn(pt + cmd.Requester.Call + "->" + cmd.Tx.Msg[0]);
-                }
-            }
-            catch (Exception ex)
-            {
-                _log.Warn("Parsing exception - " + cmd.Rx.Msg + " - " + ex.Message);
-            }
+        private void Read(NodeUserCmd cmd)
+        {
+            // A short message throws into the caller's catch.
+            var splits = cmd.Rx.Msg.Split('^');
+            Wwv.Dts = DateTime.ParseExact(splits[1].Trim() + " " + splits[2].Trim(), "d-MMM-yyyy H",
+                CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+            Wwv.Sfi = splits[3].Trim();
+            Wwv.A = splits[4].Trim();
+            Wwv.K = splits[5].Trim();
+            Wwv.Forecast = splits[6].Trim();
+            Wwv.Spotter = splits[7].Trim();
+            Wwv.SpotterNode = splits[8].Trim();
+            Wwv.Route = cmd.Requester.Call;
         }
     }
 }

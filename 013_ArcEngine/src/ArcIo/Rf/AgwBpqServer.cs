@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Text;
 using System.Threading;
 using ArcInterfaces.Io;
+using ArcShared.ArcIo.Tcp;
 using log4net;
 
 namespace ArcEngine.ArcIo.Rf
@@ -28,7 +29,6 @@ namespace ArcEngine.ArcIo.Rf
         private const int MaxFrameData = 65536;
         private const int MaxSendChunk = 256;
 
-        private readonly object _sendGate = new object();
         private readonly ConcurrentDictionary<string, AgwBpqSession> _sessions =
             new ConcurrentDictionary<string, AgwBpqSession>(StringComparer.OrdinalIgnoreCase);
         private readonly ManualResetEvent _stop = new ManualResetEvent(false);
@@ -219,16 +219,7 @@ namespace ArcEngine.ArcIo.Rf
             Buffer.BlockCopy(data, 0, frame, HeaderLength, data.Length);
             try
             {
-                lock (_sendGate)
-                {
-                    var offset = 0;
-                    while (offset < frame.Length)
-                    {
-                        var sent = socket.Send(frame, offset, frame.Length - offset, SocketFlags.None);
-                        if (sent <= 0) throw new SocketException((int)SocketError.ConnectionReset);
-                        offset += sent;
-                    }
-                }
+                TcpServer.SendAll(socket, frame);
                 return true;
             }
             catch (Exception ex)

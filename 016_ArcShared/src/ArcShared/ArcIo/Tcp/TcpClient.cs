@@ -108,16 +108,7 @@ namespace ArcShared.ArcIo.Tcp
             var bytes = TcpServer.Wire.GetBytes(FrameOutbound(msg ?? string.Empty));
             try
             {
-                lock (socket)
-                {
-                    var offset = 0;
-                    while (offset < bytes.Length)
-                    {
-                        var sent = socket.Send(bytes, offset, bytes.Length - offset, SocketFlags.None);
-                        if (sent <= 0) throw new SocketException((int)SocketError.ConnectionReset);
-                        offset += sent;
-                    }
-                }
+                TcpServer.SendAll(socket, bytes);
                 return true;
             }
             catch (Exception ex)
@@ -142,26 +133,7 @@ namespace ArcShared.ArcIo.Tcp
         /// </summary>
         protected virtual List<string> Frame(StringBuilder pending)
         {
-            var messages = new List<string>();
-            var eof = EofChar;
-            if (string.IsNullOrEmpty(eof))
-            {
-                if (pending.Length > 0) messages.Add(pending.ToString());
-                pending.Length = 0;
-                return messages;
-            }
-            var text = pending.ToString();
-            var start = 0;
-            int end;
-            while ((end = text.IndexOf(eof, start, StringComparison.Ordinal)) >= 0)
-            {
-                var line = text.Substring(start, end - start);
-                if (line.EndsWith("\r", StringComparison.Ordinal)) line = line.Substring(0, line.Length - 1);
-                messages.Add(line);
-                start = end + eof.Length;
-            }
-            pending.Remove(0, start);
-            return messages;
+            return TcpServer.Frame(EofChar, pending);
         }
 
         /// <summary>
