@@ -213,5 +213,60 @@ namespace ArcEngine.Tests
                 Assert.Contains("CW needs: VP8", user.Text.Substring(user.Text.IndexOf("for: K4NED", StringComparison.Ordinal)));
             }
         }
+
+        [Fact]
+        public void WeatherReachesOtherUsersAndShowWxListsIt()
+        {
+            using (var a = Login("K6WXA"))
+            using (var b = Login("K7WXB"))
+            {
+                a.Send("WX heavy rain here");
+                Assert.True(b.WaitFor("WX de K6WXA <"), b.Text);
+                Assert.True(b.WaitFor("> : heavy rain here"), b.Text);
+                b.Send("SH/WX");
+                Assert.True(b.WaitFor("  de K6WXA: heavy rain here"), b.Text);
+            }
+        }
+
+        [Fact]
+        public void StationNameIsShownAfterAReconnect()
+        {
+            using (var user = Login("K8NAM"))
+            {
+                user.Send("SET/STATION NAME Hiram Maxim");
+                Assert.True(user.WaitFor("Name set to: Hiram Maxim"), user.Text);
+                user.Send("BYE");
+                Assert.True(user.Closed(), user.Text);
+            }
+            using (var user = Login("K8NAM"))
+            {
+                user.Send("SH/STATION");
+                Assert.True(user.WaitFor("Name: Hiram Maxim"), user.Text);
+            }
+        }
+
+        private static int familyUsers;
+
+        /// <summary>One phrase (or a short setup and the phrase) per remaining command family.</summary>
+        [Theory]
+        [InlineData("(no wwv records found)", "SH/WWV")]
+        [InlineData("(no wcy records found)", "SH/WCY")]
+        [InlineData("Cluster Configuration:", "SH/CLUSTER")]
+        [InlineData("Users connected to AR-Cluster node:W1AW", "SH/USERS")]
+        [InlineData("AR-Cluster node date-time: ", "SH/DATE")]
+        [InlineData("AR-Cluster version: ", "SH/VERSION")]
+        [InlineData("Help WWV:", "HELP WWV")]
+        [InlineData("DX count set to 20", "SET/DX COUNT 20")]
+        [InlineData("DX filter 'contest' saved.", "SET DX FILTER Freq>14000", "SAVE/DX/FILTER contest")]
+        public void EachFamilyAnswersThroughTheDispatcher(string expected, params string[] phrases)
+        {
+            using (var user = Login("K9FA" + (char)('A' + Interlocked.Increment(ref familyUsers))))
+            {
+                foreach (var phrase in phrases) user.Send(phrase);
+                Assert.True(user.WaitFor(expected), user.Text);
+                Assert.DoesNotContain("Command failed", user.Text);
+                Assert.DoesNotContain("Error processing", user.Text);
+            }
+        }
     }
 }
