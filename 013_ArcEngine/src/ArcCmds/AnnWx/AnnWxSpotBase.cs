@@ -188,7 +188,7 @@ namespace ArcEngine.ArcCmds.AnnWx
         {
             // Field order is spotter, to, message, sysop flag, node, WX flag; AR19 adds country
             // and state after them.
-            var strTo = AnnWx.To == "ALL" ? "*" : AnnWx.To;
+            var strTo = string.Equals(AnnWx.To, "ALL", StringComparison.OrdinalIgnoreCase) ? "*" : AnnWx.To;
             var s = AnnWx.Spotter + "^" + strTo + "^" + AnnWx.Msg + "^";
             s += AnnWx.SysopFlag + "^" + AnnWx.SpotterNode + "^" + AnnWx.WxFlag + "^";
 

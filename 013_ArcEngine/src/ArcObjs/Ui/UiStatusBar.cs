@@ -48,11 +48,13 @@ namespace ArcEngine.ArcObjs.Ui {
 		}
         static int GetNodes(ObjectManager om){
             int count = 0;
-            // Counts ARX, PCxx and PC92 node connections as nodes.
+            // Counts connected ARX, PCxx and PC92 node connections as nodes; an outgoing peer's
+            // connection stays listed while it waits to reconnect.
             foreach(var arcpair in om.ThisNode.ArcConnects)                 // ConcurrentDictionary<Guid, ArcConnect>
-                if(arcpair.Value.ConnectState==ConnectStateType.ArxNode ||
+                if((arcpair.Value.ConnectState==ConnectStateType.ArxNode ||
                    arcpair.Value.ConnectState==ConnectStateType.PcxxNode||
-                   arcpair.Value.ConnectState==ConnectStateType.Pc92Node)
+                   arcpair.Value.ConnectState==ConnectStateType.Pc92Node) &&
+                   (arcpair.Value.Io == null || arcpair.Value.Io.IsConnected))
                     count++;
 			return count;
 		}
