@@ -172,6 +172,13 @@ namespace ArcEngine.Tests
 
                     peer.Send("PC51^W1AW^N9XYZ^1^");
                     Assert.Equal("PC51^N9XYZ^W1AW^0^", peer.ReadUntil(l => l.StartsWith("PC51^")));
+
+                    // A local ANN/FULL goes to the peer addressed to everybody ("*").
+                    using (var user = Login("K1ANN"))
+                    {
+                        user.Send("ANN/FULL hello peers");
+                        Assert.StartsWith("PC12^K1ANN^*^hello peers^", peer.ReadUntil(l => l.StartsWith("PC12^")));
+                    }
                 }
             }
             finally
