@@ -41,6 +41,9 @@ namespace ArcEngine.ArcObjs
             this.om = om;
         }
 
+        /// <summary>The reference datasets other than CTY are weekly: the daily schedule sets this on Sundays only.</summary>
+        internal bool WeeklyDatasets = true;
+
         /// <summary>Queues the maintenance as the exclusive maintenance job.</summary>
         internal bool QueueNow(bool refreshCallbook)
         {
@@ -74,7 +77,7 @@ namespace ArcEngine.ArcObjs
             if (!RecoveryRuntime.IsOffline)
             {
                 Step("CTY dataset", () => DownloadCty(cfg));
-                foreach (var dataset in Datasets)
+                foreach (var dataset in WeeklyDatasets ? Datasets : new string[0][])
                 {
                     Step(dataset[0] + " dataset", () => DownloadDataset(cfg, dataset[0], dataset[1]));
                 }

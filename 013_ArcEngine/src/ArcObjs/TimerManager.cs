@@ -219,7 +219,7 @@ namespace ArcEngine.ArcObjs
                     {
                         // The callbook refresh is weekly (Sundays) and only when enabled.
                         var callbook = om.ArcServerCfg.Configuration.AutoFccVeCallsignDB && now.DayOfWeek == DayOfWeek.Sunday;
-                        if (new ArcNodeMaintenance(om).QueueNow(callbook))
+                        if (new ArcNodeMaintenance(om) { WeeklyDatasets = now.DayOfWeek == DayOfWeek.Sunday }.QueueNow(callbook))
                         {
                             lastScheduledDay = now.Date;
                             Log.Info("Scheduled daily maintenance queued" + (callbook ? " with FCC/VE callbook refresh." : "."));
