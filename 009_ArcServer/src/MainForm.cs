@@ -353,7 +353,7 @@ namespace ArcServer
         /// Windows keeps a window centred on a smaller owner inside the screen; Mono does not, so
         /// off Windows the window is moved back onto the owner's screen.
         /// </summary>
-        private void KeepOnScreen(Form window)
+        internal void KeepOnScreen(Form window)
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT) return;
             var area = Screen.FromControl(this).WorkingArea;

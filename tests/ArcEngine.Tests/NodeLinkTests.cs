@@ -154,6 +154,7 @@ namespace ArcEngine.Tests
                     Assert.Contains("PC19^1^W1AW^0^5960^H99^", init);
 
                     var node = om.ThisNode.ArcConnects.Values.Single(c => c.Call == "N9XYZ");
+                    Assert.Equal("NA/K", node.Cont + "/" + node.Cty);
                     Func<string[]> users = () => node.ArcConnects.Values.Select(c => c.Call).OrderBy(c => c).ToArray();
                     Assert.Equal(new[] { "N9AAA", "N9BBB" }, Wait(users, u => u.Length == 2));
 

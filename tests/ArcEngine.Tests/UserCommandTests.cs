@@ -245,6 +245,35 @@ namespace ArcEngine.Tests
             }
         }
 
+        [Fact]
+        public void AUserIsPlacedByItsOwnCallAndShSunUsesItsStoredPosition()
+        {
+            using (var user = Login("G4USR"))
+            {
+                var connect = ObjectManager.Instance.ThisNode.ArcConnects.Values.Single(c => c.Call == "G4USR");
+                Assert.Equal("EU/G", connect.Cont + "/" + connect.Cty);
+                user.Send("SET/STATION/LATLON 10.5 20.25");
+                Assert.True(user.WaitFor("Longitude set to: 20.2500"), user.Text);
+                user.Send("SH/SUN G4USR");
+                Assert.True(user.WaitFor("Lon: 20.2500"), user.Text);
+            }
+        }
+
+        [Theory]
+        [InlineData("SET/WWV/DEFAULT", "WWV configuration options:")]
+        [InlineData("SET/WX/DEFAULT", "WX configuration options:")]
+        [InlineData("SET/ANN/DEFAULT", "Announce configuration options:")]
+        public void DefaultCommandsListTheOptionsOnce(string command, string options)
+        {
+            using (var user = Login("K0DF" + (char)('A' + Interlocked.Increment(ref familyUsers))))
+            {
+                user.Send(command);
+                user.Send("SH/DATE");
+                Assert.True(user.WaitFor("AR-Cluster node date-time: "), user.Text);
+                Assert.Single(user.Text.Split(new[] { options }, StringSplitOptions.None).Skip(1));
+            }
+        }
+
         private static int familyUsers;
 
         /// <summary>One phrase (or a short setup and the phrase) per remaining command family.</summary>

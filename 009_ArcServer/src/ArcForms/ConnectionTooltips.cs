@@ -105,7 +105,10 @@ namespace ArcServer.ArcForms
                 if (ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.IsFeed(endpoint))
                 {
                     using (RbnFeedsWindow editor = new RbnFeedsWindow(arc))
+                    {
+                        editor.Shown += (o, e) => Application.OpenForms.OfType<MainForm>().FirstOrDefault()?.KeepOnScreen(editor);
                         editor.ShowDialog(owner.FindForm());
+                    }
                 }
                 else if (inactive != null)
                 {

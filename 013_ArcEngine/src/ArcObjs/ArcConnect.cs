@@ -493,13 +493,21 @@ namespace ArcEngine.ArcObjs {
             : this() {
             Om = om;
             Call = call;
-            var ctyInfo = om.Caches.Cty.CtyInfoFromCall(NoSsidCall);
+            LookUpLocation();
+        }
 
+        /// <summary>
+        /// Country, continent and US state of Call. Incoming connections are created under a
+        /// placeholder name, so the logins look them up again once the real call is set.
+        /// </summary>
+        internal void LookUpLocation() {
+            var ctyInfo = Om.Caches.Cty.CtyInfoFromCall(NoSsidCall);
+            Cty = Cont = null; State = string.Empty;
             if (ctyInfo != null) {
                 Cty = ctyInfo.Cty;
                 Cont = ctyInfo.Continent;
                 if (Cty == "K") { //Cty is US so make sure to look up State
-                    var usVeInfo = om.Caches.UsVeCallbook.Search(
+                    var usVeInfo = Om.Caches.UsVeCallbook.Search(
                         UtilsCallsign.GetTelnetUserCallbookCall(Call), Cty);
                     if (usVeInfo != null) {
                         State = usVeInfo.State;
@@ -882,6 +890,7 @@ namespace ArcEngine.ArcObjs {
                     tmpCall = LoginIdentityAdmission.Canonical(tmpCall);
                     LegacyArc4Protocol = legacy4;
                     Call = tmpCall;
+                    LookUpLocation();
                     IsVisible = true;
                     ConnectState = ConnectStateType.PcxxNode;
                     if (legacy4) {
@@ -1029,6 +1038,7 @@ namespace ArcEngine.ArcObjs {
                             _telnetLoginAttemptActive = true;
                         }
                         Call = tmpCall2;
+                        LookUpLocation();
                         var loginClock = Stopwatch.GetTimestamp();
                         try {
                             if (ConnectState != ConnectStateType.TelnetUser) IsVisible = true;

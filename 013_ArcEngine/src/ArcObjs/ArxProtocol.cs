@@ -167,6 +167,7 @@ namespace ArcEngine.ArcObjs
             if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxNode || arcBase.ArxPc9xSelected) { if (!arcBase.TryAdmitPeerIdentity(resp.Call)) return; resp.Call = LoginIdentityAdmission.Canonical(resp.Call); }
             else if (arcBase.ConnectState == ArcInterfaces.ConnectStateType.ArxClient) { if (!arcBase.TryAdmitUserIdentity(resp.Call)) return; resp.Call = arcBase.Call; }
             arcBase.Call = resp.Call;
+            arcBase.LookUpLocation();
             arcBase.SetArxPeerCapabilities(resp.ArcVersion, resp.Capabilities, resp.Type == "ArcNode");
             arcBase.Cfg.Call = resp.Call;
             arcBase.Alias = resp.Alias;

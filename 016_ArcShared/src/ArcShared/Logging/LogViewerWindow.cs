@@ -120,7 +120,7 @@ namespace ArcShared.Logging
             if (shown.Count > MaxEntries) shown = shown.Skip(shown.Count - MaxEntries).ToList();
 
             _text.Text = string.Join(Environment.NewLine, shown);
-            _text.SelectionStart = _text.TextLength;
+            _text.SelectionStart = _text.Text.LastIndexOf('\n') + 1;
             _text.ScrollToCaret();
 
             var footer = new StringBuilder();

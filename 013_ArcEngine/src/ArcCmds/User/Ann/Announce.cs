@@ -225,12 +225,9 @@ namespace ArcEngine.ArcCmds.User.Ann
             cmd.Requester.Cfg.Ann.NmbrSpots = 20;
             cmd.Tx.Msg.Add("Announce configuration set to factory default settings.");
             // The options display runs on the same cmd, so its lines follow the confirmation
-            // message in one reply.
+            // message in one reply, which it publishes.
             ShowAnnOptions sAO = new ShowAnnOptions();
             sAO.Exec(cmd);
-
-            Publish.Publisher pub = new ArcEngine.ArcCmds.Publish.Publisher();
-            pub.Process(cmd);
         }
     }
 

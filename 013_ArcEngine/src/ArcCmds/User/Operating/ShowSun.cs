@@ -72,9 +72,10 @@ namespace ArcEngine.ArcCmds.User.Operating
 
                     if (call.Length > 0)
                     {
-                        // This object holds only the call, so its position comes entirely from the
-                        // callbook fill.
+                        // The user's stored profile is loaded first, as SH/HEADING does; the
+                        // callbook fill supplies a position it lacks.
                         var c = new ArcConnect { Call = call };
+                        c.Cfg = cmd.Requester.Om.Caches.User.GetUserCfg(c);
                         ShowStation.FillInUserDataFromCallBook(cmd.Requester.Om, c);
                         double lat = c.Cfg.Station.Lat;
                         double lon = c.Cfg.Station.Lon;

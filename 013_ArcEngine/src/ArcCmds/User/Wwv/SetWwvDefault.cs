@@ -19,11 +19,8 @@ public sealed class SetWwvDefault : IArcCmd
         cmd.Requester.Cfg.Wwv.NmbrSpots = 10;
         cmd.Tx.Msg.Add("WWV configuration set to factory default settings.");
 
-        //Get user's WWV options
+        //Get user's WWV options; the options display publishes the reply
         var replyObj = new ShowWwvOptions();
         replyObj.Exec(cmd);
-
-        var publisher = new Publisher();
-        publisher.Process(cmd);
     }
 }

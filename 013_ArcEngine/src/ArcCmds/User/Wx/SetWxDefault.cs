@@ -15,11 +15,9 @@ public sealed class SetWxDefault:IArcCmd
     cmd.Requester.Cfg.Wx.NmbrSpots = 10;
     cmd.Tx.Msg.Add("WX configuration set to factory default settings.");
 
+    // The options display publishes the reply.
     ShowWxOptions cmdShow = new ();
     cmdShow.Exec(cmd);
-
-    Publisher publisher = new ();
-    publisher.Process(cmd);
   }
 }
 #endregion
