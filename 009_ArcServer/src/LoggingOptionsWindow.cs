@@ -101,7 +101,7 @@ namespace ArcServer
             _locateProtocol.Click += (sender, e) => RunAction(() => Process.Start("explorer.exe", "/select,\"" + ArcEngine.ArcObjs.ProtocolTrafficLog.FilePath + "\""));
             buttons.Controls.Add(_locateProtocol);
             AddButton(buttons, "Refresh Status", RefreshOptions); var close = AddButton(buttons, "Close", Close);
-            CancelButton = close; Controls.Add(buttons); Controls.Add(layout);
+            CancelButton = close; Controls.Add(layout); Controls.Add(buttons);
             // A height of 0 leaves height unbounded, so the labels wrap instead of widening the
             // form. Example: client width 732 with 14+14 padding gives 732 - 28 - 25 = 679. Narrow
             // windows never go below 300.
