@@ -481,7 +481,7 @@ namespace Arc6Upgrade
                     // Removing the suffix gives the installation that owns the live control
                     // folder, which may be a relocated one.
                     installation = installation.Substring(0, installation.Length - ".ARC6-maintenance".Length);
-                    commandLine = UpgradeWorker.TimedCommand(root, "& " + Quote(Path.Combine(root, "upgrade-instance.ps1")) + " -Mode RemoveCheckpoint -InstallationDirectory " + Quote(installation) + " -ConfirmStopped -AcknowledgeRollback -RestorePoint " + Quote(choice.Id), log);
+                    commandLine = UpgradeWorker.TimedCommand(root, "& " + Quote(Path.Combine(root, "upgrade-installation.ps1")) + " -Mode RemoveCheckpoint -InstallationDirectory " + Quote(installation) + " -ConfirmStopped -AcknowledgeRollback -RestorePoint " + Quote(choice.Id), log);
                 }
                 else if (dataMigration)
                 {
