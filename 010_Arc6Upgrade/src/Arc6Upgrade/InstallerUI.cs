@@ -34,7 +34,7 @@ namespace Arc6Upgrade {
         /// Single quotes are doubled, which is how a literal string escapes them in PowerShell, so
         /// paths containing an apostrophe still quote correctly.
         /// </summary>
-        private static string Quote(string value) { return "'" + value.Replace("'", "''") + "'"; }
+        private static string Quote(string value) { return "'" + value.Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'"; }
         internal static string TimedCommand(string root, string command, string log) {
             string upgradeFiles = Path.Combine(root, "upgrade-files.ps1");
             // Dot-source in an inner script block so clean-failure exit 0 cannot
