@@ -116,6 +116,7 @@ namespace ArcEngine.ArcCaches
                 // Skimmer spots in FT4 or FT8 are rejected whatever the filter says. The schema
                 // must contain Skimmer and Mode columns, or an ArgumentException is cached as a
                 // failed compile.
+                if (!schema.Columns.Contains("Skimmer") || !schema.Columns.Contains("Mode")) throw new ArgumentException("The native schema lacks Skimmer or Mode.");
                 Expression notFt = Expression.Not(Call("IsFt", row,
                     Expression.Constant(schema.Columns["Skimmer"].Ordinal),
                     Expression.Constant(schema.Columns["Mode"].Ordinal),
