@@ -669,9 +669,12 @@ namespace ArcEngine.ArcCaches
                     // nmbrDesired is zero or less, every match is returned, in ascending time
                     // order.
                     int start = limitToRequested && nmbrDesired > 0 ? Math.Max(0, drcs.Length - nmbrDesired) : 0;
-                    for (int i = start; i < drcs.Length; i++)
+                    lock (DataSet.Tables[0].Rows.SyncRoot)
                     {
-                        t.ImportRow(drcs[i]);
+                        for (int i = start; i < drcs.Length; i++)
+                        {
+                            if (drcs[i].RowState != DataRowState.Detached) t.ImportRow(drcs[i]);
+                        }
                     }
                     if (trace != null)
                     {
