@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using ArcEngine.ArcDatabase.Sqlite;
 using ArcEngine.ArcServerConfig;
 using ArcInterfaces.Spots;
@@ -60,7 +61,7 @@ public sealed class WxCache
             // one hour before now is selected.
             var sql = "DTS < #";
             var cacheMinutes = _arcServerCfg.Caches.Wx.CacheMinutes;
-            sql += DateTime.UtcNow.AddMinutes((-cacheMinutes)) + "#";
+            sql += DateTime.UtcNow.AddMinutes((-cacheMinutes)).ToString(CultureInfo.InvariantCulture) + "#";
             var rows = DataSet.Tables[0].Select(sql);
             foreach (var row in rows)
             {
@@ -217,11 +218,11 @@ public sealed class WxCache
         DataRow[] rows;
         lock (_locker) {
             rows = DataSet.Tables[0].Select(sql, "DTS");
-        }
-        if (rows.Length >= nmbrDesired) {
-            var ds = DataSet.Tables[0].Clone();
-            foreach (var row in rows) { ds.ImportRow(row); }
-            return ds;
+            if (rows.Length >= nmbrDesired) {
+                var ds = DataSet.Tables[0].Clone();
+                foreach (var row in rows) { ds.ImportRow(row); }
+                return ds;
+            }
         }
         
         try {
