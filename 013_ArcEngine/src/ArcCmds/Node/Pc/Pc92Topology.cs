@@ -445,7 +445,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
         {
             long current;if(!sessions.TryGetValue(peer,out current)||current!=token)return;
             sessions.Remove(peer);foreach(OriginState state in origins.Values)state.Paths.Remove(peer);
-            ClearNodeReachability();PruneUnreachable();viewVersion++;routeVersion++;
+            ClearNodeReachability();viewVersion++;routeVersion++;PruneUnreachable();
         }
         /// <summary>
         /// Replacing the set with an equal one changes no versions.
