@@ -274,6 +274,20 @@ namespace ArcEngine.Tests
             }
         }
 
+        [Fact]
+        public void AnnounceDefaultsAreSavedWithTheProfile()
+        {
+            using (var user = Login("K0ANN"))
+            {
+                user.Send("SET/ANN/COUNT 5");
+                Assert.True(user.WaitFor("Announcement count set to 5"), user.Text);
+                user.Send("SET/ANN/DEFAULT");
+                Assert.True(user.WaitFor("Announce configuration options:"), user.Text);
+                var om = ObjectManager.Instance;
+                Assert.Equal(20, om.Caches.User.GetUserCfg(new ArcObjs.ArcConnect(om, "K0ANN")).Ann.NmbrSpots);
+            }
+        }
+
         private static int familyUsers;
 
         /// <summary>One phrase (or a short setup and the phrase) per remaining command family.</summary>

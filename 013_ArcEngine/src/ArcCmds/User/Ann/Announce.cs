@@ -214,8 +214,7 @@ namespace ArcEngine.ArcCmds.User.Ann
         //--------------------
         public void Exec(NodeUserCmd cmd)
         {
-            // The defaults are assigned here but UpSert is never called, so they only reach the
-            // user cache if a later command saves the record.
+            // The defaults are assigned here and saved to the user cache through UpSert.
             cmd.Tx.DistroType = DistroType.ToRequester;
             cmd.Requester.Cfg.Ann.Filter = string.Empty;
             cmd.Requester.Cfg.Ann.Mode = ArcShared.ArcCfg.ModeType.Filter;
@@ -223,6 +222,7 @@ namespace ArcEngine.ArcCmds.User.Ann
             // The count default of 20 is fixed here and is not checked against the server maximum
             // that SetAnnCount applies.
             cmd.Requester.Cfg.Ann.NmbrSpots = 20;
+            cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
             cmd.Tx.Msg.Add("Announce configuration set to factory default settings.");
             // The options display runs on the same cmd, so its lines follow the confirmation
             // message in one reply, which it publishes.
