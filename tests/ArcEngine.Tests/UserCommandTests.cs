@@ -288,6 +288,22 @@ namespace ArcEngine.Tests
             }
         }
 
+        [Fact]
+        public void SkimCtyListsTheLastSkimmerOfAFullRow()
+        {
+            foreach (var skimmer in new[] { "K1AA-#", "K1AB-#", "K1AC-#", "K1AD-#", "K1AE-#", "K1AF-#", "K1AG-#" })
+            {
+                var dx = new ArcInterfaces.Spots.DxSpot { Spotter = skimmer, Freq = 14025.0f, Call = "3Y0J", Cty = "3Y/b", Comment = "CW 20 dB 22 WPM CQ", Dts = DateTime.UtcNow };
+                ArcCaches.Ct1bohSpotProcessor.Apply(dx, ObjectManager.Instance.Caches.SkimmerCt1boh);
+            }
+            using (var user = Login("K0SKM"))
+            {
+                user.Send("SH/SKIMCTY 20");
+                Assert.True(user.WaitFor("K1AF-#"), user.Text);
+                Assert.True(user.WaitFor("K1AG-#"), user.Text);
+            }
+        }
+
         private static int familyUsers;
 
         /// <summary>One phrase (or a short setup and the phrase) per remaining command family.</summary>

@@ -63,7 +63,7 @@ namespace ArcEngine.ArcCmds.User.Network
             }
           }
           // capture the stragglers
-          if (outStr.Trim().Length > 6)
+          if (i > 0)
           {
             cmd.Tx.Msg.Add(outStr);
           }
