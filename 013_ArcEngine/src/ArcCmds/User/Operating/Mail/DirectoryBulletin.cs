@@ -26,20 +26,21 @@ namespace ArcEngine.ArcCmds.User.Operating.Mail
         {
             try
             {
-                // Two tokens lists 20 messages; three tokens takes the count from Split[1].
+                // Two tokens lists 20 messages; three tokens takes the count from Split[2].
                 switch (cmd.Rx.Split.Length)
                 {
                     case 2:
-                        // No branch of this switch publishes, so the listing added here is never
-                        // sent by this handler.
+                        // The listing added here is published by this handler.
                         MailHelper.ProcessDir(cmd, 20, "Status = 'All'");
+                        new ArcEngine.ArcCmds.Publish.Publisher().Process(cmd);
                         break;
                     case 3:
-                        if (UtilsNumeric.IsNumeric(cmd.Rx.Split[1]))
+                        if (UtilsNumeric.IsNumeric(cmd.Rx.Split[2]))
                         {
                             // Values outside the Int16 range throw and are handled by OnError.
-                            int x = Convert.ToInt16(cmd.Rx.Split[1]);
+                            int x = Convert.ToInt16(cmd.Rx.Split[2]);
                             MailHelper.ProcessDir(cmd, x, "Status = 'All'");
+                            new ArcEngine.ArcCmds.Publish.Publisher().Process(cmd);
                         }
                         break;
                     default:
