@@ -38,11 +38,11 @@ namespace ArcEngine.ArcCmds.User.Operating.Mail
                 }
                 else if (cmd.Rx.Split.Length == 3)
                 {
-                    // With three tokens, the count is read from Split[1], and a non-numeric value
+                    // With three tokens, the count is read from Split[2], and a non-numeric value
                     // is ignored without any reply.
-                    if (UtilsNumeric.IsNumeric(cmd.Rx.Split[1]))
+                    if (UtilsNumeric.IsNumeric(cmd.Rx.Split[2]))
                     {
-                        int x = Convert.ToInt16(cmd.Rx.Split[1]);
+                        int x = Convert.ToInt16(cmd.Rx.Split[2]);
                         MailHelper.ProcessDir(cmd, x, sql);
                         p.Process(cmd);
                     }
