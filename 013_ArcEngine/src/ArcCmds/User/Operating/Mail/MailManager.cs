@@ -52,7 +52,7 @@ namespace ArcEngine.ArcCmds.User.Operating.Mail
                     string msg = cmd.Rx.Msg;
                     // "/ex" and "/ca" are matched case-insensitively on their prefix, so "/EXIT"
                     // and "/cancel" both match.
-                    if (msg.ToLower().StartsWith("/ex"))
+                    if (msg.ToLower().StartsWith("/ex") || msg.IndexOf('\u001a') >= 0)
                     {
                         //Commit msg to db
                         cmd.Requester.Om.Caches.Mail.AddLetter(ml);
