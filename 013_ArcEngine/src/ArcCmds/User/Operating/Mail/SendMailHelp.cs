@@ -17,10 +17,9 @@ namespace ArcEngine.ArcCmds.User.Operating.Mail
         public void Exec(NodeUserCmd cmd)
         {
             cmd.Tx.DistroType = DistroType.ToRequester;
-            cmd.Tx.Msg.Add("SEt Dx COUnt - Sets the default number of displayed spots. Examples:");
-            cmd.Tx.Msg.Add("    Set Dx Count 50");
-            cmd.Tx.Msg.Add("    Set/Dx/Count 25");
-            cmd.Tx.Msg.Add("    SE D Cou 10");
+            cmd.Tx.Msg.Add("Send <callsign> - Sends a mail message to another user. Examples:");
+            cmd.Tx.Msg.Add("    Send K1ABC");
+            cmd.Tx.Msg.Add("    Send (asks for the callsign)");
             var p = new ArcEngine.ArcCmds.Publish.Publisher();
             p.Process(cmd);
         }
