@@ -138,13 +138,13 @@ namespace ArcEngine.ArcCmds.User.Operating
                                         {
                                             // temp is empty here, so PadLeft(2) yields two spaces:
                                             // the first cell of a row gets a two-space indent and
-                                            // a trailing space, and later cells are appended with
-                                            // no separator.
+                                            // a trailing space, and later cells are appended each
+                                            // followed by a space as separator.
                                             temp = string.Concat(temp.PadLeft(2), this.CleanText(htmlNode.InnerHtml), " ");
                                         }
                                         else
                                         {
-                                            temp += this.CleanText(htmlNode.InnerHtml);
+                                            temp += this.CleanText(htmlNode.InnerHtml) + " ";
                                         }
                                     }
 
