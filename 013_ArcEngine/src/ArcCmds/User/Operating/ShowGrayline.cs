@@ -19,6 +19,8 @@ namespace ArcEngine.ArcCmds.User.Operating
 			try
 			{
                 Two(cmd);
+				Publisher pub = new Publisher();
+				pub.Process(cmd);
 			}
 			catch (Exception)
 			{
