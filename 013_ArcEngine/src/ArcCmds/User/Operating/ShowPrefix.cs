@@ -109,6 +109,8 @@ namespace ArcEngine.ArcCmds.User.Operating
                     if (cti != null)
                     {
                         cmd.Tx.Msg.Add("Prefix calls for: " + cti.Country + "   Cty: " + cti.Cty);
+                        var publish = new Publisher();
+                        publish.Process(cmd);
                     }
                 }
                 else
