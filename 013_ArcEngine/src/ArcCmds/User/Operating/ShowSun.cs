@@ -142,8 +142,9 @@ namespace ArcEngine.ArcCmds.User.Operating
             {
                 if (IsValidDate(arr[i]))
                 {
-                    // DateTime.Parse reads the text using the current culture's rules.
-                    dts = DateTime.Parse(arr[i]);
+                    // The parts are read in month-day-year order, whatever the current culture.
+                    string[] parts = arr[i].Split('-');
+                    dts = new DateTime(Convert.ToInt32(parts[2]), Convert.ToInt32(parts[0]), Convert.ToInt32(parts[1]));
                 }
                 else
                 {
@@ -155,7 +156,7 @@ namespace ArcEngine.ArcCmds.User.Operating
         /// <summary>
         /// True only for three numeric parts in month-day-year order, with month 1 to 12, day 1 to
         /// 31 and year 1901 to 2999. The day is not checked against the month's length. Such input
-        /// reaches DateTime.Parse, and any exception there falls through to OnError.
+        /// reaches the DateTime constructor, and any exception there falls through to OnError.
         /// </summary>
         private static bool IsValidDate(string date)
         {
