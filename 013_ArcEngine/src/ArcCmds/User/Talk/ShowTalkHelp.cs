@@ -7,10 +7,9 @@ public sealed class ShowTalkHelp:IArcCmd
   public void Exec(NodeUserCmd cmd)
   {
     cmd.Tx.DistroType = DistroType.ToRequester;
-    cmd.Tx.Msg.Add("SEt Dx COUnt - Sets the default number of displayed spots. Examples:");
-    cmd.Tx.Msg.Add("    Set Dx Count 50");
-    cmd.Tx.Msg.Add("    Set/Dx/Count 25");
-    cmd.Tx.Msg.Add("    SE D Cou 10");
+    cmd.Tx.Msg.Add("Show Talk - Shows talk messages. Examples:");
+    cmd.Tx.Msg.Add("    Show Talk");
+    cmd.Tx.Msg.Add("    Show/Talk");
 
     var pub = new Publisher();
     pub.Process(cmd);
