@@ -57,7 +57,7 @@ namespace ArcEngine.ArcCmds.User.Talk
                     {
                         conn.ႠႰ(talkMsg);
                         var logParts = new string[] { cmd.Ⴍ().Call, SetStationClubHelp.Ⴍ(9, 1, 1747257857, null), toCall,
-							SetTalkCount.Ⴗ(6, null, 1267022533, typeof(ShowSkimmer)), cmd.Tx.Msg[0] };
+							SetTalkCount.Ⴗ(6, null, 1267022533, typeof(ShowSkimmer)), cmd.Rx.GetMsgEnd2(2) };
                         Log.Info(ShowWwv.Ⴈ(logParts, 'ź', 274));
                     }
                     else
