@@ -17,13 +17,16 @@ public sealed class UserCmdLookup
         var cmds = new UserCmdCfgs();
         _hash = new Hashtable();
 
-        try
+        foreach (var userCmdCfg in cmds.List)
         {
-            foreach (var userCmdCfg in cmds.List) ProcessCommand(userCmdCfg);
-        }
-        catch (Exception ex)
-        {
-            _log.Error(ex.Message);
+            try
+            {
+                ProcessCommand(userCmdCfg);
+            }
+            catch (Exception ex)
+            {
+                _log.Error(ex.Message);
+            }
         }
     }
 
@@ -49,8 +52,8 @@ public sealed class UserCmdLookup
     void Single(UserCmdCfg userCmdCfg, string[] split)
     {
         var results = ProcessByCase(split[0]);
-        // Hashtable.Add throws on a duplicate key, which the constructor catches, so one clash
-        // stops registration of every later command in the list.
+        // Hashtable.Add throws on a duplicate key, which the constructor catches per command, so one
+        // clash stops only the rest of that command's registration.
         foreach (var r in results) _hash.Add(r, userCmdCfg);
     }
 
