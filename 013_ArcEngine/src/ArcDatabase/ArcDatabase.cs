@@ -77,7 +77,7 @@ namespace ArcEngine.ArcDatabase
                     // must run before any table is created.
                     using (SqliteCommand command = connection.CreateCommand()) { command.CommandText = "PRAGMA auto_vacuum=INCREMENTAL"; command.ExecuteNonQuery(); }
                 }
-                string stageSource = new SqliteConnectionStringBuilder { DataSource = file }.ToString();
+                string stageSource = new SqliteConnectionStringBuilder { DataSource = file, Pooling = false }.ToString();
                 if (history) CreateHistory(stageSource); else CreateLocal(stageSource);
                 VerifyEmpty(stageSource);
                 SqliteDatabasePreparation.Verify(stageSource, history);
