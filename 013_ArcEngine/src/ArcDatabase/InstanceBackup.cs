@@ -190,8 +190,8 @@ namespace ArcEngine.ArcDatabase {
         static string RelativeDatabase(ServerDataPaths paths,string file){RequireUnder(file,paths.DatabaseRoot);return Path.GetFullPath(file).Substring(paths.DatabaseRoot.TrimEnd('\\').Length+1).Replace('\\','/');}
         public static void CaptureHistory(ServerDataPaths paths,BackupManifest manifest,string stage,string history,CancellationToken cancel){if(manifest.History)AddDatabase(paths,manifest,stage,history,true,cancel);}
         /// <summary>
-        /// A missing security file is not an error. SecurityState simply stays unset, and Inspect
-        /// for format 2 then expects exactly one security entry unless it is explicitly false.
+        /// A missing security file is not an error. SecurityState then stays false, so Inspect for
+        /// format 2 expects no security entry.
         /// </summary>
         public static void CaptureSecurity(ServerDataPaths paths,BackupManifest manifest,string stage,string security,CancellationToken cancel){if(!File.Exists(security))return;var root=Path.Combine(paths.InstanceRoot,"Security");RequireUnder(security,root);RejectLinks(security);var f=new BackupFile{Area="security",Relative="SecurityState.sqlite",Entry="files/"+manifest.Files.Count.ToString("D5"),Existed=true};var target=Path.Combine(stage,f.Entry.Replace('/','\\'));Directory.CreateDirectory(Path.GetDirectoryName(target));SnapshotSecurity(security,target,manifest.Identity,cancel);f.Bytes=new FileInfo(target).Length;f.Hash=Hash(target);manifest.Files.Add(f);manifest.SecurityState=true;}
         /// <summary>
@@ -369,7 +369,7 @@ namespace ArcEngine.ArcDatabase {
             // created and added to the manifest. This way the restored config's history binding
             // points at a real file.
             if(!manifest.History && !File.Exists(history)){var target=Path.Combine(recovery,"incoming","files",manifest.Files.Count.ToString("D5"));FreshDatabaseCreation.Ensure(new SqliteConnectionStringBuilder{DataSource=target+".sqlite"}.ToString(),Path.GetDirectoryName(target),true,null);File.Move(target+".sqlite",target);manifest.Files.Add(new BackupFile{Area="database",Relative=history.Substring(paths.DatabaseRoot.Length+1).Replace('\\','/'),Entry="files/"+manifest.Files.Count.ToString("D5"),Bytes=new FileInfo(target).Length,Hash=Hash(target),Existed=true});}
-            foreach(var database in manifest.Files.Where(f=>f.Area=="database"))Checkpoint(Target(paths,database));
+            foreach(var database in manifest.Files.Where(f=>f.Area=="database"||f.Area=="security"))Checkpoint(Target(paths,database));
             return PublishManifest(paths,manifest,recovery,afterReplace);
         }
 
