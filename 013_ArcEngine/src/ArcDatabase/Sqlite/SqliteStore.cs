@@ -736,6 +736,7 @@ namespace ArcEngine.ArcDatabase.Sqlite
             if (!persistent)
             {
                 table.Rows.Add(row);
+                row.AcceptChanges();
                 return;
             }
             // The first admission for a table sets its pending count to the Added rows already
