@@ -454,7 +454,7 @@ namespace Arc6Upgrade
         /// Wraps text as a PowerShell single-quoted literal by doubling embedded quotes. For
         /// example, O'Brien becomes 'O''Brien'.
         /// </summary>
-        private static string Quote(string text) { return "'" + text.Replace("'", "''") + "'"; }
+        private static string Quote(string text) { return "'" + text.Replace("'", "''").Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019").Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'"; }
 
         private void Start(string mode)
         {
