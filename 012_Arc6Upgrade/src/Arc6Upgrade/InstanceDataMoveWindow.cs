@@ -60,7 +60,7 @@ sealed class InstanceDataMoveWindow : Form {
  /// This produces a PowerShell single-quoted literal. Doubling embedded quotes stops a path such as
  /// O'Brien from ending the string early.
  /// </summary>
- static string Quote(string value){return "'"+value.Replace("'","''")+"'";}
+ static string Quote(string value){return "'"+value.Replace("'","''").Replace("\u2018","\u2018\u2018").Replace("\u2019","\u2019\u2019").Replace("\u201A","\u201A\u201A").Replace("\u201B","\u201B\u201B")+"'";}
  /// <summary>
  /// The plan is read again at click time because the data may have changed since the window opened.
  /// Recover also accepts AlreadyCommitted, so repeating a finished copy counts as success. The
