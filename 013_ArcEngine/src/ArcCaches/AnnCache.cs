@@ -254,19 +254,19 @@ namespace ArcEngine.ArcCaches
             lock (_dsLocker)
             {
                 results = DataSet.Tables[0].Select(sql, "DTS");
-            }
 
-            if (results.Length >= nmbrDesired)
-            {
-                // Clone copies the schema only; the imported rows are separate copies of the
-                // cached ones.
-                var dtResults = DataSet.Tables[0].Clone();
-                foreach (var row in results)
+                if (results.Length >= nmbrDesired)
                 {
-                    dtResults.ImportRow(row);
-                }
+                    // Clone copies the schema only; the imported rows are separate copies of the
+                    // cached ones.
+                    var dtResults = DataSet.Tables[0].Clone();
+                    foreach (var row in results)
+                    {
+                        dtResults.ImportRow(row);
+                    }
 
-                return dtResults;
+                    return dtResults;
+                }
             }
 
             try
