@@ -169,12 +169,12 @@ public sealed class WwvCache
         lock (_locker)
         {
             rows = DataSet.Tables[0].Select(sql, "Dts");
-        }
-        if (rows.Length >= nmbrDesired)
-        {
-            var result = DataSet.Tables[0].Clone();
-            for (int i = Math.Max(0, rows.Length - nmbrDesired); i < rows.Length; i++) result.ImportRow(rows[i]);
-            return result;
+            if (rows.Length >= nmbrDesired)
+            {
+                var result = DataSet.Tables[0].Clone();
+                for (int i = Math.Max(0, rows.Length - nmbrDesired); i < rows.Length; i++) result.ImportRow(rows[i]);
+                return result;
+            }
         }
         try
         {
