@@ -1,5 +1,5 @@
 // Stand-in for System.Data.SqlServerCe.SqlCeConnection (Microsoft SQL Server Compact 4.0), which no
-// package source serves here. Only the members the SQL CE to SQLite conversion worker (006) calls
+// package source serves here. Only the members the SQL CE to SQLite conversion worker calls
 // exist. A stand-in ".sdf" is a SQLite file whose column declarations use SQL CE type names
 // (nvarchar, int, bigint, bit, datetime, uniqueidentifier, numeric, float, image ...); an identity
 // column is declared "INTEGER PRIMARY KEY AUTOINCREMENT". On Open the SQL CE catalog views the

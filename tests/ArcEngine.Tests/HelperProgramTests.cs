@@ -16,8 +16,8 @@ using Xunit;
 namespace ArcEngine.Tests
 {
     /// <summary>
-    /// The rules the helper programs rest on: the instance catalog of the setup programs (005, 012,
-    /// 017), the legacy telnet disable (003), the SQL CE conversion (006) and the stage probe (011).
+    /// The rules the helper programs rest on: the instance catalog of the setup programs, the legacy
+    /// telnet disable, the SQL CE conversion and the stage probe.
     /// </summary>
     public class HelperProgramTests : IDisposable
     {
