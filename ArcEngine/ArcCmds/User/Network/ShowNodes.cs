@@ -30,11 +30,11 @@ namespace ArcEngine.ArcCmds.User.Network
     {
       var om = cmd.Requester.Om;
       string[] ambiguousPeers;
-      bool complete;
+      bool truncated;
       System.Collections.Generic.Dictionary<string, string[]> reachability;
       if (om.Pc9x != null)
       {
-        reachability = om.Pc9x.NodeReachability(out ambiguousPeers, out complete);
+        reachability = om.Pc9x.NodeReachability(out ambiguousPeers, out truncated);
       }
       else
       {
@@ -44,10 +44,10 @@ namespace ArcEngine.ArcCmds.User.Network
                        c.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode))
           .Select(c => c.Call).ToArray();
         reachability = new System.Collections.Generic.Dictionary<string,string[]>(System.StringComparer.Ordinal);
-        complete = true;
+        truncated = true;
       }
       cmd.Tx.DistroType = DistroType.ToRequester;
-      foreach (var line in ShowNodeRoutes.Format(om.ThisNode.Call,ambiguousPeers,reachability,complete))
+      foreach (var line in ShowNodeRoutes.Format(om.ThisNode.Call,ambiguousPeers,reachability,truncated))
       {
         cmd.Tx.Msg.Add(line);
       }
