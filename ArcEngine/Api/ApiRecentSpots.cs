@@ -110,9 +110,9 @@ namespace ArcEngine.Api
         /// </summary>
         static bool Candidate(DataRow row, int[] indices, ApiSpotQuery query)
         {
-            // Received times of Local kind are converted so comparison with SinceUtc is in UTC;
-            // other kinds are taken as UTC.
-            if (query.SinceUtc.HasValue) { DateTime received = (DateTime)row[indices[0]]; if (received.Kind == DateTimeKind.Local) received = received.ToUniversalTime(); if (received < query.SinceUtc.Value) return false; }
+            // Spot times of Local kind are converted so comparison with SinceUtc is in UTC; other
+            // kinds are taken as UTC.
+            if (query.SinceUtc.HasValue) { DateTime spotTime = (DateTime)row[indices[0]]; if (spotTime.Kind == DateTimeKind.Local) spotTime = spotTime.ToUniversalTime(); if (spotTime < query.SinceUtc.Value) return false; }
             double frequency = Convert.ToDouble(row[indices[2]], System.Globalization.CultureInfo.InvariantCulture);
             if (double.IsNaN(frequency) || double.IsInfinity(frequency) || frequency <= 0) return false;
             if (query.MinKhz.HasValue && frequency < query.MinKhz.Value) return false;
