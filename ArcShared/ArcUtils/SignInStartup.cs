@@ -56,8 +56,8 @@ namespace ArcShared.ArcUtils {
         }
 
         /// <summary>
-        /// Argument 0 is ignored. The call is accepted only as "--sign-in &lt;directory&gt;
-        /// &lt;identity&gt;" where the identity matches the installed non-empty GUID.
+        /// Argument 0 is ignored. The call is accepted only as "--sign-in &lt;identity&gt;", as
+        /// SignInLauncher starts the server, where the identity matches the installed non-empty GUID.
         /// </summary>
         public static bool AllowedLaunch(string[] arguments, Guid installedIdentity) {
             Guid identity;
