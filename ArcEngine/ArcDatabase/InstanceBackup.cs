@@ -269,9 +269,8 @@ namespace ArcEngine.ArcDatabase {
                     var userDatabase=databases.SingleOrDefault(f=>string.Equals(f.Relative,manifest.UserDatabase,StringComparison.Ordinal)); var historyDatabase=databases.SingleOrDefault(f=>string.Equals(f.Relative,manifest.HistoryDatabase,StringComparison.Ordinal));
                     if(userDatabase==null || (manifest.History && historyDatabase==null) || (!manifest.History && historyDatabase!=null))throw new InvalidDataException("Portable database inventory mismatch.");
                     if(migration){PrepareMigrationDatabase(Path.Combine(stage,userDatabase.Entry.Replace('/','\\')),userDatabase,false);if(historyDatabase!=null)PrepareMigrationDatabase(Path.Combine(stage,historyDatabase.Entry.Replace('/','\\')),historyDatabase,true);}else{VerifyDatabase(Path.Combine(stage,userDatabase.Entry.Replace('/','\\')),false);if(historyDatabase!=null)VerifyDatabase(Path.Combine(stage,historyDatabase.Entry.Replace('/','\\')),true);}
-                    // A manifest without SecurityState, or with it true, needs exactly one
-                    // security file. Only an explicit false allows none, since a null value counts
-                    // as present.
+                    // A manifest with SecurityState true needs exactly one security file; one
+                    // without it, or with it false, needs none.
                     var security=manifest.Files.Where(f=>f.Area=="security").ToArray();if(security.Length!=(manifest.SecurityState!=false?1:0))throw new InvalidDataException("Security state inventory mismatch.");
                     if(security.Length==1)VerifySecurity(Path.Combine(stage,security[0].Entry.Replace('/','\\')),manifest.Identity);
                 }
