@@ -58,10 +58,10 @@ namespace ArcEngine.ArcCmds.User.Operating
                         }
                         else
                         {
-                        UtilsLatLon.CalcGeodesic(cmd.Requester.Cfg.Station.Lat, cmd.Requester.Cfg.Station.Lon, sender.Cfg.Station.Lat, sender.Cfg.Station.Lon, ref lplatlng, ref hdg);
-                        cmd.Tx.Msg.Add("Heading/distance to: " + call2 + "/" + GetLocation(cmd.Requester.Om, call2) + "   " +
-                                       hdg.ToString(Fmt1) + " deg/" + UtilsLatLon.GetLongPathBrg(hdg).ToString(Fmt1) + " lp   " + lplatlng.ToString(Fmt1) + " mi/" + UtilsLatLon.MilesToKm(lplatlng).ToString(Fmt1) +
-                                       " km");
+                            UtilsLatLon.CalcGeodesic(cmd.Requester.Cfg.Station.Lat, cmd.Requester.Cfg.Station.Lon, sender.Cfg.Station.Lat, sender.Cfg.Station.Lon, ref lplatlng, ref hdg);
+                            cmd.Tx.Msg.Add("Heading/distance to: " + call2 + "/" + GetLocation(cmd.Requester.Om, call2) + "   " +
+                                           hdg.ToString(Fmt1) + " deg/" + UtilsLatLon.GetLongPathBrg(hdg).ToString(Fmt1) + " lp   " + lplatlng.ToString(Fmt1) + " mi/" + UtilsLatLon.MilesToKm(lplatlng).ToString(Fmt1) +
+                                           " km");
                         }
 
                     }
