@@ -15,10 +15,10 @@ static int Main(string[] args) {
         string root = Path.GetFullPath(args[1]).TrimEnd('\\');
         if (!SignInStartup.Requested(root, signInId.ToString("D"))) return 2;
         string server = Path.Combine(root, "ArcServer.exe");
-        Version launcherVersion;
-        if (!File.Exists(server) || !Version.TryParse(FileVersionInfo.GetVersionInfo(server).FileVersion, out launcherVersion) || launcherVersion < new Version(6, 6, 141, 0)) return 2;
-        string callsign = ServerDataBinding.ResolveInstallation(root, ServerDataPaths.DefaultProgramDataRoot()).ConfigRoot;
-        string configFile = Path.Combine(callsign, "ArcServerCfg.xml");
+        Version serverVersion;
+        if (!File.Exists(server) || !Version.TryParse(FileVersionInfo.GetVersionInfo(server).FileVersion, out serverVersion) || serverVersion < new Version(6, 6, 141, 0)) return 2;
+        string configRoot = ServerDataBinding.ResolveInstallation(root, ServerDataPaths.DefaultProgramDataRoot()).ConfigRoot;
+        string configFile = Path.Combine(configRoot, "ArcServerCfg.xml");
         XmlDocument document = new XmlDocument { XmlResolver = null };
         using (XmlReader reader = XmlReader.Create(configFile, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 16 * 1024 * 1024 })) document.Load(reader);
         XmlNode serverIdNode = document.SelectSingleNode("/ArcServer/ServerIdentity/Id");
