@@ -273,8 +273,8 @@ namespace Arc6Upgrade
                 // 8-byte TokenId); 16 bytes is the minimum that covers it. The 64-bit read joins
                 // LowPart and HighPart into one value, formatted as 16 hex digits to match the
                 // constructor's rule.
-                ulong high = unchecked((ulong)System.Runtime.InteropServices.Marshal.ReadInt64(buffer, 8));
-                return high.ToString("X16", System.Globalization.CultureInfo.InvariantCulture);
+                ulong luid = unchecked((ulong)System.Runtime.InteropServices.Marshal.ReadInt64(buffer, 8));
+                return luid.ToString("X16", System.Globalization.CultureInfo.InvariantCulture);
             }
             finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer); }
         }
