@@ -44,10 +44,10 @@ static class UpgradeHeadless
             }
             if (args.Length == 2 && args[0] == "--shortcut-defaults")
             {
-                string pendingControl = Path.Combine(InstanceCatalog.Control(args[1]), "instance.json");
+                string recordFile = Path.Combine(InstanceCatalog.Control(args[1]), "instance.json");
                 var pendingRecord = InstanceCatalog.PendingRegistration(args[1]);
                 if (pendingRecord != null) Console.WriteLine(InstanceCatalog.ShortcutDefaults(pendingRecord, false));
-                else if (!File.Exists(pendingControl)) Console.WriteLine("1,0,O,O");
+                else if (!File.Exists(recordFile)) Console.WriteLine("1,0,O,O");
                 else { var record = InstanceCatalog.Read(args[1]); Console.WriteLine(InstanceCatalog.ShortcutDefaults(record, record.Removed && RetainedInstance.CanStartFresh(args[1], Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)))); }
                 return 0;
             }
@@ -110,8 +110,8 @@ static class UpgradeHeadless
                 string inspectedInstallation = Path.GetFullPath(args[1]).TrimEnd('\\');
                 if (updateOrigin != null && !string.Equals(updateOrigin, inspectedInstallation, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("This kit is bound to a different installation.");
                 if (!File.Exists(Path.Combine(inspectedInstallation, "ArcServer.exe"))) throw new InvalidDataException("The selected installation has no ArcServer.exe.");
-                var notificationInstance = Arc6Update.UpdateOrigin.ReadInstance(UpgradeKitPaths.OuterRoot(payload));
-                if (args[0] == "--probe") Console.WriteLine(InstanceProcessControl.Probe(inspectedInstallation, notificationInstance));
+                var originInstance = Arc6Update.UpdateOrigin.ReadInstance(UpgradeKitPaths.OuterRoot(payload));
+                if (args[0] == "--probe") Console.WriteLine(InstanceProcessControl.Probe(inspectedInstallation, originInstance));
                 else
                 {
                     int processId;
@@ -119,7 +119,7 @@ static class UpgradeHeadless
                     // The process id and start time together identify the exact process inspected
                     // earlier, so a reused PID is not treated as the same server.
                     if (!int.TryParse(args[2], out processId) || !long.TryParse(args[3], out startTicks) || processId <= 0 || startTicks <= 0) throw new InvalidDataException("The inspected process identity is invalid.");
-                    Console.WriteLine(args[0] == "--capture-restart" ? InstanceProcessControl.CaptureRestartContext(inspectedInstallation, notificationInstance, processId, startTicks) : InstanceProcessControl.Stop(inspectedInstallation, notificationInstance, processId, startTicks));
+                    Console.WriteLine(args[0] == "--capture-restart" ? InstanceProcessControl.CaptureRestartContext(inspectedInstallation, originInstance, processId, startTicks) : InstanceProcessControl.Stop(inspectedInstallation, originInstance, processId, startTicks));
                 }
                 return 0;
             }
