@@ -23,7 +23,7 @@ namespace Arc6Update
             Process currentProcess = Process.GetCurrentProcess();
             // True only when this process is the ArcServer.exe of the same installation; only then
             // are process id and start time written.
-            bool exactRunningAlpha = string.Equals(
+            bool runningFromInstallation = string.Equals(
                 Path.GetFullPath(currentProcess.MainModule.FileName),
                 Path.Combine(root, "ArcServer.exe"),
                 StringComparison.OrdinalIgnoreCase);
@@ -33,10 +33,10 @@ namespace Arc6Update
                 writer.WriteStartElement("Arc6UpdateOrigin");
                 // Schema 2 adds ProcessId and StartedUtcTicks, which together identify the exact
                 // running process, since an id alone can be reused after exit.
-                writer.WriteAttributeString("schema", exactRunningAlpha ? "2" : "1");
+                writer.WriteAttributeString("schema", runningFromInstallation ? "2" : "1");
                 writer.WriteElementString("Machine", Environment.MachineName);
                 writer.WriteElementString("Installation", root);
-                if (exactRunningAlpha)
+                if (runningFromInstallation)
                 {
                     writer.WriteElementString("ProcessId",
                         currentProcess.Id.ToString(CultureInfo.InvariantCulture));
