@@ -48,12 +48,12 @@ namespace Arc6Upgrade {
                     } else if (InstanceCatalog.PendingRegistration(args[1])!=null) record=InstanceCatalog.PendingRegistration(args[1]);
                     else if (File.Exists(Path.Combine(InstanceCatalog.Control(args[1]),"instance.json"))) record=InstanceCatalog.Read(args[1]);
                     else record=new InstanceRecord();
-                    record.StartMenuScope="Operator"; record.CreateStartMenu=true; String wasStored="1";
+                    record.StartMenuScope="Operator"; record.CreateStartMenu=true; String foldersCaptured="1";
                     try { InstanceCatalog.CaptureOperatorFolders(record); }
-                    catch(Exception e) when(e is IOException || e is System.Security.SecurityException || e is UnauthorizedAccessException || e is ArgumentException) { wasStored="0"; }
+                    catch(Exception e) when(e is IOException || e is System.Security.SecurityException || e is UnauthorizedAccessException || e is ArgumentException) { foldersCaptured="0"; }
                     // The pipe is the output field separator, so it is removed from the name. The
                     // second field is 0 when capturing the operator folders failed.
-                    Console.WriteLine(InstanceCatalog.OperatorName(record.OperatorSid).Replace('|',' ')+"|"+wasStored);
+                    Console.WriteLine(InstanceCatalog.OperatorName(record.OperatorSid).Replace('|',' ')+"|"+foldersCaptured);
                     return 0;
                 }
                 if (args.Length==1 && args[0]=="--refresh-defaults") { RefreshReferenceDefaults(); return 0; }
