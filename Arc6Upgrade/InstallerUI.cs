@@ -404,9 +404,9 @@ namespace Arc6Upgrade {
                         using (StreamReader reader = new StreamReader(stream, encoding, true, 1024, true)) transcript = reader.ReadToEnd();
                         // The raw transcript is preserved once beside the log before the log is
                         // rewritten with a readable summary in front.
-                        string setupPath = path + ".technical.log"; if (!File.Exists(setupPath)) File.WriteAllText(setupPath, transcript, encoding);
+                        string technicalPath = path + ".technical.log"; if (!File.Exists(technicalPath)) File.WriteAllText(technicalPath, transcript, encoding);
                         prefix = Readable(transcript, operation, started) + Environment.NewLine;
-                        prefix += "Technical details: " + setupPath + Environment.NewLine + Environment.NewLine;
+                        prefix += "Technical details: " + technicalPath + Environment.NewLine + Environment.NewLine;
                         // The log is truncated and rewritten from the start, with the byte-order
                         // mark restored so later readers detect the same encoding.
                         stream.SetLength(0); stream.Seek(0, SeekOrigin.Begin); byte[] preamble = encoding.GetPreamble(); stream.Write(preamble, 0, preamble.Length);
