@@ -9,7 +9,7 @@ using ArcUtils = ArcShared.ArcUtils;
 
 namespace Arc6Upgrade
 {
-    // The records built are the fuller copies in 005 InstanceCatalog.cs (shared Arc6Upgrade library).
+    // The records built are the fuller copies in InstanceCatalog.cs (shared Arc6Upgrade library).
 #if INSTANCE_MAINTENANCE_OWN_RECORDS
     /// <summary>
     /// This is an instance registration as read from the catalog. StorageId is null until the data
@@ -180,10 +180,10 @@ namespace Arc6Upgrade
                             if (record.Removed || pendingRemoval != null || InstanceCatalog.PendingRegistration(record.Installation) != null)
                                 throw new InvalidOperationException("Maintenance completion is pending. Resume removal here, or run a fresh downloaded Setup for this same installation to complete registration.");
                             string setup = Path.Combine(InstanceCatalog.Control(record.Installation), "Setup", "ARC6-Setup.exe");
-                            string installedSetup = FileVersionInfo.GetVersionInfo(setup).FileVersion;
+                            string setupVersion = FileVersionInfo.GetVersionInfo(setup).FileVersion;
                             // The version check runs before the hash so that an outdated cached
                             // Setup gets its own message, distinct from a changed one.
-                            if (!InstanceCatalog.CachedSetupCanRepair(installedSetup, record.Version))
+                            if (!InstanceCatalog.CachedSetupCanRepair(setupVersion, record.Version))
                                 throw new InvalidOperationException("The cached Setup is older than the installed server. Download the current standalone Setup to update or repair this same instance.");
                             // The stored hash must be uppercase hexadecimal with no separators,
                             // since BitConverter output with dashes removed is compared exactly. A
