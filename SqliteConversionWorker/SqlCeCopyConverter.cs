@@ -246,7 +246,7 @@ internal static class SqlCeCopyConverter
                     // One hash row per distinct row digest, with Remaining counting duplicates.
                     // The copy increments it, validation decrements it, and the table is rebuilt
                     // for each source table.
-                    using (SqliteCommand pragma = dst.CreateCommand()) { pragma.CommandText = "DROP TABLE IF EXISTS proof.RowHashes; CREATE TABLE proof.RowHashes (Digest TEXT PRIMARY KEY, Remaining INTEGER NOT NULL) WITHOUT ROWID"; pragma.ExecuteNonQuery(); }
+                    using (SqliteCommand resetHashes = dst.CreateCommand()) { resetHashes.CommandText = "DROP TABLE IF EXISTS proof.RowHashes; CREATE TABLE proof.RowHashes (Digest TEXT PRIMARY KEY, Remaining INTEGER NOT NULL) WITHOUT ROWID"; resetHashes.ExecuteNonQuery(); }
                     var required = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var defaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     using (SqlCeCommand columnInfo = new SqlCeCommand("SELECT COLUMN_NAME,IS_NULLABLE,COLUMN_DEFAULT FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME=@table", src))

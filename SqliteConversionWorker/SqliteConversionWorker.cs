@@ -69,7 +69,7 @@ internal static class SqliteConversionWorker
         string job = null;
         string id = "";
         string instance = "";
-        var installationAccepted = false;
+        var jobAccepted = false;
         FileStream claim = null;
         try
         {
@@ -116,7 +116,7 @@ internal static class SqliteConversionWorker
             Directory.CreateDirectory(output);
             // From here on any failure writes a Failed result; earlier failures leave the job
             // directory unchanged.
-            installationAccepted = true;
+            jobAccepted = true;
             foreach (var role in new[] { "history", "local" })
             {
                 var element = root[role];
@@ -155,7 +155,7 @@ internal static class SqliteConversionWorker
         {
             // The failure record is best effort, so a second error here cannot hide the original
             // exit code.
-            if (installationAccepted)
+            if (jobAccepted)
             try { Result(job, id, instance, "Failed", ex.GetType().Name); }
             catch { }
             Console.Error.WriteLine("SQLITE_CONVERSION_WORKER|FAILED|" + ex.GetType().Name);
