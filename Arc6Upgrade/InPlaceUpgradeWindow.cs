@@ -164,7 +164,7 @@ namespace Arc6Upgrade
                 if (MessageBox.Show(this, "Restoring the retained ProgramData copy will not merge changes made while using legacy data. Continue?", "Restore ProgramData copy", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes) Start("RebindData");
             };
             logs.Click += delegate { if (File.Exists(log)) Process.Start(new ProcessStartInfo("notepad.exe", "\"" + log + "\"") { UseShellExecute = true }); };
-            support.Click += delegate { string support2 = Path.ChangeExtension(log, ".support.zip"); if (File.Exists(support2)) Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + support2 + "\"") { UseShellExecute = true }); };
+            support.Click += delegate { string supportZip = Path.ChangeExtension(log, ".support.zip"); if (File.Exists(supportZip)) Process.Start(new ProcessStartInfo("explorer.exe", "/select,\"" + supportZip + "\"") { UseShellExecute = true }); };
             timer.Tick += delegate { Poll(); };
             FormClosed += delegate { timer.Dispose(); dataActionTip.Dispose(); };
             FormClosing += delegate(object sender, FormClosingEventArgs e)
