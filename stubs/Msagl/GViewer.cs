@@ -413,7 +413,7 @@ namespace Microsoft.Msagl.GraphViewerGdi
             return points;
         }
 
-        private static System.Drawing.Color Paint(Microsoft.Msagl.Drawing.Color color)
+        private static System.Drawing.Color ToGdiColor(Microsoft.Msagl.Drawing.Color color)
         {
             return System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
         }
@@ -431,7 +431,7 @@ namespace Microsoft.Msagl.GraphViewerGdi
                     graphics.MultiplyTransform(matrix);
                 var box = graph.GeometryGraph.BoundingBox;
                 if (graph.Attr.BackgroundColor.A > 0)
-                    using (var back = new SolidBrush(Paint(graph.Attr.BackgroundColor)))
+                    using (var back = new SolidBrush(ToGdiColor(graph.Attr.BackgroundColor)))
                         graphics.FillRectangle(back, (float)box.Left, (float)box.Bottom, (float)box.Width, (float)box.Height);
                 foreach (var edge in graph.Edges)
                     PaintEdge(graphics, edge);
@@ -455,13 +455,13 @@ namespace Microsoft.Msagl.GraphViewerGdi
             if (points.Length < 2)
                 return;
             var line = points.Select(p => new PointF((float)p.X, (float)p.Y)).ToArray();
-            using (var pen = new Pen(Paint(edge.Attr.Color), (float)edge.Attr.LineWidth))
+            using (var pen = new Pen(ToGdiColor(edge.Attr.Color), (float)edge.Attr.LineWidth))
             {
                 if (edge.Attr.Styles.Contains(Style.Dashed)) pen.DashStyle = DashStyle.Dash;
                 else if (edge.Attr.Styles.Contains(Style.Dotted)) pen.DashStyle = DashStyle.Dot;
                 graphics.DrawLines(pen, line);
             }
-            using (var brush = new SolidBrush(Paint(edge.Attr.Color)))
+            using (var brush = new SolidBrush(ToGdiColor(edge.Attr.Color)))
             {
                 if (edge.Attr.ArrowheadAtTarget == ArrowStyle.Normal)
                     Arrowhead(graphics, brush, points[points.Length - 1], points[points.Length - 2], edge.Attr.LineWidth);
@@ -491,9 +491,9 @@ namespace Microsoft.Msagl.GraphViewerGdi
             var centre = node.GeometryNode.Center;
             var rectangle = new RectangleF((float)box.Left, (float)box.Bottom, (float)box.Width, (float)box.Height);
             if (node.Attr.FillColor.A > 0)
-                using (var fill = new SolidBrush(Paint(node.Attr.FillColor)))
+                using (var fill = new SolidBrush(ToGdiColor(node.Attr.FillColor)))
                     graphics.FillRectangle(fill, rectangle);
-            using (var pen = new Pen(Paint(node.Attr.Color), (float)node.Attr.LineWidth))
+            using (var pen = new Pen(ToGdiColor(node.Attr.Color), (float)node.Attr.LineWidth))
                 graphics.DrawRectangle(pen, rectangle.X, rectangle.Y, rectangle.Width, rectangle.Height);
             if (string.IsNullOrEmpty(node.LabelText))
                 return;
@@ -507,7 +507,7 @@ namespace Microsoft.Msagl.GraphViewerGdi
                 if ((node.Label.FontStyle & Microsoft.Msagl.Drawing.FontStyle.Bold) != 0) style |= System.Drawing.FontStyle.Bold;
                 if ((node.Label.FontStyle & Microsoft.Msagl.Drawing.FontStyle.Italic) != 0) style |= System.Drawing.FontStyle.Italic;
                 using (var font = new Font(node.Label.FontName ?? "Arial", (float)Math.Max(1, node.Label.FontSize), style))
-                using (var brush = new SolidBrush(Paint(node.Label.FontColor)))
+                using (var brush = new SolidBrush(ToGdiColor(node.Label.FontColor)))
                 using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
                     graphics.DrawString(node.LabelText, font, brush, rectangle, format);
             }

@@ -31,8 +31,8 @@ namespace System.Data.SqlServerCe
         public Type GetFieldType(int ordinal)
         {
             string declared = (inner.GetDataTypeName(ordinal) ?? "").ToLowerInvariant();
-            int size = declared.IndexOf('(');
-            if (size >= 0) declared = declared.Substring(0, size);
+            int paren = declared.IndexOf('(');
+            if (paren >= 0) declared = declared.Substring(0, paren);
             switch (declared.Trim())
             {
                 case "nvarchar": case "nchar": case "ntext": case "varchar": case "char": case "text": return typeof(string);
