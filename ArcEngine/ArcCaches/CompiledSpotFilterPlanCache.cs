@@ -40,7 +40,7 @@ namespace ArcEngine.ArcCaches
         internal bool Prepare(string filter)
         {
             // Empty, whitespace-only and over-long filters are never compiled or cached.
-            if (string.IsNullOrWhiteSpace(filter) || filter.Length > 16384) return false;
+            if (string.IsNullOrWhiteSpace(filter) || filter.Length > FilterPreparation.MaxFilterLength) return false;
 
             lock (gate)
             {

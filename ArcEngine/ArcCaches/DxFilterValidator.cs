@@ -18,7 +18,7 @@ namespace ArcEngine.ArcCaches
 		{
 			_schema=schema;
 			// A null or over-long expression throws here, before tokenizing begins.
-			if (expression==null||expression.Length>16384) throw new FormatException("Filter exceeds the 16,384 character limit.");
+			if (expression==null||expression.Length>FilterPreparation.MaxFilterLength) throw new FormatException("Filter exceeds the 16,384 character limit.");
 			Tokenize(expression);
 		}
 		internal static bool IsValid(DataTable schema, string expression) { string error; return TryValidate(schema,expression,out error); }

@@ -161,7 +161,7 @@ namespace ArcEngine.ArcCaches
         {
             this.schema = schema; this.sqlite = sqlite;
             // A null expression is rejected with the same message as an over-long one.
-            if (expression == null || expression.Length > 16384)
+            if (expression == null || expression.Length > FilterPreparation.MaxFilterLength)
                 throw new FormatException("History filter exceeds the 16,384 character limit.");
 
             for (var index = 0; index < expression.Length; )

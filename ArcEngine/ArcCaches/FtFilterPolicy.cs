@@ -135,7 +135,7 @@ namespace ArcEngine.ArcCaches
             {
                 if (Cache.TryGetValue(filter, out cached)) return cached;
                 // Size checks run only on a cache miss. A hit returns without checking.
-                if (filter.Length > 16 * 1024) throw new FormatException("FT filter is too long.");
+                if (filter.Length > FilterPreparation.MaxFilterLength) throw new FormatException("FT filter is too long.");
                 var tokens = Lex(filter);
                 var p = Parse(tokens, 0, tokens.Count, 0);
                 // Keeps the original filter and, for FT4/FT8 skimmer spots, also needs p.Yes,

@@ -316,7 +316,7 @@ namespace ArcEngine.ArcDatabase
             // replace may change.
             string owner = Owner(call), name = Name(input), key = name.ToUpperInvariant();
             if (string.IsNullOrWhiteSpace(expression)) throw new FormatException("No DX filter is set. Use SET DX FILTER before saving a named filter.");
-            if (expression.Length > 16384) throw new FormatException("Filter exceeds the 16,384 character limit.");
+            if (expression.Length > ArcCaches.FilterPreparation.MaxFilterLength) throw new FormatException("Filter exceeds the 16,384 character limit.");
             lock (Gate)
             {
                 using (var db = SqliteStore.Open(connectionString))
