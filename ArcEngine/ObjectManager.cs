@@ -315,10 +315,10 @@ namespace ArcEngine
             {
                 try
                 {
-                    var callsign = Caches.UsVeCallbook.Search(ThisNode.Call, cty.Cty);
-                    if (callsign != null)
+                    var record = Caches.UsVeCallbook.Search(ThisNode.Call, cty.Cty);
+                    if (record != null)
                     {
-                        state = callsign.State;
+                        state = record.State;
                     }
                 }
                 catch (Exception ex)

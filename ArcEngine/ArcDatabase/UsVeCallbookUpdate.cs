@@ -47,8 +47,8 @@ namespace ArcEngine.ArcDatabase
 
                 DateTime start = DateTime.Now;
                 _log.Info("Downloading FCC file l_amat.zip");
-                string jsonUs = downloadPath + "l_amat.zip";
-                DownloadUrl.DownloadToFile(fccUrl, jsonUs, string.Empty);
+                string fccZip = downloadPath + "l_amat.zip";
+                DownloadUrl.DownloadToFile(fccUrl, fccZip, string.Empty);
 
                 _log.Info(@"UnZipping FCC file to \Downloads\UsVeCallbook ");
                 UnZipFiles.UnZip(downloadPath + "l_amat.zip", downloadPath);
@@ -74,8 +74,8 @@ namespace ArcEngine.ArcDatabase
             {
                 DateTime start = DateTime.Now;
                 _log.Info("Downloading VE file amateur.zip");
-                string jsonVe = downloadPath + "amateur.zip";
-                DownloadUrl.DownloadToFile(veUrl, jsonVe, string.Empty);
+                string veZip = downloadPath + "amateur.zip";
+                DownloadUrl.DownloadToFile(veUrl, veZip, string.Empty);
 
                 _log.Info(@"UnZipping VE file to \Cfg\Downloads\UsVeCallbook");
                 UnZipFiles.UnZip(downloadPath + "amateur.zip", downloadPath);

@@ -669,8 +669,8 @@ namespace ArcEngine.ArcObjs {
         /// </summary>
         private bool ShouldLogAppTraffic(bool inbound) {
             var logCfg = Om.ArcServerCfg.AppLog;
-            var feedKind = Io == null ? null : Io.IoCfg as ClientIoCfg;
-            switch (ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.Kind(feedKind)) {
+            var clientCfg = Io == null ? null : Io.IoCfg as ClientIoCfg;
+            switch (ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint.Kind(clientCfg)) {
                 case ArcEngine.ArcServerConfig.Io.RbnFeedKind.CwRtty: return logCfg.LogRbnCwRttyTraffic;
                 case ArcEngine.ArcServerConfig.Io.RbnFeedKind.FtModes: return logCfg.LogRbnFtTraffic;
             }
@@ -765,9 +765,9 @@ namespace ArcEngine.ArcObjs {
         /// LogIoTraffic switch can't turn them on.
         /// </summary>
         private bool ShouldCaptureTraffic(bool inbound) {
-            var feedKind = Io == null ? null : Io.IoCfg as ClientIoCfg;
+            var clientCfg = Io == null ? null : Io.IoCfg as ClientIoCfg;
             var continuous = ArcEngine.ArcServerConfig.Io.RbnFeedEndpoint
-                    .Kind(feedKind) != ArcEngine.ArcServerConfig.Io.RbnFeedKind.None;
+                    .Kind(clientCfg) != ArcEngine.ArcServerConfig.Io.RbnFeedKind.None;
             var app = ShouldLogAppTraffic(inbound);
             return continuous ? app : app || LogIoTraffic;
         }

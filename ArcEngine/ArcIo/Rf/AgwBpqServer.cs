@@ -107,10 +107,10 @@ namespace ArcEngine.ArcIo.Rf
 
         internal void Remove(AgwBpqSession session)
         {
-            AgwBpqSession ignored;
+            AgwBpqSession current;
             var key = Key(session.RadioPort, session.RemoteCall);
-            if (_sessions.TryGetValue(key, out ignored) && ReferenceEquals(ignored, session))
-                _sessions.TryRemove(key, out ignored);
+            if (_sessions.TryGetValue(key, out current) && ReferenceEquals(current, session))
+                _sessions.TryRemove(key, out current);
         }
 
         private static string Key(int port, string call)

@@ -43,12 +43,12 @@ namespace ArcEngine.ArcObjs.Ui {
             var result = new double[4];
             lock (gate) {
                 // Only the ten most recently completed minutes are counted.
-                for (int source = 0; source < stamps.Length; source++) {
+                for (int slot = 0; slot < stamps.Length; slot++) {
                     // Counts only minute-10 through minute-1, so the partial current minute is
                     // excluded. For example, 50 spots in the range give 5.0 per minute.
-                    if (stamps[source] < minute - 10 || stamps[source] >= minute) continue;
+                    if (stamps[slot] < minute - 10 || stamps[slot] >= minute) continue;
                     for (int category = 0; category < 4; category++)
-                        result[category] += counts[source, category] / 10d;
+                        result[category] += counts[slot, category] / 10d;
                 }
             }
             return result;
