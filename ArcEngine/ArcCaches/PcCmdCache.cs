@@ -67,7 +67,7 @@ namespace ArcEngine.ArcCaches {
                     || cmd.Rx.Msg.StartsWith("PC93^") || cmd.Rx.Msg.StartsWith("PC10^")
                     || cmd.Rx.Msg.StartsWith("PC12^");
                 if (_om.ArcServerCfg.PcxxCfg.EnableNodeUserProtocol | im) {
-                    bool capacity = false, availability = _om.Pc9x != null && _om.Pc9x.Active;
+                    bool overCapacity = false, availability = _om.Pc9x != null && _om.Pc9x.Active;
                     lock (_queueGate) {
                         // Once shutdown has started, reject new work rather than racing the drain.
                         if (_shuttingDown) return;
@@ -76,7 +76,7 @@ namespace ArcEngine.ArcCaches {
                         if (_pcxxQueue.Count >= 4096 || cmd.Rx.Msg.Length > 1024 * 1024
                                 || cmd.Rx.Msg.Length > 16 * 1024 * 1024 - _queuedCharacters) {
                             if (availability) _om.Pc9x.Capacity++;
-                            capacity = true;
+                            overCapacity = true;
                         } else {
                             cmd.PcxxQueuedAt = Stopwatch.GetTimestamp();
                             cmd.PcxxQueuedCharacters = cmd.Rx.Msg.Length;
@@ -87,7 +87,7 @@ namespace ArcEngine.ArcCaches {
                     }
                     // Disconnect runs outside the lock so it cannot stall the worker or other
                     // producers.
-                    if (capacity) cmd.Requester.Disconnect();
+                    if (overCapacity) cmd.Requester.Disconnect();
                 }
             } catch (Exception ex) {
                 _log.Error(ex.Message);
@@ -232,8 +232,7 @@ namespace ArcEngine.ArcCaches {
             {
                 // Nine-character codes are cut to five, e.g. "123456789" becomes "12345".
                 if (zip.Length == 9) zip = zip.Substring(0, 5);
-                var db = ArcCallbookExt.CbExtLookup.GetCallbookExtensionDat(zip);
-                return db;
+                return ArcCallbookExt.CbExtLookup.GetCallbookExtensionDat(zip);
             }
         }
 

@@ -12,7 +12,7 @@ namespace ArcEngine.ArcObjs
         public static void Process(ObjectManager om) 
         {
             DateTime dts = DateTime.UtcNow;
-            foreach (KeyValuePair<Guid, ArcConnect> kvp in (ConcurrentDictionary<Guid,ArcConnect>)om.ThisNode.ArcConnects)
+            foreach (KeyValuePair<Guid, ArcConnect> kvp in om.ThisNode.ArcConnects)
             {
                 // A keep-alive goes to every connected link other than AGW/BPQ radio users after
                 // more than 110 s without a send.

@@ -112,9 +112,8 @@ namespace ArcEngine.Callbook
                         // index and data files disagree. This aborts the whole export instead of
                         // skipping a record.
                         if (string.IsNullOrEmpty(amLine) || string.IsNullOrEmpty(enLine) || string.IsNullOrEmpty(hdLine)) throw new InvalidDataException("An indexed FCC record could not be read.");
-                        CallbookData rawData = CallbookRecordParser.Us(amLine, enLine, hdLine);
-                        if (rawData == null) throw new InvalidDataException("An indexed FCC record is not active.");
-                        CallbookData data = rawData;
+                        CallbookData data = CallbookRecordParser.Us(amLine, enLine, hdLine);
+                        if (data == null) throw new InvalidDataException("An indexed FCC record is not active.");
                         // The expiration date fills both ExpiredDate and GrantDate.
                         // PreviousCallSign, MI and PreviousOperatorClass are written empty to
                         // match UsColumns by position.

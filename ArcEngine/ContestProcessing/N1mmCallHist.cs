@@ -74,13 +74,13 @@ namespace ArcEngine.ContestProcessing
                                     // used as the callsign.
                                     if (Line.Length > 0 && !Line.Contains("#"))
                                     {
-                                        CtyInfo cty = om.Caches.Cty.CtyInfoFromCall(Line) as CtyInfo;
+                                        CtyInfo cty = om.Caches.Cty.CtyInfoFromCall(Line);
                                         // Only stations whose prefix or country is in the accepted
                                         // lists are searched in the callbook; others are silently
                                         // dropped.
                                         if (cty != null && IsCallbookCountry(cty))
                                         {
-                                            CallbookData cb = om.Caches.UsVeCallbook.Search(Line) as CallbookData;
+                                            CallbookData cb = om.Caches.UsVeCallbook.Search(Line);
                                             if (cb != null)
                                             {
                                                 string userText = " " + GetBearing(cb);
