@@ -55,17 +55,17 @@ internal sealed class NodeCmdProcessor
             }
             else
             {
-                NodeCmdCfg cmd = _nodeCmdLookup.GetCmdTag(userCmd.Rx.CmdKey);
+                NodeCmdCfg cmdCfg = _nodeCmdLookup.GetCmdTag(userCmd.Rx.CmdKey);
                 // Unknown keys and entries without a code name are dropped silently.
-                if (cmd == null || string.IsNullOrEmpty(cmd.CodeName))
+                if (cmdCfg == null || string.IsNullOrEmpty(cmdCfg.CodeName))
                 {
                     return;
                 }
                 else
                 {
-                    theArcCmd = _om.Factory.GetNodeUserCommand(cmd.CodeName);
+                    theArcCmd = _om.Factory.GetNodeUserCommand(cmdCfg.CodeName);
                     // Runs on the calling thread, outside the per-owner dispatcher.
-                    if (cmd.CodeName == "PcxxNetCmdQueue")
+                    if (cmdCfg.CodeName == "PcxxNetCmdQueue")
                     {
                         theArcCmd.Exec(userCmd);
                         return;

@@ -10,7 +10,7 @@ namespace ArcEngine.ArcCmds.Publish {
         return;
       }
 
-      bool needsFilter;
+      bool isFilterOk;
       // The spot's own id is always ANDed in, so the cache tests only this report against the
       // user's filter.
       if(user.Cfg.Wx.Mode is ModeType.Filter or ModeType.Debug) {
@@ -18,22 +18,22 @@ namespace ArcEngine.ArcCmds.Publish {
         if(user.Cfg.Wx.Filter.Length > 0) {
           filter += " AND (" + user.Cfg.Wx.Filter + ")";
         }
-        needsFilter = cmd.Requester.Om.Caches.Wx.IsFilterOk(filter);
+        isFilterOk = cmd.Requester.Om.Caches.Wx.IsFilterOk(filter);
       } else {
-        needsFilter = true;
+        isFilterOk = true;
       }
       if(user.Call == cmd.Requester.Call) {
-        needsFilter = true;
+        isFilterOk = true;
       }
       
-      if(!needsFilter && user.Cfg.Wx.Mode != ModeType.Debug) {
+      if(!isFilterOk && user.Cfg.Wx.Mode != ModeType.Debug) {
         return;
       }
 
       var filterChar = string.Empty;
       // Mode Debug marks matches "+" and misses "-" rather than dropping them.
       if(user.Cfg.Wx.Mode == ModeType.Debug) {
-        filterChar = needsFilter ? "+" : "-";
+        filterChar = isFilterOk ? "+" : "-";
       }
       if(user.Cfg.Wx.Output == OutputType.On) {
         user.Send(filterChar + cmd.Tx.Msg[0]);

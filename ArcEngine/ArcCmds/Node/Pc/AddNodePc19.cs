@@ -38,13 +38,13 @@ namespace ArcEngine.ArcCmds.Node.Pc
 				t.Start();
 				// The topology update runs through the requester with the session version, and
 				// ProcessPc19 runs inside that call. The timer covers that whole call.
-				var isUpdated = cmd.Requester.ApplyPcxxTopology(
+				var shouldRelay = cmd.Requester.ApplyPcxxTopology(
 					cmd.PcxxSessionVersion,
 					() => ProcessPc19(cmd));
 				t.Stop();
 				// The message is only forwarded when it was applied and was not a loop. It is then
 				// sent on unchanged to the other PCxx nodes.
-				if (isUpdated)
+				if (shouldRelay)
 				{
 					_log.Info(t + cmd.Requester.Call + "->" + cmd.Rx.Msg);
 					cmd.Tx.Pcxx = cmd.Rx.Msg;

@@ -38,9 +38,9 @@ namespace ArcEngine.ArcCmds.Node.Pc
         public static void Tx(NodeUserCmd cmd)
         {
             // The PC38 line ends in "~" and not a caret, and it is sent only to the requester.
-            string json = "PC38^" + cmd.Requester.Om.ThisNode.Call + "^~";
+            string pc38 = "PC38^" + cmd.Requester.Om.ThisNode.Call + "^~";
             cmd.Tx.DistroType = DistroType.ToRequester;
-            cmd.Tx.Msg.Add(json);
+            cmd.Tx.Msg.Add(pc38);
         }
     }
 }

@@ -862,10 +862,10 @@ internal sealed class Pc9xService
         if (topologyVersion == projectedViewVersion && directKey == projectedDirectKey) return;
         projectionIdentities = topology.IdentitySnapshot();
         var routes = topology.RouteSnapshot();
-        topology.ProjectionRelationships(routes, out string[][] edges, out string[][] frames);
+        topology.ProjectionRelationships(routes, out string[][] edges, out string[][] publishable);
         var nodes = topology.Nodes(false, routes);
         var localUsers = LocalUsers().ToHashSet(StringComparer.Ordinal);
-        var users = topology.Nodes(true, routes).Select(s => "N^" + s).Concat(frames.Where(e => e[3] == "U").Select(e => "U^" + e[1] + "^" + e[2])).ToHashSet(StringComparer.Ordinal);
+        var users = topology.Nodes(true, routes).Select(s => "N^" + s).Concat(publishable.Where(e => e[3] == "U").Select(e => "U^" + e[1] + "^" + e[2])).ToHashSet(StringComparer.Ordinal);
         string nodeComponent = string.Join("|", nodes.OrderBy(s => s).Select(s => s + ":" + ProjectionIdentity(s) + ":" + string.Join(",", routes[s])));
         string edgeComponent = string.Join("|", edges.Select(e => string.Join("^", e)).OrderBy(s => s));
         string[] components = {
@@ -1153,8 +1153,8 @@ internal sealed class Pc9xService
         if (part.Length != 9 || part[0] != "PC11") return null;
         string call = part[6];
         if (call.EndsWith("-#", StringComparison.OrdinalIgnoreCase)) return null;
-        int flag = call.LastIndexOf('-');
-        if (flag > 0 && flag < call.Length - 1 && call.Substring(flag + 1).All(char.IsDigit)) call = call.Substring(0, flag);
+        int hyphen = call.LastIndexOf('-');
+        if (hyphen > 0 && hyphen < call.Length - 1 && call.Substring(hyphen + 1).All(char.IsDigit)) call = call.Substring(0, hyphen);
         // Frequency must be a positive decimal with no sign or exponent. Date and time must read
         // like "05-Mar-2024 1234Z" in the invariant culture.
         if (!decimal.TryParse(part[1], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out decimal frequency) || frequency <= 0

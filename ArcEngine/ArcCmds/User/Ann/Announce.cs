@@ -591,8 +591,8 @@ namespace ArcEngine.ArcCmds.User.Ann
             // Like the other OnError handlers, this one does not publish; the help class it
             // calls publishes the reply.
             cmd.Tx.Msg.Add("Error processing SHow Announce command: " + cmd.Rx.Msg);
-            ShowAnnHelp setWrapHelp = new ShowAnnHelp();
-            setWrapHelp.Exec(cmd);
+            ShowAnnHelp showAnnHelp = new ShowAnnHelp();
+            showAnnHelp.Exec(cmd);
         }   //  End OnError
 
         //--------------------

@@ -49,7 +49,7 @@ namespace ArcEngine.ArcCmds.User.Dx
                 }
 
                 var handler = new ShowDxOptions();
-                string diagnostics = cmd.Rx.Msg;
+                string typedMsg = cmd.Rx.Msg;
                 try
                 {
                     // ShowDxOptions parses Rx.Msg, so it is given a fixed command line. Finally
@@ -60,7 +60,7 @@ namespace ArcEngine.ArcCmds.User.Dx
                 }
                 finally
                 {
-                    cmd.Rx.Msg = diagnostics;
+                    cmd.Rx.Msg = typedMsg;
                 }
             }
             catch (Exception)

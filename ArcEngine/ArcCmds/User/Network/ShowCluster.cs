@@ -71,7 +71,7 @@ namespace ArcEngine.ArcCmds.User.Network
     private static int ProcessNode(NodeUserCmd cmd, ArcConnect node)
     {
       // Add users of this node
-      var nodeList = new List<ArcConnect>();
+      var userList = new List<ArcConnect>();
       foreach (var user in node.ArcConnects)
       {
         if (user.Value.SignedIn)
@@ -82,15 +82,15 @@ namespace ArcEngine.ArcCmds.User.Network
             user.Value.ConnectState == ArcInterfaces.ConnectStateType.PcxxUser ||
             user.Value.ConnectState == ArcInterfaces.ConnectStateType.Pc92User)
           {
-            nodeList.Add(user.Value);
+            userList.Add(user.Value);
           }
         }
       }
 
       var cnt = 0;
       var buf = node.Call.PadRight(16);
-      nodeList.Sort((user1, user2) => user1.Call.CompareTo(user2.Call));
-      nodeList.ForEach(user =>
+      userList.Sort((user1, user2) => user1.Call.CompareTo(user2.Call));
+      userList.ForEach(user =>
       {
         buf += user.Call.PadRight(12);
         if (++cnt == 5)
@@ -105,7 +105,7 @@ namespace ArcEngine.ArcCmds.User.Network
       {
         cmd.Tx.Msg.Add(buf);
       }
-      return nodeList.Count;
+      return userList.Count;
     }
   }
 }

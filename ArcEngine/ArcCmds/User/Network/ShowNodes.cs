@@ -29,16 +29,16 @@ namespace ArcEngine.ArcCmds.User.Network
     public void Exec(NodeUserCmd cmd)
     {
       var om = cmd.Requester.Om;
-      string[] ambiguousPeers;
+      string[] directPeers;
       bool truncated;
       System.Collections.Generic.Dictionary<string, string[]> reachability;
       if (om.Pc9x != null)
       {
-        reachability = om.Pc9x.NodeReachability(out ambiguousPeers, out truncated);
+        reachability = om.Pc9x.NodeReachability(out directPeers, out truncated);
       }
       else
       {
-        ambiguousPeers = om.ThisNode.ArcConnects.Values
+        directPeers = om.ThisNode.ArcConnects.Values
           .Where(c => c.SignedIn && c.IsVisible && c.Io != null && c.Io.IsConnected &&
                       (c.ConnectState == ArcInterfaces.ConnectStateType.ArxNode ||
                        c.ConnectState == ArcInterfaces.ConnectStateType.PcxxNode))
@@ -47,7 +47,7 @@ namespace ArcEngine.ArcCmds.User.Network
         truncated = true;
       }
       cmd.Tx.DistroType = DistroType.ToRequester;
-      foreach (var line in ShowNodeRoutes.Format(om.ThisNode.Call,ambiguousPeers,reachability,truncated))
+      foreach (var line in ShowNodeRoutes.Format(om.ThisNode.Call,directPeers,reachability,truncated))
       {
         cmd.Tx.Msg.Add(line);
       }

@@ -23,13 +23,13 @@ namespace ArcEngine.ArcCmds.User.Operating
 					
 					// A null result means the call was not found and produces a single not-found
 					// line.
-					CallbookData website = cmd.Requester.Om.CallbookSearch(cmd.Rx.Split[2]);
+					CallbookData callbook = cmd.Requester.Om.CallbookSearch(cmd.Rx.Split[2]);
 
-					if (website != null)
+					if (callbook != null)
 					{
 						// Sends each line of the callbook record as its own message line, in
 						// order.
-						System.Collections.ObjectModel.Collection<string> results = website.GetFullDescription();
+						System.Collections.ObjectModel.Collection<string> results = callbook.GetFullDescription();
 						foreach (string result in results)
 						{
 							cmd.Tx.Msg.Add(result);

@@ -48,19 +48,19 @@ namespace ArcEngine.ArcCmds.User.Operating
                         // Only the last space-separated word is used as the callsign. With no
                         // space, LastIndexOf gives -1 and the whole string is taken.
                         string call2 = call.Substring(idx + 1).ToUpperInvariant();
-                        float lplatlng = 0;
+                        float distanceMiles = 0;
                         float hdg = 0;
 
-                        ArcConnect sender = GetArcBase(cmd.Requester.Om, call2);
-                        if (!UtilsLatLon.IsNonZeroLatLon(sender.Cfg.Station.Lat, sender.Cfg.Station.Lon))
+                        ArcConnect target = GetArcBase(cmd.Requester.Om, call2);
+                        if (!UtilsLatLon.IsNonZeroLatLon(target.Cfg.Station.Lat, target.Cfg.Station.Lon))
                         {
                             cmd.Tx.Msg.Add("No position (Lat/Lon) is known for " + call2 + ".");
                         }
                         else
                         {
-                            UtilsLatLon.CalcGeodesic(cmd.Requester.Cfg.Station.Lat, cmd.Requester.Cfg.Station.Lon, sender.Cfg.Station.Lat, sender.Cfg.Station.Lon, ref lplatlng, ref hdg);
+                            UtilsLatLon.CalcGeodesic(cmd.Requester.Cfg.Station.Lat, cmd.Requester.Cfg.Station.Lon, target.Cfg.Station.Lat, target.Cfg.Station.Lon, ref distanceMiles, ref hdg);
                             cmd.Tx.Msg.Add("Heading/distance to: " + call2 + "/" + GetLocation(cmd.Requester.Om, call2) + "   " +
-                                           hdg.ToString(Fmt1) + " deg/" + UtilsLatLon.GetLongPathBrg(hdg).ToString(Fmt1) + " lp   " + lplatlng.ToString(Fmt1) + " mi/" + UtilsLatLon.MilesToKm(lplatlng).ToString(Fmt1) +
+                                           hdg.ToString(Fmt1) + " deg/" + UtilsLatLon.GetLongPathBrg(hdg).ToString(Fmt1) + " lp   " + distanceMiles.ToString(Fmt1) + " mi/" + UtilsLatLon.MilesToKm(distanceMiles).ToString(Fmt1) +
                                            " km");
                         }
 
@@ -87,10 +87,10 @@ namespace ArcEngine.ArcCmds.User.Operating
 
         private ArcConnect GetArcBase(ObjectManager om, string destCall)
         {
-            var cfg = new ArcConnect(om, destCall);
-            cfg.Cfg = om.Caches.User.GetUserCfg(cfg);
-            ShowStation.FillInUserDataFromCallBook(om, cfg);
-            return cfg;
+            var station = new ArcConnect(om, destCall);
+            station.Cfg = om.Caches.User.GetUserCfg(station);
+            ShowStation.FillInUserDataFromCallBook(om, station);
+            return station;
         }
 
         /// <summary>

@@ -106,12 +106,12 @@ public sealed class ShowTalk:IArcCmd
 
   private static string GetTalkSpot(DataRow row)
   {
-    var dx = ((DateTime)row["Dts"]).ToString("dd-MMM HHmmZ", CultureInfo.InvariantCulture).PadRight(13);
-    dx += row["Spotter"];
-    dx = dx.PadRight(25);
-    dx += row["Msg"];
+    var line = ((DateTime)row["Dts"]).ToString("dd-MMM HHmmZ", CultureInfo.InvariantCulture).PadRight(13);
+    line += row["Spotter"];
+    line = line.PadRight(25);
+    line += row["Msg"];
 
-    return dx;
+    return line;
   }
 
   private static string GetRouteFormat(DataRow row)

@@ -43,17 +43,17 @@ public sealed class ShowTalkOptions:IArcCmd
 
   private static void ShowOutput(NodeUserCmd cmd)
   {
-    var mode = "   Talk output: ";
+    var output = "   Talk output: ";
     switch (cmd.Requester.Cfg.Talk.Output)
     {
       case OutputType.Off:
-        mode += "OFF";
+        output += "OFF";
         break;
       case OutputType.On:
-        mode += "USER";
+        output += "USER";
         break;
     }
-    cmd.Tx.Msg.Add(mode);
+    cmd.Tx.Msg.Add(output);
   }
   #endregion
 }
