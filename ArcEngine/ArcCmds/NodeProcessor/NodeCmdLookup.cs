@@ -33,7 +33,6 @@ internal sealed class NodeCmdLookup
     {
         // Exact, case-sensitive match. A missing key gives null, while a null key throws
         // ArgumentNullException.
-        var result = (NodeCmdCfg) _hash[msg];
-        return result;
+        return (NodeCmdCfg) _hash[msg];
     }
 }

@@ -53,9 +53,8 @@ namespace ArcEngine.ArcCmds.Node.Pc
         {
             // The fields are the version text and a fixed number. The trailing caret ends the last
             // field.
-            string pc18Msg = "PC18^AR-Cluster Version: "
-                + UtilsVersion.LongVersion + "^5499^";
-            return pc18Msg;
+            return "PC18^AR-Cluster Version: "
+                + UtilsVersion.LongVersion + "^" + PcxxVersionIdentity.Legacy + "^";
         }
 
         private static void SendPc20InitTurnaround(NodeUserCmd cmd)

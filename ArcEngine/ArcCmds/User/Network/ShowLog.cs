@@ -100,8 +100,7 @@ namespace ArcEngine.ArcCmds.User.Network
         var entry = (string)rows[i]["Event"];
         var device = (string)rows[i]["IoDevice"];
 
-        var body = FormatUserEntry(date, call, entry, device);
-        cmd.Tx.Msg.Add(body);
+        cmd.Tx.Msg.Add(FormatUserEntry(date, call, entry, device));
       }
 
       if (cmd.Requester.ConnectState != ArcInterfaces.ConnectStateType.ArxClient)
@@ -118,8 +117,7 @@ namespace ArcEngine.ArcCmds.User.Network
     internal static string FormatUserEntry(DateTime date, string call, string entry, string device)
     {
       var strTime = date.ToString("dd-MMM-yyyy HHmmZ: ", CultureInfo.InvariantCulture);
-      var outString = "   " + (strTime) + call.PadRight(11) + entry.PadRight(14) + device;
-      return outString;
+      return "   " + (strTime) + call.PadRight(11) + entry.PadRight(14) + device;
     }
 
     // True when the filter names the ipaddress column outside string literals.
