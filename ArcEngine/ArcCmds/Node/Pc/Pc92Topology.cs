@@ -151,15 +151,15 @@ namespace ArcEngine.ArcCmds.Node.Pc
         internal string[] LoginUserNodes(string call,DateTime now)
         {
             call=LoginCallKey(call);
-            HashSet<string> users=new HashSet<string>(StringComparer.Ordinal);
+            HashSet<string> nodes=new HashSet<string>(StringComparer.Ordinal);
             foreach(KeyValuePair<string,OriginState> origin in origins)
             {
                 OriginState state=origin.Value;
                 HashSet<string> qualifiers;
-                if(now-state.Refreshed<expiry&&state.Paths.Any(sessions.ContainsKey)&&state.AdmissionUsers.TryGetValue(call,out qualifiers))users.UnionWith(qualifiers);
+                if(now-state.Refreshed<expiry&&state.Paths.Any(sessions.ContainsKey)&&state.AdmissionUsers.TryGetValue(call,out qualifiers))nodes.UnionWith(qualifiers);
             }
-            users.Remove(LoginCallKey(local));
-            return users.OrderBy(c=>c,StringComparer.Ordinal).ToArray();
+            nodes.Remove(LoginCallKey(local));
+            return nodes.OrderBy(c=>c,StringComparer.Ordinal).ToArray();
         }
         internal bool LoginNodeKnown(string call,DateTime now)
         {
@@ -263,7 +263,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
             if(parts[1]=="3397")return ReportedProduct("CC-Cluster 3.397",parts);
             if(!PcxxVersionIdentity.IsArc(parts[1]))return null;
             Version version;uint build;
-            if(parts[1]=="5960")
+            if(parts[1]==PcxxVersionIdentity.Current)
                 return parts.Length>2&&uint.TryParse(parts[2],System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out build)?"AR-Cluster 6.6."+build.ToString(System.Globalization.CultureInfo.InvariantCulture)+" (PC92K reported)":"AR-Cluster 6.6 (PC92K reported)";
             if(parts.Length>2&&Version.TryParse(parts[2],out version))return "AR-Cluster "+version+" (PC92K reported)";
             return parts.Length>2&&uint.TryParse(parts[2],System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out build)?
@@ -275,7 +275,7 @@ namespace ArcEngine.ArcCmds.Node.Pc
         private static string ReportedProduct(string product,string[] parts)
         {decimal build;return parts.Length>2&&decimal.TryParse(parts[2],NumberStyles.AllowDecimalPoint,CultureInfo.InvariantCulture,out build)&&build>=0?product+" build "+parts[2]+" (PC92K reported)":product+" (PC92K reported)";}
         private static bool AuthoritativeDisplayIdentity(string identity)
-        {string[] p=String.IsNullOrEmpty(identity)?null:identity.Split(':');return p!=null&&p.Length>1&&(p[1]=="5960"||p[1]=="5455"||p[1]=="5457"||p[1]=="3397");}
+        {string[] p=String.IsNullOrEmpty(identity)?null:identity.Split(':');return p!=null&&p.Length>1&&(p[1]==PcxxVersionIdentity.Current||p[1]=="5455"||p[1]=="5457"||p[1]=="3397");}
         /// <summary>
         /// Combines keepalive identities so that positive build and station fields survive a later
         /// announcement that omits them. If the first fields differ after their first character,

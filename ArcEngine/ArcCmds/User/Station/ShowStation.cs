@@ -104,7 +104,7 @@ namespace ArcEngine.ArcCmds.User.Station
 
 			// Prints macro slots 0 through 9, so Macros must hold at least ten entries or the
 			// exception path runs.
-			for (int i = 0; i < 10; i++)
+			for (int i = 0; i < ArcShared.ArcCfg.StationCfg.MacroCount; i++)
 				cmd.Tx.Msg.Add("Macro[" + i + "]: " + cmd.Requester.Cfg.Station.Macros[i]);
 
 		}
@@ -133,16 +133,16 @@ namespace ArcEngine.ArcCmds.User.Station
                             // The callbook is searched with the call returned by
                             // GetTelnetUserCallbookCall, so telnet-style user calls are looked up
                             // under that form.
-                            CallbookData website = om.Caches.UsVeCallbook.Search(UtilsCallsign.GetTelnetUserCallbookCall(arcbase.Call), country);
-							if (website != null)
+                            CallbookData callbook = om.Caches.UsVeCallbook.Search(UtilsCallsign.GetTelnetUserCallbookCall(arcbase.Call), country);
+							if (callbook != null)
 							{
-								if (string.IsNullOrEmpty(arcbase.Cfg.Station.Name)) arcbase.Cfg.Station.Name = website.FirstName;
-								if (string.IsNullOrEmpty(arcbase.Cfg.Station.Melmelio)) arcbase.Cfg.Station.Melmelio = website.City + ", " + website.State;
+								if (string.IsNullOrEmpty(arcbase.Cfg.Station.Name)) arcbase.Cfg.Station.Name = callbook.FirstName;
+								if (string.IsNullOrEmpty(arcbase.Cfg.Station.Melmelio)) arcbase.Cfg.Station.Melmelio = callbook.City + ", " + callbook.State;
 								// A coordinate of exactly 0 is treated as unset, so a real
 								// latitude of 0 is replaced by the callbook value.
-								if (arcbase.Cfg.Station.Lat == 0) arcbase.Cfg.Station.Lat = website.Lat;
-								if (arcbase.Cfg.Station.Lon == 0) arcbase.Cfg.Station.Lon = website.Lon;
-								if (string.IsNullOrEmpty(arcbase.Cfg.Station.GridSq)) arcbase.Cfg.Station.GridSq = website.Grid;
+								if (arcbase.Cfg.Station.Lat == 0) arcbase.Cfg.Station.Lat = callbook.Lat;
+								if (arcbase.Cfg.Station.Lon == 0) arcbase.Cfg.Station.Lon = callbook.Lon;
+								if (string.IsNullOrEmpty(arcbase.Cfg.Station.GridSq)) arcbase.Cfg.Station.GridSq = callbook.Grid;
 							}
 							// A position the callbook does not give comes from the country, as below.
 						} goto default;
