@@ -128,16 +128,16 @@ internal sealed class NetworkMapWindow : Form
             UpdateHighlights();
             return;
         }
-        var graph = viewer.Graph.FindNode(match);
-        if (graph?.GeometryNode is null)
+        var node = viewer.Graph.FindNode(match);
+        if (node?.GeometryNode is null)
             return;
         searchSelection = match;
         searchStatus.Text = match;
-        SelectNode(graph);
+        SelectNode(node);
         var transform = viewer.Transform;
         if (transform is null)
             return;
-        var center = graph.GeometryNode.Center;
+        var center = node.GeometryNode.Center;
         var size = viewer.DrawingPanel.ClientSize;
         viewer.Transform = NetworkMapGraph.Center(transform, center, size.Width, size.Height);
         viewer.Invalidate();
@@ -255,12 +255,12 @@ internal sealed class NetworkMapWindow : Form
         };
         // Mono paints overflowed items over the first ones; off Windows the bar wraps instead.
         if (Environment.OSVersion.Platform != PlatformID.Win32NT) toolStrip.LayoutStyle = ToolStripLayoutStyle.Flow;
-        var pausedIcon = ConfigureButton(pause, "Pause", "Pause automatic map updates");
+        var pauseIcon = ConfigureButton(pause, "Pause", "Pause automatic map updates");
         var resumeIcon = ToolbarIcon("Play");
         toolbarImages.Add(resumeIcon);
         pause.CheckedChanged += (_, _) =>
         {
-            pause.Image = pause.Checked ? resumeIcon : pausedIcon;
+            pause.Image = pause.Checked ? resumeIcon : pauseIcon;
             pause.Text = pause.Checked ? "Resume updates" : "Pause updates";
             pause.ToolTipText = pause.Text;
             pause.AccessibleName = pause.Text;
@@ -462,7 +462,7 @@ internal sealed class NetworkMapWindow : Form
         {
             var hit = viewer.ObjectUnderMouseCursor;
             var label = hit as DLabel;
-            var node = hit is null ? null : (Microsoft.Msagl.Drawing.DrawingObject)(label is null ? hit.DrawingObject : label.Parent.DrawingObject) as Microsoft.Msagl.Drawing.Node;
+            var node = hit is null ? null : (label is null ? hit.DrawingObject : label.Parent.DrawingObject) as Microsoft.Msagl.Drawing.Node;
             if (node is null)
                 return;
             SelectNode(node);

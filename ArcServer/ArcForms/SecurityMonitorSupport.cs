@@ -299,14 +299,13 @@ namespace ArcServer.ArcForms
         {
             if (!File.Exists(path)) return new SecurityMonitorPreference();
             // Preference is local and untrusted; keep it below a tight size ceiling and disable XML extensions.
-            const long maxBytes = 64 * 1024;
+            const long maxCharacters = 64 * 1024;
             // Also caps the document at 64K characters. Exceeding it makes XmlReader throw, and
             // the exception is not caught here.
-            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = maxBytes };
+            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = maxCharacters };
             using (var reader = XmlReader.Create(path, settings))
             {
-                object value = new XmlSerializer(typeof(SecurityMonitorPreference)).Deserialize(reader);
-                var saved = value as SecurityMonitorPreference;
+                var saved = new XmlSerializer(typeof(SecurityMonitorPreference)).Deserialize(reader) as SecurityMonitorPreference;
                 if (saved == null || saved.Version != 1) return new SecurityMonitorPreference();
                 // Migrates the older "Enforced actions" filter into the separate Action setting.
                 if (saved.Filter == "Enforced actions") { saved.Action = "Enforced"; saved.Filter = "All"; }

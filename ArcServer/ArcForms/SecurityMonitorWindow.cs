@@ -313,7 +313,7 @@ namespace ArcServer.ArcForms
                 // Ticks are skipped while a mouse button is held, a drop-down or the column menu
                 // is open, or a row menu is visible. Rebinding then would cancel a column drag, a
                 // selection or an open menu.
-                if (!paused && Visible && WindowState != FormWindowState.Minimized && MouseButtons == MouseButtons.None && !filter.DroppedDown && !actionFilter.DroppedDown && !protectionFilter.DroppedDown && !ContainsFocusInColumnMenu())
+                if (!paused && Visible && WindowState != FormWindowState.Minimized && MouseButtons == MouseButtons.None && !filter.DroppedDown && !actionFilter.DroppedDown && !protectionFilter.DroppedDown && !IsColumnMenuVisible())
                 { if (!rowMenus.Any(menu => menu.Visible)) RefreshSnapshot(); }
             };
             Shown += delegate { SetupWindowPreference.Restore(this, PreferencePath, true); RefreshSnapshot(); refresh.Start(); };
@@ -604,15 +604,15 @@ namespace ArcServer.ArcForms
                     string address = quarantine.Address;
                     menu.Items.Add("Clear IP quarantine / model", null, delegate { ArCluster.Instance.ClearIpQuarantine(address); RefreshSnapshot(); });
                 }
-                string evidenceAddress; string row_ip;
-                // BlockTargets provides an address taken from the evidence and the row's own IP,
+                string rowCall; string row_ip;
+                // BlockTargets provides the row's callsign and its own IP,
                 // either of which may be null. The two Add calls get different flags for the two.
-                SecurityMonitorView.BlockTargets(row, out evidenceAddress, out row_ip);
+                SecurityMonitorView.BlockTargets(row, out rowCall, out row_ip);
                 if (row_ip != null)
                 {
                     menu.Items.Add("Check IP address…", null, delegate { CheckIpAddress(row_ip); });
                 }
-                UserBlockingActions.Add(menu.Items, this, ArCluster.Instance, false, evidenceAddress, null);
+                UserBlockingActions.Add(menu.Items, this, ArCluster.Instance, false, rowCall, null);
                 UserBlockingActions.Add(menu.Items, this, ArCluster.Instance, true, row_ip, null);
                 var logTerms = SecurityMonitorView.LogTerms(row);
                 if (logTerms.Count > 0)
@@ -827,7 +827,7 @@ namespace ArcServer.ArcForms
             SessionHistoryActions.ShowHamMelmelio(this, ArCluster.Instance, call);
         }
 
-        private bool ContainsFocusInColumnMenu()
+        private bool IsColumnMenuVisible()
         {
             // The tick handler uses this to skip refreshes while the column menu is showing.
             return columnMenu != null && columnMenu.Visible;

@@ -48,12 +48,12 @@ namespace ArcServer.ArcForms
                 delegate {
                     // Every page is validated before anything is written, so one bad page aborts
                     // the whole save with nothing applied.
-                    string addresses = ips.ValidatedText(), exported = importedIps.ValidatedText();
+                    string addresses = ips.ValidatedText(), imported = importedIps.ValidatedText();
                     string reg = registered.ValidatedText(), tr = trusted.ValidatedText();
                     ArcServerConfig.SecurityPolicyEditor.Apply(cfg, addresses, reg, tr);
                     // Imported inbound rules are assigned directly and are not passed through
                     // SecurityPolicyEditor.Apply with the other three lists.
-                    cfg.LegacyInboundBlockedIps = exported;
+                    cfg.LegacyInboundBlockedIps = imported;
                 });
         }
 
