@@ -173,8 +173,8 @@ namespace ArcShared.ArcUtils
             // The parent directory holds the layout and pending markers shared by the active tree
             // and its retained siblings.
             var root = System.IO.Path.GetDirectoryName(fullPath);
-            var retained = System.IO.Path.Combine(fullPath + ".ARC6-maintenance", "relocation-pending.json");
-            if (MarkerExists(retained))
+            var relocationPending = System.IO.Path.Combine(fullPath + ".ARC6-maintenance", "relocation-pending.json");
+            if (MarkerExists(relocationPending))
                 throw new InvalidOperationException("An ARC6 relocation needs recovery. Use the upgrade kit before starting this installation.");
             var removal = System.IO.Path.Combine(fullPath + ".ARC6-maintenance", "removal-pending.json");
             if (MarkerExists(removal))

@@ -114,10 +114,10 @@ namespace ArcShared.ArcUtils {
             }
         }
         public static string Definition(string installation, string identity, string sid, bool runAsAdministrator = false) {
-            string full = DirectoryPath(installation); string marker = Identity(identity);
+            string full = DirectoryPath(installation); string canonicalIdentity = Identity(identity);
             // Called only for the checks it makes on the SID and identity; its result is
             // discarded.
-            TaskName(full, marker, sid);
+            TaskName(full, canonicalIdentity, sid);
             // XmlDocument and SetAttribute escape the text, so directory characters cannot alter
             // the XML structure.
             System.Xml.XmlDocument document = new System.Xml.XmlDocument { XmlResolver = null };
@@ -126,7 +126,7 @@ namespace ArcShared.ArcUtils {
             System.Func<System.Xml.XmlElement, string, System.Xml.XmlElement> group = (parent, name) => { System.Xml.XmlElement e = document.CreateElement(name, TaskNamespace); parent.AppendChild(e); return e; };
             // Owned parses this Marker|identity|directory text back, so the order and the '|'
             // separator must stay in step with it.
-            System.Xml.XmlElement info = group(task, "RegistrationInfo"); child(info, "Description", Marker + "|" + marker + "|" + full); child(info, "Source", Marker);
+            System.Xml.XmlElement info = group(task, "RegistrationInfo"); child(info, "Description", Marker + "|" + canonicalIdentity + "|" + full); child(info, "Source", Marker);
             System.Xml.XmlElement logon = group(group(task, "Triggers"), "LogonTrigger"); child(logon, "Enabled", "true"); child(logon, "UserId", sid);
             // InteractiveToken runs the task only in the user's own session. HighestAvailable
             // gives elevation only when that user holds it.
@@ -136,7 +136,7 @@ namespace ArcShared.ArcUtils {
             System.Xml.XmlElement settings = group(task, "Settings"); child(settings, "MultipleInstancesPolicy", "IgnoreNew"); child(settings, "DisallowStartIfOnBatteries", "false"); child(settings, "StopIfGoingOnBatteries", "false"); child(settings, "StartWhenAvailable", "false"); child(settings, "ExecutionTimeLimit", "PT0S");
             // The arguments must match the text Owned rebuilds, character for character, or the
             // task is later treated as foreign.
-            System.Xml.XmlElement actions = group(task, "Actions"); actions.SetAttribute("Context", "Operator"); System.Xml.XmlElement exec = group(actions, "Exec"); child(exec, "Command", LauncherPath(full)); child(exec, "Arguments", "--sign-in \"" + full + "\" " + marker); child(exec, "WorkingDirectory", full);
+            System.Xml.XmlElement actions = group(task, "Actions"); actions.SetAttribute("Context", "Operator"); System.Xml.XmlElement exec = group(actions, "Exec"); child(exec, "Command", LauncherPath(full)); child(exec, "Arguments", "--sign-in \"" + full + "\" " + canonicalIdentity); child(exec, "WorkingDirectory", full);
             return document.OuterXml;
         }
         private static System.Xml.XmlDocument Read(string xml) {
@@ -168,7 +168,7 @@ namespace ArcShared.ArcUtils {
             } catch { return false; }
         }
         public static void Set(string installation, string identity, bool enabled, bool runAsAdministrator = false) {
-            string full = DirectoryPath(installation); string marker = Identity(identity), sid = WindowsIdentity.GetCurrent().User.Value, name = TaskName(full, marker, sid);
+            string full = DirectoryPath(installation); string canonicalIdentity = Identity(identity), sid = WindowsIdentity.GetCurrent().User.Value, name = TaskName(full, canonicalIdentity, sid);
             // The scheduler cannot register HighestAvailable on behalf of a user who is not an
             // administrator in the current session, so this fails early with a clear message.
             if (enabled && runAsAdministrator && !new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator)) throw new UnauthorizedAccessException("Enable administrator startup from an administrator session; Windows elevation is required.");
@@ -188,7 +188,7 @@ namespace ArcShared.ArcUtils {
                 // 6 means create or update, and 3 means interactive-token logon. The task is
                 // registered before the preference is written, so a failed registration leaves the
                 // preference unchanged.
-                if (enabled) replacement = Call(folder, "RegisterTask", name, Definition(full, marker, sid, runAsAdministrator), 6, sid, null, 3, null);
+                if (enabled) replacement = Call(folder, "RegisterTask", name, Definition(full, canonicalIdentity, sid, runAsAdministrator), 6, sid, null, 3, null);
                 else if (found != null) Call(folder, "DeleteTask", name, 0);
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Preferences + @"\" + name)) {
                     key.SetValue("Enabled", enabled ? 1 : 0, RegistryValueKind.DWord);
