@@ -16,6 +16,8 @@ namespace ArcShared.ArcCfg
         public string Phone { get; set; } = string.Empty;
         public string Email { get; set; } = string.Empty;
         public string GridSq { get; set; } = string.Empty;
+        public string Club { get; set; } = string.Empty;
+        public string BuddyList { get; set; } = string.Empty;
         public float Lat { get; set; }
         public float Lon { get; set; }
 

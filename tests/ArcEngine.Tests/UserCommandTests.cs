@@ -304,6 +304,56 @@ namespace ArcEngine.Tests
             }
         }
 
+        /// <summary>Each setter leaves the stored profile as the user now has it.</summary>
+        [Theory]
+        [InlineData("SetDxCount", "SET/DX/COUNT 5", "SetDxDefault", "SET/DX/DEFAULT", null, null)]
+        [InlineData("SetWxCount", "SET/WX/COUNT 5", "SetWxDefault", "SET/WX/DEFAULT", null, null)]
+        [InlineData("SetWwvCount", "SET/WWV/COUNT 5", "SetWwvDefault", "SET/WWV/DEFAULT", null, null)]
+        [InlineData("SetWxCount", "SET/WX/COUNT 5", "SetWxMode", "SET/WX/MODE DEBUG", null, null)]
+        [InlineData("SetTalkOutput", "SET/TALK/OUTPUT OFF", "SetTalkDefault", "SET/TALK/DEFAULT", null, null)]
+        [InlineData("SetDxCount", "SET/DX/COUNT 5", "SetStationClub", "SET/STATION/CLUB Radio Club", "Radio Club", null)]
+        [InlineData("SetStationClub", "SET/STATION/CLUB Radio Club", "SetStationClub", "SET/STATION/CLUB", null, "Radio Club")]
+        [InlineData("SetDxCount", "SET/DX/COUNT 5", "SetStationBuddyList", "SET/STATION/BUDDYLIST K1ABC,W2XYZ", "K1ABC,W2XYZ", null)]
+        [InlineData("SetStationBuddyList", "SET/STATION/BUDDYLIST K1ABC", "SetStationBuddyList", "SET/STATION/BUDDYLIST", null, "K1ABC")]
+        public void EachSettingIsSavedWithTheProfile(string setup, string setupLine, string command, string line, string kept, string cleared)
+        {
+            string call = "K0PR" + (char)('A' + Interlocked.Increment(ref familyUsers));
+            using (Login(call))
+            {
+                var om = ObjectManager.Instance;
+                var connect = om.ThisNode.ArcConnects.Values.Single(c => c.Call == call);
+                var factory = new Factory();
+                factory.GetNodeUserCommand(setup).Exec(new ArcCmds.NodeUserCmd(connect) { Rx = { Msg = setupLine } });
+                factory.GetNodeUserCommand(command).Exec(new ArcCmds.NodeUserCmd(connect) { Rx = { Msg = line } });
+                string saved = XmlSerializationHelper.Serialize(om.Caches.User.GetUserCfg(new ArcObjs.ArcConnect(om, call)));
+                Assert.Equal(XmlSerializationHelper.Serialize(connect.Cfg), saved);
+                if (kept != null) Assert.Contains(kept, saved);
+                if (cleared != null) Assert.DoesNotContain(cleared, saved);
+            }
+        }
+
+        [Fact]
+        public void ShDxHistoryQueryConvertsAField()
+        {
+            using (var user = Login("K0CNV"))
+            {
+                user.Send("DX 14027.0 3Y0K convert test");
+                Assert.True(user.WaitFor("3Y0K"), user.Text);
+                user.Send("SH/DX CONVERT(Freq,'System.String') LIKE '14027*'");
+                Assert.True(user.WaitFor("<K0CNV>"), user.Text);
+            }
+        }
+
+        [Fact]
+        public void CallHistoryExportLeavesTheNodePositionAsConfigured()
+        {
+            var station = ObjectManager.Instance.ThisNode.Cfg.Station;
+            float lat = station.Lat, lon = station.Lon;
+            new ContestProcessing.N1mmCallHist().Process(ObjectManager.Instance);
+            Assert.Equal(lat, station.Lat);
+            Assert.Equal(lon, station.Lon);
+        }
+
         private static int familyUsers;
 
         /// <summary>One phrase (or a short setup and the phrase) per remaining command family.</summary>

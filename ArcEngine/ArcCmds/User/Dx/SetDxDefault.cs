@@ -7,8 +7,7 @@ namespace ArcEngine.ArcCmds.User.Dx
   {
     public void Exec(NodeUserCmd cmd)
     {
-      // Resets every DX preference for the requester only; note that nothing here calls UpSert, so
-      // the reset is not persisted by this command.
+      // Resets every DX preference for the requester only and saves the profile with UpSert.
       cmd.Tx.DistroType                    = DistroType.ToRequester;
       cmd.Requester.Cfg.Dx.Filter          = string.Empty;
       cmd.Requester.Cfg.Dx.Mode            = DxModeType.Filter;
@@ -22,6 +21,7 @@ namespace ArcEngine.ArcCmds.User.Dx
       cmd.Requester.Cfg.Dx.CommentExt.ItuZone  = false;
       cmd.Requester.Cfg.Dx.CommentExt.CqZone   = false;
       cmd.Requester.Cfg.Dx.CommentExt.Name     = false;
+      cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
       cmd.Tx.Msg.Add("DX configuration set to factory default settings.");
       // The options listing follows the confirmation so the user sees the restored values in the
       // same reply.

@@ -27,6 +27,7 @@ namespace ArcEngine.ArcCmds.User.Station
                 cmd.Tx.DistroType = DistroType.ToRequester;
                 if (cmd.Rx.Split.Length == 3)
                 {
+                    cmd.Requester.Cfg.Station.BuddyList = string.Empty;
                     cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                     cmd.Tx.Msg.Add("Buddy list cleared.");
 
@@ -39,6 +40,7 @@ namespace ArcEngine.ArcCmds.User.Station
 
                     if (IsValidBuddyList(list))
                     {
+                       cmd.Requester.Cfg.Station.BuddyList = list;
                        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                        cmd.Tx.Msg.Add("Buddy list set to: " + list);
 

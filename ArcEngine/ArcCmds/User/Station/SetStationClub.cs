@@ -25,6 +25,7 @@ namespace ArcEngine.ArcCmds.User.Station
                 Publish.Publisher output = new Publish.Publisher();
                 if (cmd.Rx.Split.Length == 3)
                 {
+                    cmd.Requester.Cfg.Station.Club = string.Empty;
                     cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                     cmd.Tx.Msg.Add("Club list cleared.");
 
@@ -34,6 +35,7 @@ namespace ArcEngine.ArcCmds.User.Station
                 {
                     cmd.Tx.DistroType = DistroType.ToRequester;
                     string club = cmd.Rx.GetMsgEnd(3);
+                    cmd.Requester.Cfg.Station.Club = club;
                     cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                     cmd.Tx.Msg.Add("Club set to: " + club);
 

@@ -11,6 +11,7 @@ public sealed class SetTalkDefault:IArcCmd
     cmd.Tx.DistroType = DistroType.ToRequester;
     cmd.Requester.Cfg.Talk.Output = OutputType.On;
     cmd.Requester.Cfg.Talk.NmbrSpots = 10;
+    cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
     cmd.Tx.Msg.Add("Talk configuration set to factory default settings.");
 
     ShowTalkOptions cmdShow = new ();

@@ -17,6 +17,7 @@ public sealed class SetWwvDefault : IArcCmd
         cmd.Tx.DistroType = DistroType.ToRequester;
         cmd.Requester.Cfg.Wwv.Output = OutputType.On;
         cmd.Requester.Cfg.Wwv.NmbrSpots = 10;
+        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
         cmd.Tx.Msg.Add("WWV configuration set to factory default settings.");
 
         //Get user's WWV options; the options display publishes the reply

@@ -13,6 +13,7 @@ public sealed class SetWxDefault:IArcCmd
     cmd.Requester.Cfg.Wx.Mode = ModeType.Open;
     cmd.Requester.Cfg.Wx.Output = OutputType.On;
     cmd.Requester.Cfg.Wx.NmbrSpots = 10;
+    cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
     cmd.Tx.Msg.Add("WX configuration set to factory default settings.");
 
     // The options display publishes the reply.

@@ -36,16 +36,19 @@ public sealed class SetWxMode : IArcCmd
                 {
                     case "OPEN":
                         cmd.Requester.Cfg.Wx.Mode = ModeType.Open;
+                        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                         cmd.Tx.Msg.Add("WX mode set to: OPEN");
                         publisher.Process(cmd);
                         break;
                     case "FILTER":
                         cmd.Requester.Cfg.Wx.Mode = ModeType.Filter;
+                        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                         cmd.Tx.Msg.Add("WX mode set to: FILTER");
                         publisher.Process(cmd);
                         break;
                     case "DEBUG":
                         cmd.Requester.Cfg.Wx.Mode = ModeType.Debug;
+                        cmd.Requester.Om.Caches.User.UpSert(cmd.Requester);
                         cmd.Tx.Msg.Add("WX mode set to: DEBUG");
                         publisher.Process(cmd);
                         break;
