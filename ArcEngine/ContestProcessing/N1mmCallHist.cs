@@ -18,6 +18,7 @@ namespace ArcEngine.ContestProcessing
     {
         static private readonly ILog log = LogManager.GetLogger(typeof(N1mmCallHist));
         private Dictionary<string, CaCtyStruct> CachedCountries = null;   //New dictionary for this particular function
+        private float homeLat, homeLon;
 
         // Prefixes that are looked up in the callbook
         private static readonly string[] AcceptedPrefixes =
@@ -44,13 +45,10 @@ namespace ArcEngine.ContestProcessing
                 string fn = Path.Combine(dir, "users");
                 string resultFile = Path.Combine(dir, "users.hst");
 
-                // home station position used for the bearings
-                var node = ObjectManager.Instance.ThisNode;
-                // This overwrites the shared station configuration on ObjectManager.Instance, so
-                // everything else reading Station.Lat/Lon afterwards sees these coordinates too;
-                // GetBearing reads them back from there rather than taking them as arguments.
-                node.Cfg.Station.Lat = 30.898f;
-                node.Cfg.Station.Lon = -97.3791f;
+                // home station position used for the bearings; the node's own station
+                // configuration is left as it is.
+                homeLat = 30.898f;
+                homeLon = -97.3791f;
 
                 // The header is written before the input is opened, so a missing "users" file
                 // leaves a result file holding only the header.
@@ -120,9 +118,8 @@ namespace ArcEngine.ContestProcessing
         private string GetBearing(CallbookData s)
         {
             float bearing = 0, distance = 0;
-            var node = ObjectManager.Instance.ThisNode;
 
-            UtilsLatLon.CalcGeodesic(node.Cfg.Station.Lat, node.Cfg.Station.Lon,
+            UtilsLatLon.CalcGeodesic(homeLat, homeLon,
                                      s.Lat, s.Lon,
                                      ref distance, ref bearing);
 
