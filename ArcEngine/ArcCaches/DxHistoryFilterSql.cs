@@ -358,11 +358,16 @@ namespace ArcEngine.ArcCaches
                     var convertedArgument = new List<string>();
                     foreach (var argument in arguments) convertedArgument.Add(argument.AsScalar());
                     // CONVERT to Int32 becomes CAST only for these small integral and Boolean
-                    // types; any other CONVERT passes through unchanged.
+                    // types; in SQLite any other CONVERT runs as ARC_CONVERT, elsewhere it passes
+                    // through unchanged.
                     if (string.Equals(name, "CONVERT", StringComparison.OrdinalIgnoreCase) && arguments.Count == 2 && convertedArgument[1] == "'System.Int32'" &&
                         (arguments[0].ClrType == typeof(bool) || arguments[0].ClrType == typeof(byte) ||
                         arguments[0].ClrType == typeof(short) || arguments[0].ClrType == typeof(int)))
                         return new Value("CAST(" + convertedArgument[0] + " AS int)", clrType: typeof(int));
+                    if (sqlite && string.Equals(name, "CONVERT", StringComparison.OrdinalIgnoreCase) && arguments.Count == 2)
+                        return convertedArgument[1] == "'System.String'" ?
+                            new Value("(ARC_CONVERT(" + JoinArguments(convertedArgument) + ") COLLATE ARC_FILTER)", clrType: typeof(string)) :
+                            new Value("ARC_CONVERT(" + JoinArguments(convertedArgument) + ")", convertedArgument[1] == "'System.Boolean'");
                     if (string.Equals(name, "TRIM", StringComparison.OrdinalIgnoreCase) && convertedArgument.Count == 1)
                         return arguments[0].Trimmed ?
                             arguments[0] : new Value(sqlite ? "(ARC_TRIM(" + convertedArgument[0] + ") COLLATE ARC_FILTER)" : TrimSql(convertedArgument[0]), trimmed: true, clrType: typeof(string));

@@ -46,6 +46,7 @@ namespace ArcEngine.ArcDatabase.Sqlite
             connection.CreateFunction<object, object>("ARC_LEN", Length, true);
             connection.CreateFunction<object, object, object, object>("ARC_SUBSTRING", Substring, true);
             connection.CreateFunction<object, object, object>("ARC_BEACON", Beacon, true);
+            connection.CreateFunction<object, object, object>("ARC_CONVERT", ConvertValue, true);
         }
 
         private static bool IsNull(object value)
@@ -127,6 +128,13 @@ namespace ArcEngine.ArcDatabase.Sqlite
                 count = text.Length - index;
             }
             return text.Substring(index, count);
+        }
+
+        private static object ConvertValue(object value, object type)
+        {
+            // CONVERT(value, 'System.Type') changes the value to the named type, as DataColumn
+            // CONVERT does; NULL stays NULL.
+            return IsNull(value) ? null : Convert.ChangeType(value, Type.GetType(Text(type, "CONVERT"), true), CultureInfo.InvariantCulture);
         }
 
         private static object Beacon(object call, object comment)
