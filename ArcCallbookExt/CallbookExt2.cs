@@ -6,10 +6,10 @@ namespace ArcCallbookExt
         /// Each row is {section code, county name, grid locator, latitude, longitude}, all kept as
         /// strings; the accessors below read these columns by fixed position, so changing the
         /// column order breaks every caller. Row positions are the public key, so inserting,
-        /// removing or reordering rows shifts the meaning of every later index. Rows are not
-        /// unique: for example the WV MCDOWELL, MERCER and MORGAN rows each appear twice, so two
-        /// indices can return the same county. The grid column can be empty, as in the WI MARQUETTE
-        /// row, so callers must handle "" as well as a four-character locator. Longitudes are
+        /// removing or reordering rows shifts the meaning of every later index. A county name can
+        /// stand under more than one section code, as WOOD does under WI and WV. The grid column
+        /// can be empty, as in the WI MARQUETTE row, so callers must handle "" as well as a
+        /// four-character locator. Longitudes are
         /// stored without a sign, for example "87.9515", so any conversion to a signed coordinate
         /// has to add the sign itself.
         /// </summary>
@@ -56,7 +56,7 @@ namespace ArcCallbookExt
             new[]{"WI", "WOOD", "EN54", "44.4325"   ,"90.0087"},
             new[]{"WV", "BARBOUR", "EM97", "39.0464"   ,"80.0230"},
             new[]{"WV", "BERKELEY", "EM69", "39.4311"   ,"78.0194"},
-            new[]{"WV", "BOONE", "EM88", "37.1782"   ,"81.6729"},
+            new[]{"WV", "BOONE", "EM98", "38.0230"   ,"81.6729"},
             new[]{"WV", "BRAXTON", "EM98", "38.5521"   ,"80.7891"},
             new[]{"WV", "BROOKE", "EM90", "40.2244"   ,"80.5951"},
             new[]{"WV", "CABELL", "EM88", "38.3853"   ,"82.3201"},
@@ -83,9 +83,9 @@ namespace ArcCallbookExt
             new[]{"WV", "MONONGALIA", "EM99", "39.7302"   ,"80.1279"},
             new[]{"WV", "MONROE", "EM97", "37.5734"   ,"80.6898"},
             new[]{"WV", "MORGAN", "EM89", "39.4745"   ,"78.2495"},
-            new[]{"WV", "MCDOWELL", "EM97", "37.4227"   ,"81.6340"},
-            new[]{"WV", "MERCER", "EM97", "37.3484"   ,"81.1207"},
-            new[]{"WV", "MORGAN", "EM89", "39.4745"   ,"78.2495"},
+            new[]{"WV", "GILMER", "EM98", "38.9241"   ,"80.8570"},
+            new[]{"WV", "GRANT", "FM09", "39.1050"   ,"79.1960"},
+            new[]{"WV", "GREENBRIER", "EM97", "37.9470"   ,"80.4530"},
             new[]{"WV", "NICHOLAS", "EM98", "38.2732"   ,"80.9399"},
             new[]{"WV", "OHIO", "EM90", "40.1118"   ,"80.6876"},
             new[]{"WV", "PENDLETON", "EM88", "38.5628"   ,"79.3006"},

@@ -70,6 +70,23 @@ namespace ArcEngine.Tests
         }
 
         [Fact]
+        public void CountyTablesHoldEachCountyOnceInItsOwnPlace()
+        {
+            foreach (int table in new[] { 1, 2 })
+            {
+                var counties = new System.Collections.Generic.HashSet<string>();
+                var places = new System.Collections.Generic.HashSet<string>();
+                for (int zip = table * 10000; ; zip++)
+                {
+                    var row = ArcCallbookExt.CbExtLookup.GetCallbookExtensionDat(zip.ToString());
+                    if (row == null) break;
+                    Assert.True(counties.Add(row.ArrlSection + "/" + row.County), row.County);
+                    Assert.True(places.Add(row.ArrlSection + "/" + row.GridSquare + "/" + row.Lat + "/" + row.Lon), row.County);
+                }
+            }
+        }
+
+        [Fact]
         public void FreshDatabasesHoldTheHistoryTables()
         {
             string history = "Data Source=" + Path.Combine(root, "ArClusterDb.sqlite");
